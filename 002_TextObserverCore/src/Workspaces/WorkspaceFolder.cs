@@ -1,0 +1,15 @@
+using System.Collections.Concurrent;
+using Microsoft.Data.Sqlite;
+
+namespace TextObserver.Core.Workspaces;
+
+/// <summary>
+/// Names the subfolders a workspace keeps for its tables, exports, cleaned text and corpus.
+/// </summary>
+public enum WorkspaceFolder
+{
+    Tables,
+    Exports,
+    Cleaned,
+    Corpus
+}

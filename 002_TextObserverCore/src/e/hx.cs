@@ -1,0 +1,70 @@
+using System.Buffers.Binary;
+using d;
+
+namespace e;
+
+internal static class hx
+{
+    // Values are stored as big-endian int32.
+    public static int cmg(ReadOnlySpan<byte> bytes)
+    {
+        return BinaryPrimitives.ReadInt32BigEndian(bytes);
+    }
+
+    public static int[] cmg(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        // A length that is not a multiple of 4 means a truncated or foreign file, so it is
+        // rejected before any value is read.
+        if (bytes.Length % 4 != 0)
+        {
+            throw new InvalidOperationException(jw.eux() + path + jw.euy());
+        }
+
+        var count = bytes.Length / 4;
+        var values = new int[count];
+        for (var i = 0; i < count; i++)
+        {
+            values[i] = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(i * 4, 4));
+        }
+
+        return values;
+    }
+
+    /// <summary>
+    /// Lazily yields one (start, end) pair per 8 bytes; the file is read in full when enumeration
+    /// begins, not when the method is called.
+    /// </summary>
+    public static IEnumerable<(int start, int end)> cmh(string path)
+    {
+        var bytes = File.ReadAllBytes(path);
+        // Each range takes 8 bytes, so any remainder means a partial pair.
+        if (bytes.Length % 8 != 0)
+        {
+            throw new InvalidOperationException(jw.flr() + path + jw.euy());
+        }
+
+        // Ranges are stored as adjacent big-endian int32 values: start, end, ...
+        for (var offset = 0; offset < bytes.Length; offset += 8)
+        {
+            var start = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(offset, 4));
+            var end = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(offset + 4, 4));
+            yield return (start, end);
+        }
+    }
+
+    /// <summary>
+    /// Materialises the ranges so callers can index and count them; an empty file gives an empty
+    /// list.
+    /// </summary>
+    public static List<(int start, int end)> cmi(string path)
+    {
+        var values = new List<(int start, int end)>();
+        foreach (var (start, end) in cmh(path))
+        {
+            values.Add((start, end));
+        }
+
+        return values;
+    }
+}
