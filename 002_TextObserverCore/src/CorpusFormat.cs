@@ -9,5 +9,6 @@ public enum CorpusFormat
     Xml,
     Alceste,
     Lexico,
-    PlainText
+    PlainText,
+    Unknown
 }

@@ -1,10 +1,12 @@
-using raltavel.core;
 using System.Linq;
 using readOnly = raltavel.core.StringEnum.ReadOnlyString;
 namespace TextObserver.Core;
 
 public sealed class MissingCorpusTextException : InvalidOperationException
 {
+    public MissingCorpusTextException(string inputPath)
+        : base(CorpusTextSource.NoTextSourceMessage(inputPath, fr: false)) => InputPath = inputPath;
+
     public string? InputPath { get; }
 }
 

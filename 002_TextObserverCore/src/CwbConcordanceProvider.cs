@@ -54,16 +54,16 @@ public sealed class CwbConcordanceProvider : IConcordanceProvider
             limit = CwbStructureService.LoadRegions(corpus.Entry, installation.WorkingDirectory, request.LimitStructure);
             if (!string.IsNullOrWhiteSpace(request.LimitAttribute))
             {
-                var regions = structureService.LoadAnnotatedRegions(
+                var regions = structureService.GetPartBoundaries(
                     corpus.Entry, installation.WorkingDirectory, request.LimitStructure, request.LimitAttribute);
                 limitValueOf = new Dictionary<int, string>();
                 foreach (var annotated in regions)
                 {
-                    foreach (var id in annotated.MemberIds)
+                    foreach (var id in annotated.RegionIndices)
                     {
                         // When a region id occurs under several annotated values, the last one
                         // written wins.
-                        limitValueOf[id] = annotated.Value;
+                        limitValueOf[id] = annotated.Name;
                     }
                 }
             }

@@ -32,6 +32,7 @@ public static class FileManager
     public const string THREE_POINTS = "…";
 
     public const string SPECIAL_CHAR_NOTE = "∈√∞≤≥≈≡αγΓθΘμνσφΦˆ·•¶→↓";
+    public const string UndefinedCharacters = SPECIAL_CHAR_NOTE;
 
     public const string APOSTROPHES_DOUBLE = "»«“”〃‟″";
 

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Xml;
 using System.Xml.XPath;
-using Microsoft.Data.Sqlite;
 using SkiaSharp;
 using Svg.Skia;
 using TextObserver.Core.Cwb;
@@ -194,8 +193,8 @@ public sealed class LegacyWorkflowService
                     cwbCorpus.Entry,
                     installation.WorkingDirectory,
                     pAttribute,
-                    minFrequency: 1,
-                    maxTerms: int.MaxValue);
+                    fmin: 1,
+                    fmax: int.MaxValue);
             }
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Text.Json.Serialization;
-using TextObserver.Core.Internal.Formats;
 
 namespace TextObserver.Core;
 

@@ -280,7 +280,7 @@ public sealed class RecursiveCooccurrenceService
             request.LeftWindow,
             request.RightWindow,
             MaxLines: 5000,
-            CaseMode: TokenClass.CanonicalCase,
+            PAttribute: TokenClass.CanonicalCase,
             PartitionAttribute: request.PartitionAttribute),
             cancellationToken).ConfigureAwait(false);
 

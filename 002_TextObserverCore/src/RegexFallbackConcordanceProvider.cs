@@ -117,7 +117,7 @@ namespace TextObserver.Core
             // starting segment.
             List<PatternMatch> found = pattern.Matches(
                 source.AsPatternSource(),
-                i => source.SegmentRange(source.SegmentIndexOf(i)).End,
+                i => source.SegmentRange(source.SegmentIndexOf(i)).end,
                 int.MaxValue,
                 cancellationToken);
 

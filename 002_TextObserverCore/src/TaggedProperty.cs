@@ -14,6 +14,10 @@ public static class TaggedProperty
     /// <summary>Lemme inconnu des lexiques de TreeTagger.</summary>
     public const string UnknownLemma = "unknown";
     public const string UndefinedLemma = "__UNDEF__";
+    /// <summary>Propriété des tables quand aucune n'est précisée.</summary>
+    public const string DefaultProperty = Word;
+    /// <summary>Propriété dont les valeurs gardent leur casse (étiquettes morphosyntaxiques).</summary>
+    public const string Flags = Pos;
 
     /// <summary>Propriétés reconnues par l'application (dans l'ordre d'affichage).</summary>
     public static readonly IReadOnlyList<string> All = [Lemma, Pos, Word];

@@ -1,5 +1,4 @@
 using TextObserver.Core.Functions;
-using TextObserver.Core.Openers;
 
 namespace TextObserver.Core;
 

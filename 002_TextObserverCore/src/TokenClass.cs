@@ -3,6 +3,9 @@ namespace TextObserver.Core;
 /// <summary>Classifies surface tokens for indexing (punctuation vs lexical).</summary>
 public static class TokenClass
 {
+    /// <summary>Property whose values give the canonical (case-folded) form of a token.</summary>
+    public const string CanonicalCase = TaggedProperty.Word;
+
     /// <summary>True when the token is entirely punctuation or symbols (no letters/digits).</summary>
     public static bool IsPunctuation(string token)
     {

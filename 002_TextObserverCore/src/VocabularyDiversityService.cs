@@ -51,15 +51,15 @@ public sealed class VocabularyDiversityService
     /// <summary>The diversity measures described, in display order.</summary>
     public static readonly IReadOnlyList<DiversityIndex> DiversityIndexes =
     [
-        new("Hapax legomena", "V(1)", HigherIsMoreDiverse: false, SensitiveToTextLength: false,
+        new("Hapax legomena", "V(1)", LengthSensitive: false, HigherMeansRicher: false,
             "Raw types encountered exactly once — the task's first yardstick. A counting of the rarest, not yet a corrected richness measure, and not fair like-for-like: it over-rewards longer texts."),
-        new("Type–token ratio", "V/N", HigherIsMoreDiverse: true, SensitiveToTextLength: true,
+        new("Type–token ratio", "V/N", LengthSensitive: true, HigherMeansRicher: true,
             "Types divided by total tokens. The simplest measure, but it falls roughly as 1/√N, so it is meaningless across texts of very different lengths."),
-        new("Guiraud’s R", "V / √N", HigherIsMoreDiverse: true, SensitiveToTextLength: true,
+        new("Guiraud’s R", "V / √N", LengthSensitive: true, HigherMeansRicher: true,
             "The ratio divided by the square root of the length. A first-order correction; still rises somewhat with N, so it is only crudely fair."),
-        new("Herdan’s C", "log V / log N", HigherIsMoreDiverse: true, SensitiveToTextLength: true,
+        new("Herdan’s C", "log V / log N", LengthSensitive: true, HigherMeansRicher: true,
             "Types as a power of total tokens. Nearly length-independent, but rises towards 1 as a text grows mostly repetitive."),
-        new("Yule’s K", "10⁴ · (S₂ − N) / N²", HigherIsMoreDiverse: true, SensitiveToTextLength: true,
+        new("Yule’s K", "10⁴ · (S₂ − N) / N²", LengthSensitive: true, HigherMeansRicher: true,
             "A concentration measure rather than a ratio: small when usage is spread evenly across the vocabulary, large when a few words dominate. Length-independent by construction."),
     ];
 

@@ -1,6 +1,5 @@
 namespace TextObserver.Core.Auth;
 
-using TextObserver.Core.Abstractions;
 
 public class AuthService : IAuthService
 {

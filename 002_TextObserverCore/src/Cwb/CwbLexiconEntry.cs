@@ -110,7 +110,7 @@ public sealed class CwbLexiconService
                 frequencyPath);
         }
 
-        int[] frequencies = CwbBinaryReader.ReadInt32File(frequencyPath);
+        int[] frequencies = CwbRegistryParser.ReadInt32File(frequencyPath);
         List<string> forms = ReadLexiconForms(lexiconPath);
         // Only ids present in both files are kept, so extra forms or counts are dropped. Ids run
         // from 0 in file order.

@@ -48,7 +48,7 @@ public sealed class CwbStructureService
     public IReadOnlyList<CwbPartInfo> GetParts(CwbRegistryEntry entry, string runRoot, string structureName, string attributeName)
     {
         return GetPartBoundaries(entry, runRoot, structureName, attributeName)
-            .Select(boundary => new CwbPartInfo(boundary.Name, boundary.CorpusStart, boundary.CorpusEndExclusive))
+            .Select(boundary => new CwbPartInfo(boundary.Name, boundary.SegmentCount, boundary.TokenCount))
             .ToList();
     }
 

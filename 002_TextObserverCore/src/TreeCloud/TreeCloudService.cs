@@ -167,12 +167,12 @@ namespace TextObserver.Core.TreeCloud
                 imagePath = Path.Combine(outputDirectory, baseName + ".pdf");
                 // PDF and JPEG are both produced from the SVG already saved on disk, so the SVG
                 // must be written first.
-                TextObserver.Core.Raster.VectorExport.Export(datasetPath, imagePath);
+                TreeCloudRenderer.RenderPdf(datasetPath, imagePath);
             }
             if (request.ExportJpeg)
             {
                 jpgPath = Path.Combine(outputDirectory, baseName + ".jpg");
-                TextObserver.Core.Raster.VectorExport.Export(datasetPath, jpgPath, request.JpegQuality);
+                TreeCloudRenderer.RenderJpeg(datasetPath, jpgPath, request.JpegQuality);
             }
 
             return new TreeCloudResult(datasetPath, resultPath, finalLabels, imagePath, jpgPath);

@@ -1,6 +1,3 @@
-using d;
-using TextObserver.Core.Csv;
-using TextObserver.Core.Tables;
 
 namespace TextObserver.Core.Vocabulary;
 

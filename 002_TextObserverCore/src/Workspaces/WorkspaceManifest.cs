@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using d;
 
 namespace TextObserver.Core.Workspaces;
 

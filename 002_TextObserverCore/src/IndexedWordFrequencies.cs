@@ -1,10 +1,10 @@
 namespace TextObserver.Core;
 
-internal static class CwbFrequencyLookup
+internal static class IndexedWordFrequencies
 {
 	// A path counts as a corpus input if it starts with the app-managed corpus root,
 	// or if a corpus id has been given for it.
-	public static bool IsCorpusInput(string? inputPath, string corpusId) =>
+	public static bool IsAvailable(string? inputPath, string corpusId) =>
 		inputPath?.StartsWith(Paths.CorpusDir, StringComparison.OrdinalIgnoreCase) == true
 		|| !string.IsNullOrWhiteSpace(corpusId);
 
@@ -12,7 +12,7 @@ internal static class CwbFrequencyLookup
 	/// Attempts to fetch corpus size and word frequencies from CWB.
 	/// Returns (corpusSize, freqs) on success, null if CWB/corpus is unavailable or command fails.
 	/// </summary>
-	public static Task<(int corpusSize, Dictionary<string, int> freqs)?> TryGetFrequenciesAsync(
+	public static Task<(int corpusSize, Dictionary<string, int> freqs)?> CountAsync(
 		string? inputPath, string corpusId,
 		IReadOnlyList<string> words, string? attribute,
 		CancellationToken cancellationToken)

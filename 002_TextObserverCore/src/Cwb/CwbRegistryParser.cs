@@ -1,17 +1,17 @@
 using System.Buffers.Binary;
 using d;
 
-namespace e;
+namespace TextObserver.Core.Cwb;
 
-internal static class hx
+internal static class CwbRegistryParser
 {
     // Values are stored as big-endian int32.
-    public static int cmg(ReadOnlySpan<byte> bytes)
+    public static int ReadBigEndianInt32(ReadOnlySpan<byte> bytes)
     {
         return BinaryPrimitives.ReadInt32BigEndian(bytes);
     }
 
-    public static int[] cmg(string path)
+    public static int[] ReadInt32File(string path)
     {
         var bytes = File.ReadAllBytes(path);
         // A length that is not a multiple of 4 means a truncated or foreign file, so it is
@@ -35,7 +35,7 @@ internal static class hx
     /// Lazily yields one (start, end) pair per 8 bytes; the file is read in full when enumeration
     /// begins, not when the method is called.
     /// </summary>
-    public static IEnumerable<(int start, int end)> cmh(string path)
+    public static IEnumerable<(int Row, int Type)> ReadAvxMappings(string path)
     {
         var bytes = File.ReadAllBytes(path);
         // Each range takes 8 bytes, so any remainder means a partial pair.
@@ -57,10 +57,10 @@ internal static class hx
     /// Materialises the ranges so callers can index and count them; an empty file gives an empty
     /// list.
     /// </summary>
-    public static List<(int start, int end)> cmi(string path)
+    public static List<(int Start, int End)> ReadRegions(string path)
     {
-        var values = new List<(int start, int end)>();
-        foreach (var (start, end) in cmh(path))
+        var values = new List<(int Start, int End)>();
+        foreach (var (start, end) in ReadAvxMappings(path))
         {
             values.Add((start, end));
         }

@@ -1,0 +1,8 @@
+using TextObserver.Core.TreeCloud;
+
+namespace TextObserver.Core.Analysis;
+
+public sealed class TreeCloudGraphLayout
+{
+    // TODO(wip) real layout
+}

@@ -1,0 +1,60 @@
+// Holder for strings the code hides; values are placeholders (member names), by design.
+namespace TextObserver.Langs;
+
+public static class LanguageStd
+{
+    public const string CHAR_NEWLINE = nameof(CHAR_NEWLINE);
+    public const string EMPTY = nameof(EMPTY);
+    public const string FILTER_BEFORE_FAILURE = nameof(FILTER_BEFORE_FAILURE);
+    public const string FILTER_CHAIN_EMPTY = nameof(FILTER_CHAIN_EMPTY);
+    public const string INPUT_FILE_NOT_EXIST_RUNTIME = nameof(INPUT_FILE_NOT_EXIST_RUNTIME);
+    public const string INPUT_PATH_NULL_OR_WHITESPACE = nameof(INPUT_PATH_NULL_OR_WHITESPACE);
+    public const string INVALID_COLUMN_NAMES_LINE_FORMAT = nameof(INVALID_COLUMN_NAMES_LINE_FORMAT);
+    public const string INVALID_PROPERTY_LINE_FORMAT = nameof(INVALID_PROPERTY_LINE_FORMAT);
+    public const string OUTPUT_PATH_NULL_OR_WHITESPACE = nameof(OUTPUT_PATH_NULL_OR_WHITESPACE);
+    public const string POS_ADJECTIVE = nameof(POS_ADJECTIVE);
+    public const string POS_ADVERB = nameof(POS_ADVERB);
+    public const string POS_CONJUNCTION = nameof(POS_CONJUNCTION);
+    public const string POS_DETERMINER = nameof(POS_DETERMINER);
+    public const string POS_INTERJECTION = nameof(POS_INTERJECTION);
+    public const string POS_NOUN = nameof(POS_NOUN);
+    public const string POS_NUMBER = nameof(POS_NUMBER);
+    public const string POS_NUMERAL = nameof(POS_NUMERAL);
+    public const string POS_PREPOSITION = nameof(POS_PREPOSITION);
+    public const string POS_PRONOUN = nameof(POS_PRONOUN);
+    public const string POS_PROPER_NOUN = nameof(POS_PROPER_NOUN);
+    public const string POS_PUNCTUATION = nameof(POS_PUNCTUATION);
+    public const string POS_STOP_WORD = nameof(POS_STOP_WORD);
+    public const string POS_UNIDENTIFIED = nameof(POS_UNIDENTIFIED);
+    public const string POS_VERB = nameof(POS_VERB);
+    public const string PUNCT_DOUBLE_QUOTE = nameof(PUNCT_DOUBLE_QUOTE);
+    public const string PUNCT_HYPHEN = nameof(PUNCT_HYPHEN);
+    public const string PUNCT_HYPHEN_MINUS = nameof(PUNCT_HYPHEN_MINUS);
+    public const string PUNCT_PERIOD = nameof(PUNCT_PERIOD);
+    public const string PUNCT_SINGLE_QUOTE = nameof(PUNCT_SINGLE_QUOTE);
+    public const string PUNCT_SPACE = nameof(PUNCT_SPACE);
+    public const string TAB_EXT = nameof(TAB_EXT);
+    public const string TAGSET_TOKENIZER_CLITIC = nameof(TAGSET_TOKENIZER_CLITIC);
+    public const string TAGSET_TOKENIZER_CORRESPONDENCE = nameof(TAGSET_TOKENIZER_CORRESPONDENCE);
+    public const string TAGSET_TOKENIZER_CORRESPONDENCE_NO_SEGMENT = nameof(TAGSET_TOKENIZER_CORRESPONDENCE_NO_SEGMENT);
+    public const string TAGSET_TOKENIZER_EXTRAWORD = nameof(TAGSET_TOKENIZER_EXTRAWORD);
+    public const string TAGSET_TOKENIZER_INTRAWORD = nameof(TAGSET_TOKENIZER_INTRAWORD);
+    public const string TAGSET_TOKENIZER_PUNCT_ALL = nameof(TAGSET_TOKENIZER_PUNCT_ALL);
+    public const string TAGSET_TOKENIZER_PUNCT_STRONG = nameof(TAGSET_TOKENIZER_PUNCT_STRONG);
+    public const string TAGSET_TOKENIZER_QUOTE = nameof(TAGSET_TOKENIZER_QUOTE);
+    public const string TAGSET_TOKENIZER_SENTENCE = nameof(TAGSET_TOKENIZER_SENTENCE);
+    public const string TAGSET_TOKENIZER_TAG_ALL = nameof(TAGSET_TOKENIZER_TAG_ALL);
+    public const string TAGSET_TOKENIZER_WORD = nameof(TAGSET_TOKENIZER_WORD);
+    public const string TAGSET_TOKENIZER_WORD_CHARS = nameof(TAGSET_TOKENIZER_WORD_CHARS);
+    public const string TEMP_FILE_EXTENSION = nameof(TEMP_FILE_EXTENSION);
+    public const string TEMP_FILE_PREFIX = nameof(TEMP_FILE_PREFIX);
+    public const string TXM_FCA_ROWS_HEADER = nameof(TXM_FCA_ROWS_HEADER);
+    public const string TXM_SCHEMA_DOCTYPE_HEADER = nameof(TXM_SCHEMA_DOCTYPE_HEADER);
+    public const string TXM_SCHEMA_DOCTYPE_TAG = nameof(TXM_SCHEMA_DOCTYPE_TAG);
+    public const string UNEXPECTED_EOF_BEFORE_COLUMN_NAMES = nameof(UNEXPECTED_EOF_BEFORE_COLUMN_NAMES);
+    public const string UNEXPECTED_EOF_BEFORE_COUNTS = nameof(UNEXPECTED_EOF_BEFORE_COUNTS);
+    public const string UNEXPECTED_EOF_BEFORE_HEADER = nameof(UNEXPECTED_EOF_BEFORE_HEADER);
+    public const string UTF_16LE_ENCODING = nameof(UTF_16LE_ENCODING);
+    public const string VOCAB_COLUMN_UNKNOWN = nameof(VOCAB_COLUMN_UNKNOWN);
+    public const string XML_TAG = nameof(XML_TAG);
+}
