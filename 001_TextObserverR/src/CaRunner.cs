@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;
+using TextObserver.Core;
 using TextObserver.Core.Importing;
 
 namespace TextObserver.R;

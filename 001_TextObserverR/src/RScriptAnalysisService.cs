@@ -258,14 +258,14 @@ public sealed class RScriptAnalysisService : IAnalysisService
 	/// </summary>
 	private static string PrepareTableToTempPath(VocabularyTable table, int minFrequency, int maxTerms)
 	{
-		table.SortByTotalFrequency(sortAsInt: true);
+		table.SortByTotalFrequency(true);
 		// A minimum frequency below 1 is raised to 1, so all-zero rows never reach R.
 		table.ApplyFrequencyFilter(Math.Max(1, minFrequency), int.MaxValue);
 		table.CutTopRowsByFrequency(maxTerms);
 		table.RemoveZeroFrequencyColumns();
 		table.UnselectZeroFrequencyRows();
 		// At least three rows must remain; the check throws before any R process starts.
-		table.ValidateForCorrespondenceAnalysis(minRows: 3);
+		table.ValidateForCorrespondenceAnalysis(minSize: 3);
 		return table.ExportSelectedToTemporaryTsv();
 	}
 

@@ -18,4 +18,7 @@ public sealed record AnalysisResult(
 	double[]? ColumnInertia = null,
 	double[]? RowTotals = null,
 	double[]? ColumnTotals = null
-);
+)
+{
+	public AnalysisResult() : this([], [], [], [], []) { }
+}

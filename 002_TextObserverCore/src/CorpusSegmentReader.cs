@@ -269,7 +269,7 @@ public static partial class CorpusSegmentReader
     {
         // This call is not wrapped in a try block, unlike in ReadAnnotated, so read errors
         // propagate to the caller of Read and ReadFine.
-        var document = XmlTextExtractor.XDocumentSafeRead(path);
+        var document = SafeXml.Load(path);
         var rootPost = document.Root;
         if (rootPost == null)
             return new[] { new CorpusSegment(DocumentPartition.Ungrouped, string.Empty) };
@@ -367,7 +367,7 @@ public static partial class CorpusSegmentReader
         XDocument document;
         try
         {
-            document = XmlTextExtractor.XDocumentSafeRead(path);
+            document = SafeXml.Load(path);
         }
         catch (Exception)
         {
