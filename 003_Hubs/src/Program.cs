@@ -102,12 +102,12 @@ public sealed class VrBridgeHub : Hub
 
     public VrBridgeHub(IAnalysisService analysisService) => _analysisService = analysisService;
 
-    public async Task<AnalysisResult> RunCa(AnalysisRequest request, CancellationToken cancellationToken) =>
-        await _analysisService.RunCorrespondenceAnalysisAsync(request, cancellationToken);
+    public async Task<AnalysisResult> RunCa(AnalysisRequest request) =>
+        await _analysisService.RunCorrespondenceAnalysisAsync(request, Context.ConnectionAborted);
 
-    public async Task<AnalysisResult> RunMergedCa(MultiAnalysisRequest request, CancellationToken cancellationToken) =>
-        await _analysisService.RunMergedCorrespondenceAnalysisAsync(request, cancellationToken);
+    public async Task<AnalysisResult> RunMergedCa(MultiAnalysisRequest request) =>
+        await _analysisService.RunMergedCorrespondenceAnalysisAsync(request, Context.ConnectionAborted);
 
-    public async Task<DhyperResult> RunDhyper(DhyperRequest request, CancellationToken cancellationToken) =>
-        await _analysisService.RunDhyperAsync(request, cancellationToken);
+    public async Task<DhyperResult> RunDhyper(DhyperRequest request) =>
+        await _analysisService.RunDhyperAsync(request, Context.ConnectionAborted);
 }
