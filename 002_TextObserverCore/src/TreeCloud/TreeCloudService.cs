@@ -628,7 +628,7 @@ namespace TextObserver.Core.TreeCloud
                 // index 10.
                 if (index > windowSize)
                 {
-                    var tokenOut = tokens[index - windowSize];
+                    var tokenOut = tokens[index - windowSize - 1];
                     if (!string.IsNullOrEmpty(tokenOut))
                     {
                         activeTokens[tokenOut] -= 1;
@@ -722,7 +722,7 @@ namespace TextObserver.Core.TreeCloud
                     {
                         "Chi2" => (cA * dB * cB * aD) > 0 ? (1000d - 1d * n * (c * d - a * b) * (c * d - a * b) / (cA * dB * cB * aD)) : 0d,
                         "TAP" => Math.Log(1d * Math.Max(1e-13, c) / Math.Max(1e-13, chance1)),
-                        "Dice" => 1d - 1d * c / Math.Max(1e-11, c + a + b),
+                        "Dice" or "Jaccard" => 1d - 1d * c / Math.Max(1e-11, c + a + b),
                         "RBF" => 1d - Math.Log(Math.Max(1e-11, (c / 1d) * d / Math.Max(1e-11, (a / 1d) * b))),
                         "T2sim" => 1d - (c - chance1) / 1d / Math.Max(1e-11, Math.Sqrt(chance1)),
                         "phi4" => 1d - (c * Math.Log(Math.Max(1e-11, c / 1d) / Math.Max(1e-11, chance1)) + a * Math.Log(Math.Max(1e-11, a / 1d) / Math.Max(1e-11, chance0)) + b * Math.Log(Math.Max(1e-11, b / 1d) / Math.Max(1e-11, chance3)) + d * Math.Log(Math.Max(1e-11, d / 1d) / Math.Max(1e-11, chance2))),

@@ -60,7 +60,6 @@ function deselectElement(evt) {
 
         var root = new XElement(ns + "svg",
             new XAttribute("version", "1.1"),
-            new XAttribute("width", "1.1"),
             new XAttribute("viewBox", viewBox));
 
         var script = new XElement(ns + "script",

@@ -53,6 +53,7 @@ namespace TextObserver.Core.TreeCloud
                         // be attached.
                         rootNode.AddChild(Nodes().IndexOf(node));
                         rootNode.ChildNodes.Add(node);
+                        node.Length = node.Name == currentTaxaNames[1] ? distanceMatrix[0][1] : 0;
                         // A leaf counts as one descendant; an inner node adds its own count, so
                         // the root ends with the number of leaves.
                         rootNode.Descendants += node.IsLeaf ? 1 : node.Descendants;
@@ -87,6 +88,7 @@ namespace TextObserver.Core.TreeCloud
                     {
                         newNode.AddChild(Nodes().IndexOf(node));
                         newNode.ChildNodes.Add(node);
+                        node.Length = node.Name == currentTaxaNames[taxaNeighbourI] ? branchLengthI : distanceMatrix[taxaNeighbourI][taxaNeighbourJ] - branchLengthI;
                         newNode.Descendants += node.IsLeaf ? 1 : node.Descendants;
                     }
                 }
