@@ -14,7 +14,7 @@ namespace TextObserver.Core
     {
         private readonly HashSet<string> _words;
 
-        public CooccurrenceFilterList(IEnumerable<string>? words = null)
+        public CooccurrenceFilterList(IReadOnlyList<string>? words = null)
         {
             // Case-insensitive set, so "Le" and "le" collapse to one entry and the first one added
             // keeps its casing.
@@ -88,7 +88,7 @@ namespace TextObserver.Core
         public string ToText() => string.Join(Environment.NewLine, Words);
 
         public static CooccurrenceFilterList Load(string path) =>
-            new CooccurrenceFilterList(ParseWords(CorpusImportService.ReadTextFile(File.ReadAllBytes(path))));
+            new CooccurrenceFilterList(ParseWords(CorpusImportService.ReadTextFile(File.ReadAllBytes(path))).ToList());
 
         /// <summary>
         /// Written as UTF-8 without a byte-order mark.

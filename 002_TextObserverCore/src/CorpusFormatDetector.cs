@@ -48,7 +48,7 @@ public static class CorpusFormatDetector
         // The order of these checks matters: an XML declaration or <TEXT header wins over the
         // generic '<' test further down.
         if (firstContent.StartsWith("<?xml", StringComparison.OrdinalIgnoreCase) || firstContent.StartsWith("<TEXT", StringComparison.OrdinalIgnoreCase))
-            return CorpusFormat.Tab;
+            return CorpusFormat.Xml;
         if (LexicoHeader.IsMatch(head)) return CorpusFormat.Lexico;
         // Any other opening '<' not of the name=value form is taken as XML.
         if (firstContent.StartsWith("<")) return CorpusFormat.Xml;
