@@ -218,7 +218,7 @@ public static partial class CorpusSegmentReader
                 // fallback stays its 1-based index among all headers.
                 count++;
                 Match? chosen = null;
-                var matches = Regex.Matches(trimmed, @"\w*=\w*");
+                var matches = Regex.Matches(trimmed, @"\*(?<name>[^\W_]+)_(?<value>\w+)");
                 if (!string.IsNullOrWhiteSpace(partitionAttribute))
                 {
                     foreach (Match match in matches)
@@ -475,7 +475,7 @@ public static partial class CorpusSegmentReader
                 Flush();
                 count++;
                 attributes = new Dictionary<string, string>(StringComparer.Ordinal);
-                foreach (Match match in Regex.Matches(trimmed, @"\w*=\w*"))
+                foreach (Match match in Regex.Matches(trimmed, @"\*(?<name>[^\W_]+)_(?<value>\w+)"))
                     attributes.TryAdd(match.Groups["name"].Value, match.Groups["value"].Value);
                 if (attributes.Count > 0)
                 {
@@ -537,7 +537,7 @@ public static partial class CorpusSegmentReader
 
     private static readonly Regex LxGroupPattern =
         new(@"^\s*\$[A-Za-z][A-Za-z0-9_]*(?:\s+\S+)*\s*$", RegexOptions.Compiled);
-    private static readonly Regex LxVarPattern = new(@"\$([A-Za-z][A-Za-z0-9_]*)\s+(\S+)", RegexOptions.Compiled);
+    private static readonly Regex LxVarPattern = new(@"\$(?<name>[A-Za-z][A-Za-z0-9_]*)\s+(?<value>\S+)", RegexOptions.Compiled);
 
     /// <summary>
     /// Internal variables are filtered out only in ListLexicoVariables. The readers still see them.
