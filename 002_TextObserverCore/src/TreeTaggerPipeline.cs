@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using TextObserver.Models;
 
 namespace TextObserver.Core;
 
@@ -15,7 +16,7 @@ public static class TreeTaggerPipeline
     // ---- Inspection ----------------------------------------------------------------------------
 
     /// <summary>Markup that TreeTagger output already carries.</summary>
-    private static readonly Regex Tagged = new(@"<word\b[^>]*\blemma\s*=", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+    private static readonly Regex Tagged = new($@"<{Regex.Escape(TonalemeXml.TextElement)}\b[^>]*\b{Regex.Escape(TonalemeXml.Lemma)}\s*=", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>
     /// What running the operation on <paramref name="input"/> would do, without modifying anything:
