@@ -4,5 +4,5 @@ namespace TextObserver.Core;
 public static class AppText
 {
     public static readonly string All = nameof(All);
-    public static string Get(params object?[] values) => nameof(Get) + " " + string.Join(" ", values);
+    public static string Get(string text) => text;
 }

@@ -16,7 +16,7 @@ public static class jw
     public static string eva() => nameof(eva);
     public static string evb() => nameof(evb);
     public static string evc() => nameof(evc);
-    public static string ezq(params object?[] values) => nameof(ezq) + " " + string.Join(" ", values);
+    public static string ezq(string encoded) => encoded;
     public static string ffe() => nameof(ffe);
     public static string flr() => nameof(flr);
     public static string fls() => nameof(fls);
