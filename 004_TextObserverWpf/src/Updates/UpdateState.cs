@@ -1,0 +1,3 @@
+namespace TextObserver.Wpf.Updates;
+
+public enum UpdateState { Idle, Checking, Available, Downloading, Ready }
