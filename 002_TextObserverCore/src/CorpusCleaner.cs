@@ -242,18 +242,18 @@ public sealed class CorpusCleaner
         {
             var target = finding.RuleId switch
             {
-                "tab" => detectedTab_,
-                "quotation" => detectedQuotation_,
+                CorpusCleanerService.Rules.Tabs => detectedTab_,
+                CorpusCleanerService.Rules.TripleQuotes => detectedQuotation_,
                 "copyright" => detectedRegisteredSigle_,
-                "less_than" => detectedLessThanSymbol_,
-                "registered" => detectedMch_,
-                "at_symbol" => detectedAtSymbol_,
+                CorpusCleanerService.Rules.LessThan => detectedLessThanSymbol_,
+                CorpusCleanerService.Rules.Trademark => detectedMch_,
+                CorpusCleanerService.Rules.AtSymbol => detectedAtSymbol_,
                 "ampersand" => detectedAmpersand_,
-                "apostrophe" => detectedSimpleQuote_,
-                "apostrophe_double" => detectedZipMark_,
-                "big_small_points" => detectedNbmes_,
+                CorpusCleanerService.Rules.ApostrophesRule => detectedSimpleQuote_,
+                CorpusCleanerService.Rules.DoubleQuotesRule => detectedZipMark_,
+                CorpusCleanerService.Rules.Points => detectedNbmes_,
                 "paragraph" => detectedPid_,
-                "three_points" => detectedThreePoints_,
+                CorpusCleanerService.Rules.Ellipsis => detectedThreePoints_,
                 _ => null,
             };
             // Findings with rule ids that have no list here are skipped.
