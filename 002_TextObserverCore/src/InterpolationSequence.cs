@@ -15,7 +15,7 @@ namespace TextObserver.Core
         public int Count => _active.Count;
 
         /// <summary>Appends one step, active by default.</summary>
-        public void Add(bool active = true) => _active.Add(active);
+        public void Add(bool cycleNext = true) => _active.Add(cycleNext);
 
         /// <summary>Removes all steps.</summary>
         public void Clear() => _active.Clear();

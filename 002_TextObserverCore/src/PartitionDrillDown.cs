@@ -331,6 +331,25 @@ public static class PartitionDrillDown
         return new Result(table, slices, tokens.Count, SlicesVariable);
     }
 
+    /// <summary>The fine corpus of <paramref name="source"/>, read and tokenised once for every drill level.</summary>
+    public static FineCorpus LoadFine(string source) => FineCorpus.Prepare(CorpusSegmentReader.ReadFine(source));
+
+    /// <summary>
+    /// Builds the piece at <paramref name="path"/> by <paramref name="variable"/> when it is one of its
+    /// subvariables, else in slices, and writes a usable table to a temp file for the analysis (null otherwise).
+    /// </summary>
+    public static (Result, string?) BuildAndMaterialize(FineCorpus fine, IReadOnlyList<Filter> path, string variable)
+    {
+        Result built = AvailableSubVariables(fine.Segments, path).Any(v => v.Attribute == variable)
+            ? BuildByVariable(fine, path, variable)
+            : BuildSlices(fine, path);
+        if (!built.IsUsable)
+            return (built, null);
+        string file = Path.Combine(Path.GetTempPath(), $"TextObserver_{Guid.NewGuid():N}.txt");
+        built.Table.ExportToTabFile(file);
+        return (built, file);
+    }
+
     /// <summary>
     /// Every distinct partition name, document order — for list / validation.
     /// </summary>

@@ -51,8 +51,9 @@ public class InMemoryFriendStore : IFriendService
 
     public Task<IEnumerable<FriendRelation>> GetFriendsAsync(Guid userId)
     {
-        // Pending relations are excluded; a user appears as either UserA or UserB.
-        var res = _relations.Values.Where(r => (r.UserA == userId || r.UserB == userId) && r.Status == FriendStatuses.Accepted()).ToList();
+        // Pending and accepted relations alike, so the friends window can list requests to accept; a user
+        // appears as either UserA or UserB.
+        var res = _relations.Values.Where(r => r.UserA == userId || r.UserB == userId).ToList();
         return Task.FromResult<IEnumerable<FriendRelation>>(res);
     }
 }
