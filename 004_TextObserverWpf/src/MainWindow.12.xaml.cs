@@ -221,11 +221,11 @@ namespace TextObserver.Wpf
                 try
                 {
                     var details = await action().ConfigureAwait(true);
-                    rows.Add(new CalibrationGridRow(name, ala.axg.GX(), details, started.ElapsedMilliseconds));
+                    rows.Add(new CalibrationGridRow(name, ala.axg.GX(), started.ElapsedMilliseconds, details));
                 }
                 catch (Exception ex)
                 {
-                    rows.Add(new CalibrationGridRow(name, fr ? ala.axg.Pc() : ala.axg.Pd(), ex.Message, started.ElapsedMilliseconds));
+                    rows.Add(new CalibrationGridRow(name, fr ? ala.axg.Pc() : ala.axg.Pd(), started.ElapsedMilliseconds, ex.Message));
                 }
             }
 

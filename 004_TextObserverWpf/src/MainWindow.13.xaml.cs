@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using HelixToolkit.Wpf;
 using Microsoft.Win32;
-using LayoutPoint2D = TextObserver.Core.DialectScatterLayout.Point2D;
 using SkiaSharp;
 using TextObserver.Core;
 using TextObserver.Wpf.Collaboration;

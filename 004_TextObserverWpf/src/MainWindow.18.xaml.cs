@@ -5,8 +5,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media.Media3D;
 using Microsoft.Extensions.Configuration;
 using TextObserver.Bridge;
-using TextObserver.Core.Ca;
-using TextObserver.Core.Text;
 using TextObserver.Wpf.Controls;
 
 namespace TextObserver.Wpf;

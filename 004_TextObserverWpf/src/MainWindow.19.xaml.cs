@@ -23,8 +23,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using TextObserver.Core;
 using TextObserver.R;
-using TextObserver.Replay;
-using TextObserver.Training;
 using WinForms = System.Windows.Forms;
 using Media3D = System.Windows.Media.Media3D;
 using TextObserver.Bridge;
@@ -228,7 +226,7 @@ public partial class MainWindow : Window
             Position = at,
             Foreground = brush,
             FontSize = 12,
-            FontWeight = FontWeights.SemiBold,
+            FontWeight = System.Windows.FontWeights.SemiBold,
         });
     }
 
@@ -308,7 +306,7 @@ public partial class MainWindow : Window
         public double AngleY;
         public double AngleZ;
 
-        public Camera? Camera { get; set; }
+        public ProjectionCamera? Camera { get; set; }
 
         public Border? Pane { get; set; }
         public HelixViewport3D? Viewport { get; set; }

@@ -24,15 +24,7 @@ using TextObserver.Bridge;
 using TextObserver.Core;
 using TextObserver.Core.Cwb;
 using TextObserver.Core.Export;
-using TextObserver.Core.Graphing;
 using TextObserver.Wpf;
-using TextObserver.Wpf.Corpus;
-using TextObserver.Wpf.Export;
-using TextObserver.Wpf.Google;
-using TextObserver.Wpf.Graphing;
-using TextObserver.Wpf.Lexical;
-using TextObserver.Wpf.Studio;
-using TextObserver.Wpf.Ui;
 
 using WinForms = System.Windows.Forms;
 using WpfColor = System.Windows.Media.Color;
@@ -42,7 +34,6 @@ namespace TextObserver.Wpf
 {
     public partial class MainWindow : Window
     {
-        private sealed record ContributionGridRow(string Name, double Mass, int Axis, double Contribution);
         private sealed record CalibrationGridRow(string Check, string Status, long DurationMs, string Details);
         /// <summary>
         /// Value-type record, so RenderedPoint gets member-wise equality and copies on assignment.

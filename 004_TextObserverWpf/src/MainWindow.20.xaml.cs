@@ -197,5 +197,4 @@ public partial class MainWindow : Window
 
     public sealed record TrajectoryGridRow(string Part, string PartSize, string Frequency, string PerTenThousand, string Specificity, string Neighbours);
 
-    private sealed record WorkspaceRow(string Name, string Corpus, string Opened, string Path);
 }

@@ -18,24 +18,6 @@ using Matrix3D = System.Windows.Media.Media3D.Matrix3D;
 namespace TextObserver.Wpf;
 public partial class MainWindow : Window
 {
-	private async Task<TextObserver.Core.PartitionDrillDown.FineCorpus> LoadDrillFineAsync(string source)
-	{
-		TextObserver.Core.PartitionDrillDown.FineCorpus fine;
-		// The fine corpus is reloaded only when the source changes, compared without case, so
-		// repeated drills on one corpus reuse it.
-		if (_drillFine == null || !string.Equals(_drillFineSource, source, StringComparison.OrdinalIgnoreCase))
-		{
-			fine = await Task.Run(() => TextObserver.Core.PartitionDrillDown.LoadFine(source));
-			_drillFine = fine;
-			_drillFineSource = source;
-		}
-		else
-		{
-			fine = _drillFine;
-		}
-		return fine;
-	}
-
 	private async Task DrillInto(string part, string variable)
 	{
 		// Re-entry is ignored while a drill runs, and a level whose variable is the terminal

@@ -13,7 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using TextObserver.Core;
 using TextObserver.Core.Collaboration;
-using TextObserver.Core.Pipeline;
 
 namespace TextObserver.Wpf;
 

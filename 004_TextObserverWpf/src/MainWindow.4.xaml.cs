@@ -31,7 +31,6 @@ using Microsoft.AspNetCore.SignalR.Client;
 using TextObserver.Core;
 using TextObserver.R;
 using TextObserver.Bridge;
-using TextObserver.Core.Services;
 using System.Threading.Tasks;
 
 namespace TextObserver.Wpf;

@@ -368,7 +368,7 @@ public partial class MainWindow : Window
     private void ShowUpdateDot(string label)
     {
         UpdateMenuText.Text = label;
-        UpdateMenuText.FontWeight = FontWeights.SemiBold;
+        UpdateMenuText.FontWeight = System.Windows.FontWeights.SemiBold;
         UpdateMenuText.Foreground = GoldBrush;
         UpdateMenuItem.ToolTip = IsFrenchUi() ? "Ouvrir la fenêtre de mise à jour" : "Open the update window";
         UpdateDot.Visibility = Visibility.Visible;
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
         StopDotPulse();
         UpdateDot.Visibility = Visibility.Collapsed;
         UpdateMenuText.Text = fr ? "Vérifier les mises à jour…" : "Check for Updates…";
-        UpdateMenuText.FontWeight = FontWeights.Normal;
+        UpdateMenuText.FontWeight = System.Windows.FontWeights.Normal;
         UpdateMenuText.Foreground = null;
         UpdateMenuItem.ToolTip = fr
             ? "Vérifier s’il existe une nouvelle version de TextObserver."

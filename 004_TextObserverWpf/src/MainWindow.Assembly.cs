@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using Forms3D = HelixToolkit.Wpf;
 using TextObserver.Core;
-using TextObserver.Wpf.Services;
 
 namespace TextObserver.Wpf
 {

@@ -5,8 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using InputBox = TextObserver.Wpf.Controls.InputBox;
-using TextObserver.Core.Preview;
 using System.Linq.Expressions;
 
 namespace TextObserver.Wpf;

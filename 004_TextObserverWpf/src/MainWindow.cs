@@ -96,8 +96,8 @@ public partial class MainWindow
             Position = position,
             Foreground = CloudLabelBrush,
             FontSize = 14,
-            HorizontalAlignment = HorizontalAlignment.Left,
-            VerticalAlignment = VerticalAlignment.Bottom
+            HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+            VerticalAlignment = System.Windows.VerticalAlignment.Bottom
         };
 
     // ------------------------------------------------------------------

@@ -11,6 +11,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.Win32;
 using TextObserver.Core;
+using Localization = TextObserver.Core;
 using static TextObserver.Core.WordTopology;
 
 namespace TextObserver.Wpf;

@@ -1,7 +1,7 @@
 // Holder for strings the code hides; values are placeholders (member names), by design.
 namespace TextObserver.Core;
 
-public sealed class AppStrings
+public sealed partial class AppStrings
 {
     public static AppStrings Current { get; } = new();
 

@@ -1,7 +1,7 @@
 // Holder for strings the code hides; values are placeholders (member names), by design.
 namespace TextObserver.Core;
 
-public static class Loc
+public static partial class Loc
 {
     public static readonly string ddl = nameof(ddl);
     public static readonly string fde = nameof(fde);

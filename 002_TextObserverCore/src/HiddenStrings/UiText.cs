@@ -1,7 +1,7 @@
 // Holder for strings the code hides; values are placeholders (member names), by design.
 namespace TextObserver.Core;
 
-public static class UiText
+public static partial class UiText
 {
     public static readonly string ConcordanceBuildFailed = nameof(ConcordanceBuildFailed);
     public static readonly string ConcordanceNoProviders = nameof(ConcordanceNoProviders);

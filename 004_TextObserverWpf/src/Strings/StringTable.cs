@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace TextObserver.Wpf.Strings
+namespace TextObserver.Wpf
 {
     [StructLayout(LayoutKind.Auto, CharSet=CharSet.Auto)]
     internal partial class StringTable
