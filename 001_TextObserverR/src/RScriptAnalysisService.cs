@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using TextObserver.Core;
+using TextObserver.Core.Cwb;
 
 namespace TextObserver.R;
 
@@ -370,6 +371,42 @@ public sealed class RScriptAnalysisService : IAnalysisService
 		}
 
 		return new InvalidOperationException($"Rscript failed with exit code {exitCode}: {errorText}");
+	}
+
+	public async Task<IReadOnlyList<ConcordanceRow>> RunConcordanceAsync(CwbInstallation install, string input, string query, int left, int right, string? partFilter, CancellationToken cancellationToken = default)
+	{
+		var service = new TextConcordanceService(new List<IConcordanceProvider> { new CwbConcordanceProvider(), new RegexFallbackConcordanceProvider() });
+		var result = await service.BuildAsync(new ConcordanceRequest(input, query, left, right), cancellationToken);
+		// A part filter keeps the hits of that part, for providers that fill the part of a line.
+		return result.Lines
+			.Where(l => string.IsNullOrWhiteSpace(partFilter) || string.Equals(l.Partition, partFilter, StringComparison.OrdinalIgnoreCase))
+			.Select(l => new ConcordanceRow(l.LeftContext, l.Keyword, l.RightContext, l.StartTokenIndex, l.EndTokenIndex, l.Partition,
+				new Dictionary<string, object> { ["match_id"] = l.MatchIndex }))
+			.ToList();
+	}
+
+	public async Task<(List<string> order, Dictionary<string, Dictionary<string, int>> matrix, AnalysisResult result, string pAttr)> BuildPartitionFrequencyMatrixAsync(
+		CwbInstallation install, string corpusId, string attr, IReadOnlyList<string>? partitionValues, string pAttr, CancellationToken cancellationToken = default)
+	{
+		// attr names a structural attribute with its annotation, as the CQP selectors spell it.
+		var cut = attr.IndexOf(FilterTypeLabels.CqpAttributeSeparator, StringComparison.Ordinal);
+		if (cut <= 0) throw new ArgumentException(attr, nameof(attr));
+		var entry = new CwbCorpusManager(install).OpenCorpus(corpusId.Trim()).Entry;
+		var table = await Task.Run(() => new CwbVocabularyService(new CwbLexiconService(), new CwbStructureService()).BuildPartitionVocabularyTable(
+			entry, install.WorkingDirectory, pAttr, attr[..cut], attr[(cut + FilterTypeLabels.CqpAttributeSeparator.Length)..], partValues: partitionValues), cancellationToken);
+		var order = table.ColumnNames.ToList();
+		var matrix = order.Select((part, j) => (part, row: table.Rows.Where(r => r.Counts[j] > 0).ToDictionary(r => r.Signature, r => r.Counts[j], StringComparer.OrdinalIgnoreCase)))
+			.ToDictionary(p => p.part, p => p.row, StringComparer.OrdinalIgnoreCase);
+		var path = Path.Combine(Path.GetTempPath(), $"textobserver-partition-{Guid.NewGuid():N}.tab");
+		table.ExportToTabFile(path);
+		try
+		{
+			return (order, matrix, await RunCorrespondenceAnalysisAsync(new AnalysisRequest(path), cancellationToken), pAttr);
+		}
+		finally
+		{
+			try { File.Delete(path); } catch { /* ignore */ }
+		}
 	}
 
 	/// <summary>

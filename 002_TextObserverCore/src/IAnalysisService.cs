@@ -17,4 +17,10 @@ public interface IAnalysisService
     Task<ProbaBinomVectorResult> RunProbaBinomVectorAsync(ProbaBinomVectorRequest request, CancellationToken cancellationToken = default);
 
     Task<SpecificitesResult> RunSpecificitesAsync(SpecificitesRequest request, CancellationToken cancellationToken = default);
+
+    Task<IReadOnlyList<ConcordanceRow>> RunConcordanceAsync(Cwb.CwbInstallation install, string input, string query, int left, int right, string? partFilter, CancellationToken cancellationToken = default);
+
+    /// <summary>Part × form counts of a registered corpus split by a structural attribute, with their correspondence analysis.</summary>
+    Task<(List<string> order, Dictionary<string, Dictionary<string, int>> matrix, AnalysisResult result, string pAttr)> BuildPartitionFrequencyMatrixAsync(
+        Cwb.CwbInstallation install, string corpusId, string attr, IReadOnlyList<string>? partitionValues, string pAttr, CancellationToken cancellationToken = default);
 }
