@@ -14,7 +14,34 @@ namespace TextObserver.Core;
 public sealed record AnalysisRequest(
     string InputPath,
     int MaxTerms = 2000,
-    int MinFrequency = 5);
+    int MinFrequency = 5)
+{
+    public AnalysisRequest() : this(string.Empty) { }
+
+    /// <summary>The full index request of <see cref="AnalysisService.Analyze"/> (fields of <see cref="LegacyWorkflowService.BuildIndex"/>, then the row/column filters).</summary>
+    public AnalysisRequest(string inputPath, int minFrequency, int maxTerms, VocabularySortMode sortMode, bool reverseSort, string? corpusId,
+        string pAttribute, string? partitionStructure, string? partitionAttribute, IReadOnlyList<string>? partitionValuesToKeep,
+        bool partitionExcludeValues, IEnumerable<string>? rowsSelection, IEnumerable<string>? columnsToRemove, bool includePunctuation)
+        : this(inputPath, maxTerms, minFrequency)
+    {
+        SortMode = sortMode; ReverseSort = reverseSort; CorpusId = corpusId; PAttribute = pAttribute;
+        PartitionStructure = partitionStructure; PartitionAttribute = partitionAttribute; PartitionValuesToKeep = partitionValuesToKeep;
+        PartitionExcludeValues = partitionExcludeValues; RowsSelection = rowsSelection; ColumnsToRemove = columnsToRemove;
+        IncludePunctuation = includePunctuation;
+    }
+
+    [JsonIgnore] public VocabularySortMode SortMode { get; }
+    [JsonIgnore] public bool ReverseSort { get; }
+    [JsonIgnore] public string? CorpusId { get; }
+    [JsonIgnore] public string PAttribute { get; } = "word";
+    [JsonIgnore] public string? PartitionStructure { get; }
+    [JsonIgnore] public string? PartitionAttribute { get; }
+    [JsonIgnore] public IReadOnlyList<string>? PartitionValuesToKeep { get; }
+    [JsonIgnore] public bool PartitionExcludeValues { get; }
+    [JsonIgnore] public IEnumerable<string>? RowsSelection { get; }
+    [JsonIgnore] public IEnumerable<string>? ColumnsToRemove { get; }
+    [JsonIgnore] public bool IncludePunctuation { get; }
+}
 
 /// <summary>Demande d'analyse agrégée sur plusieurs fichiers distincts ou plusieurs corpus ArbrEcr.</summary>
 /// <param name="InputPaths">Chemins destinés à être traités et agrégés.</param>
