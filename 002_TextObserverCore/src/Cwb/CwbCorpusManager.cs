@@ -17,6 +17,18 @@ public sealed class CwbCorpusManager
 
     public IReadOnlyList<CwbRegistryEntry> ListCorpora() => _registry.LoadAllEntries();
 
+    /// <summary>Registry folder where imports write their entries until <see cref="SaveChanges"/>.</summary>
+    internal string PendingRegistryPath => _pending ??= Directory.CreateTempSubdirectory("textobserver-registry-").FullName;
+    private string? _pending;
+
+    /// <summary>Moves the registry entries written by imports into the installation's registry.</summary>
+    public void SaveChanges()
+    {
+        if (_pending is null) return;
+        foreach (var file in Directory.GetFiles(_pending))
+            File.Move(file, Path.Combine(_install.RegistryPath, Path.GetFileName(file)), overwrite: true);
+    }
+
     public CwbCorpus OpenCorpus(string corpusId)
     {
         // Throws when the id is not registered.
