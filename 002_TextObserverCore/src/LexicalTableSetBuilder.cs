@@ -73,14 +73,23 @@ public static class LexicalTableSetBuilder
         string Reason);
 
     /// <summary>
-    /// Outcome of a build: the tables written, those skipped, and timing.
+    /// Outcome of a build: the tables written, those skipped, and timing. UnknownValuesEncoded counts the
+    /// segments (over all partitions) with no value for the partition, which the build groups under an empty category.
     /// </summary>
     public sealed record Report(
         IReadOnlyList<Created> Files,
         IReadOnlyList<Ignored> Skipped,
         string StructuralUnit,
         int Segments,
-        long ElapsedMs);
+        long ElapsedMs,
+        int UnknownValuesEncoded = 0);
+
+    /// <summary>
+    /// Tables a build will evaluate: each partition crossed with each property, and with each chosen title and author
+    /// when some are chosen; none without a partition or a property.
+    /// </summary>
+    public static int LiveCombinationCount(int partitions, int titles, int authors, int properties) =>
+        partitions == 0 || properties == 0 ? 0 : partitions * Math.Max(1, titles) * Math.Max(1, authors) * properties;
 
     public static Report Build(Request request, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
     {
@@ -127,6 +136,7 @@ public static class LexicalTableSetBuilder
             categoryLists.Add(CategoryList.Create(sample, segments));
         }
 
+        int unknownValues = categoryLists.Sum(list => list.Slot.Count(slot => string.IsNullOrWhiteSpace(list.ColumnNames[slot])));
         IReadOnlyList<(string property, IReadOnlyList<string> address)> usings = UsingAddresses(request);
         bool annotateMatches = root.Descendants().Any(e => string.Equals(e.Name.LocalName, "s", StringComparison.OrdinalIgnoreCase));
         if (!annotateMatches)
@@ -139,7 +149,7 @@ public static class LexicalTableSetBuilder
 
         if (categoryLists.Count == 0 || usings.Count == 0)
         {
-            return new Report(created, skipped, structuralUnit, segments.Length, timer.ElapsedMilliseconds);
+            return new Report(created, skipped, structuralUnit, segments.Length, timer.ElapsedMilliseconds, unknownValues);
         }
 
         // counts[partition][using] maps a key to its per-column tallies.
@@ -237,7 +247,7 @@ public static class LexicalTableSetBuilder
             $"Lexical table set: {created.Count} table(s) written to {request.OutputDirectory}; elapsed {timer.ElapsedMilliseconds} ms.",
             nameof(Build));
 
-        return new Report(created, skipped, structuralUnit, segments.Length, timer.ElapsedMilliseconds);
+        return new Report(created, skipped, structuralUnit, segments.Length, timer.ElapsedMilliseconds, unknownValues);
     }
 
     /// <summary>

@@ -46,10 +46,11 @@ public sealed class SpecificitesAnalyzer
     /// </summary>
     public async Task<SpecificitesAnalysis> AnalyzeAsync(VocabularyTable table, IReadOnlyList<string> forms, SpecificitesMode mode, CancellationToken cancellationToken = default)
     {
-        // Without partitions or forms there is nothing to score, so the service is not called.
+        // Without partitions or forms there is nothing to score, so the service is not called;
+        // without partitions the analysis is unavailable.
         if (table.ColumnNames.Count == 0 || forms.Count == 0)
         {
-            return new SpecificitesAnalysis(mode, table.ColumnNames.ToList(), Array.Empty<SpecificityFormSeries>());
+            return new SpecificitesAnalysis(table.ColumnNames.Count == 0 ? SpecificitesMode.Unavailable : mode, table.ColumnNames.ToList(), Array.Empty<SpecificityFormSeries>());
         }
 
         string? note = null;

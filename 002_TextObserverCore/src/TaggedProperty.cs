@@ -16,6 +16,8 @@ public static class TaggedProperty
     public const string UndefinedLemma = "__UNDEF__";
     /// <summary>Propriété des tables quand aucune n'est précisée.</summary>
     public const string DefaultProperty = Word;
+    /// <summary>No tag property (untagged corpus); parsed as the plain word form.</summary>
+    public const string None = "none";
     /// <summary>Propriété dont les valeurs gardent leur casse (étiquettes morphosyntaxiques).</summary>
     public const string Flags = Pos;
 

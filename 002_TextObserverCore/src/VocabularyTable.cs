@@ -231,6 +231,11 @@ public sealed class VocabularyTable
 
     public void SortLines(VocabularySortMode mode, bool reverse)
     {
+        if (mode == VocabularySortMode.SourceOrder)
+        {
+            if (reverse) Rows.Reverse();
+            return;
+        }
         Comparison<VocabularyRow> byAlphabet = (a, b) => string.Compare(a.Signature, b.Signature, StringComparison.Ordinal);
         Comparison<VocabularyRow> byUnitLength = (a, b) => a.Signature.Length.CompareTo(b.Signature.Length);
         Comparison<VocabularyRow> byThisProperty = (a, b) => a.Total.CompareTo(b.Total);
@@ -239,6 +244,7 @@ public sealed class VocabularyTable
         {
             VocabularySortMode.Lexicographic => byAlphabet,
             VocabularySortMode.UnitLength => byUnitLength,
+            VocabularySortMode.LemmatizedAlphabetical => (a, b) => string.Compare(a.Signature.Split('_')[0], b.Signature.Split('_')[0], StringComparison.Ordinal) is var c && c != 0 ? c : byAlphabet(a, b),
             _ => byThisProperty
         };
 

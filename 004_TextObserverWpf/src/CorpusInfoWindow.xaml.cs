@@ -403,7 +403,7 @@ public partial class CorpusInfoWindow : Window
     private static VocabularyTable LoadAnyCorpusAsTable(string inputPath, string? partitionAttribute, string pAttribute)
     {
         var format = CorpusFormatDetector.Detect(inputPath);
-        if (format == CorpusFormat.TabularText)
+        if (format == CorpusFormat.Tab)
             return VocabularyTable.LoadFromTabFile(inputPath);
         // Non-tabular formats are first imported into a uniquely named temp vocabulary file and
         // then read back; the file is deleted in every case.

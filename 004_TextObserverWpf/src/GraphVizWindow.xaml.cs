@@ -268,8 +268,7 @@ public partial class GraphVizWindow : Window
             // Build or use external DOT
             string dot = _externalDot ?? RecursiveCooccurrenceService.ToDot(
                 RecursiveCooccurrenceService.GraphFromLines(_focusToken, _lines, maxNodes, useScore),
-                showSourceFrequencyLabels: false,
-                showCooccurrenceFrequencyLabels: showCoocLbl);
+                showCoFrequencyLabels: showCoocLbl);
 
             DotSourceTextBox.Text = dot;
             LevelLegend.Visibility = Visibility.Visible;

@@ -81,8 +81,8 @@ internal static class LexicalTableFilesRunner
         IReadOnlyList<string>   partitions,
         IReadOnlyList<string>   properties,
         string                  outputDirectory,
-        string                  corpusName,
-        CancellationToken       cancellationToken)
+        string?                 corpusName = null,
+        CancellationToken       cancellationToken = default)
     {
         // The token is passed both to Task.Run and to Build: cancelled before start, the task
         // never runs; cancelled later, Build decides when to stop.

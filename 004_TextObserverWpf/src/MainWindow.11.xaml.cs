@@ -29,7 +29,7 @@ public partial class MainWindow
 {
     // --- General co-occurrence -------------------------------------
 
-    private static List<Dictionary<string, int>> ComputeGenCoocMatrix(
+    internal static List<Dictionary<string, int>> ComputeGenCoocMatrix(
         string inputPath, List<string> words, int left, int right)
     {
         // Case-insensitive, diacritic-sensitive.
@@ -393,7 +393,7 @@ public partial class MainWindow
 
     private void OpenWordDistribution_Click(object sender, RoutedEventArgs e)
     {
-        var source = ResolveCorpusTextSource(InputPathTextBox.Text, textAffordance: true);
+        var source = ResolveCorpusTextSource(InputPathTextBox.Text, prompt: true);
         var window = new WordDistributionWindow(source, CurrentPartitionAttribute) { Owner = this };
         window.Show();
     }
@@ -461,7 +461,7 @@ public partial class MainWindow
         var fr = IsFrenchUi();
         try
         {
-            var source = ResolveCorpusTextSource(InputPathTextBox.Text, textAffordance: true);
+            var source = ResolveCorpusTextSource(InputPathTextBox.Text, prompt: true);
             // A null source means no usable text for the current input; the user is told why
             // instead of opening an empty window.
             if (source is null)

@@ -129,7 +129,7 @@ public partial class MainWindow : Window
             // A null result means the input has no text files to read. The early return still
             // passes through the finally block, so the overlay is hidden and the button is enabled
             // again.
-            var textSource = ResolveCorpusTextSource(input, requireTextFiles: true);
+            var textSource = ResolveCorpusTextSource(input, prompt: true);
             if (textSource is null)
             {
                 MessageBox.Show(
@@ -143,17 +143,17 @@ public partial class MainWindow : Window
             var service = new RecursiveCooccurrenceService(_concordanceService, _cooccurrenceService);
             var result = await service.BuildAsync(
                 new RecursiveCooccurrenceService.Request(
-                    TextSource: textSource,
-                    StartWord: query,
-                    Recursivity: recursivity,
+                    InputPath: textSource,
+                    Pole: query,
+                    Depth: recursivity,
                     LeftWindow: leftWindow,
                     RightWindow: rightWindow,
-                    MinFrequency: minFreq,
+                    MinCoFrequency: minFreq,
                     PartitionAttribute: partitionAttribute,
-                    IncludeWords: CoocFilterListWindow.Active?.Words,
-                    MaxLeavesPerHub: 40,
-                    MaxIncludeCandidates: 8,
-                    PartitionFilter: partitionFilter));
+                    ExcludedWords: CoocFilterListWindow.Active?.Words,
+                    MaxPerLevel: 40,
+                    MaxParallelism: 8,
+                    PartFilter: partitionFilter));
 
             // A graph with no edges is reported as missing and no viewer is opened.
             if (result.Edges.Count == 0)
@@ -168,9 +168,8 @@ public partial class MainWindow : Window
                 return;
             }
 
-            // Link width follows edge weight only when the MI scaling option is off. The color
-            // scale is always turned off here.
-            var dot = RecursiveCooccurrenceService.ToDot(result, showLinkWidthByWeight: !scaleByMi, showLinkColorScale: false);
+            // Link width follows edge weight only when the MI scaling option is off.
+            var dot = RecursiveCooccurrenceService.ToDot(result, uniformLinkWidth: scaleByMi);
             AppLog.Success(
                 $"Graph imbriqué depuis '{query}'. Nœuds : {result.Nodes.Count}. Liens : {result.Edges.Count}. Niveau : {recursivity}.",
                 $"Nested Graph built from '{query}'. Nodes: {result.Nodes.Count}. Links: {result.Edges.Count}. Level: {recursivity}.",

@@ -56,9 +56,9 @@ public partial class MainWindow
                 query,
                 left,
                 right,
-                MaxResults: 200,
-                Subcorpus: InputPathTextBox.Text.StartsWith(IndexedDocumentReader.Prefix, StringComparison.OrdinalIgnoreCase)
-                         ? InputPathTextBox.Text[IndexedDocumentReader.Prefix.Length..]
+                MaxLines: 200,
+                CorpusId: InputPathTextBox.Text.StartsWith(CwbCorpusEntry.VirtualPrefix, StringComparison.OrdinalIgnoreCase)
+                         ? InputPathTextBox.Text[CwbCorpusEntry.VirtualPrefix.Length..]
                          : null,
                 LimitStructure: ReadLimitStructure(),
                 LimitAttribute: ReadLimitAttribute(),
@@ -66,9 +66,9 @@ public partial class MainWindow
                 PAttribute: ReadPAttribute(),
                 LimitValues: ReadLimitValues(),
                 LimitExclude: ReadLimitExclude(),
-                Partition: CurrentPartitionAttribute,
-                TextOverride: textOverride,
-                CorpusSearchDirectories: CorpusSearchDirectories()));
+                PartitionAttribute: CurrentPartitionAttribute,
+                SourceCorpusPath: textOverride,
+                SearchDirectories: CorpusSearchDirectories()));
 
             // Annotations are looked up by the start and end token span of each match, so the
             // store must be loaded before rows are built.
@@ -166,14 +166,11 @@ public partial class MainWindow
                 left,
                 right,
                 MinFrequency: 1,
-                MinWindowCount: 1,
-                MinFocusFrequency: null,
-                MinFocusCount: 1,
-                1,
-                MinAssociation: double.NegativeInfinity,
-                MaxCandidates: 500,
-                Subcorpus: InputPathTextBox.Text.StartsWith(IndexedDocumentReader.Prefix, StringComparison.OrdinalIgnoreCase)
-                         ? InputPathTextBox.Text[IndexedDocumentReader.Prefix.Length..]
+                MinCount: 1,
+                MinScore: double.NegativeInfinity,
+                MaxResults: 500,
+                CorpusId: InputPathTextBox.Text.StartsWith(CwbCorpusEntry.VirtualPrefix, StringComparison.OrdinalIgnoreCase)
+                         ? InputPathTextBox.Text[CwbCorpusEntry.VirtualPrefix.Length..]
                          : null,
                 LimitStructure: ReadLimitStructure(),
                 LimitAttribute: ReadLimitAttribute(),
@@ -181,9 +178,9 @@ public partial class MainWindow
                 PAttribute: ReadPAttribute(),
                 LimitValues: ReadLimitValues(),
                 LimitExclude: ReadLimitExclude(),
-                CoocFilterListWindow.Active,
-                Partition: CurrentPartitionAttribute,
-                PartFocus: ReadCoocPartFilter()));
+                FilterList: CoocFilterListWindow.Active,
+                PartitionAttribute: CurrentPartitionAttribute,
+                PartFilter: ReadCoocPartFilter()));
 
             // The output text always shows the first pass only; recursive lines go to the grid
             // through the stored line list.
@@ -210,17 +207,17 @@ public partial class MainWindow
                 {
                     var recursive = new RecursiveCooccurrenceService(_concordanceService, _cooccurrenceService);
                     finalLines = await recursive.LinesAsync(new RecursiveCooccurrenceService.Request(
-                        Path: textOverride ?? InputPathTextBox.Text,
-                        Query: query,
+                        InputPath: textOverride ?? InputPathTextBox.Text,
+                        Pole: query,
                         Depth: recursivity,
                         LeftWindow: left,
                         RightWindow: right,
-                        FirstPassMinFrequency: ReadCoocMinFrequency(),
-                        Partition: CurrentPartitionAttribute,
-                        UsageWords: CoocFilterListWindow.Active?.Words,
-                        ExpansionPoles: 40,
-                        ExpansionOccurrences: 8,
-                        PartFocus: ReadCoocPartFilter()),
+                        MinCoFrequency: ReadCoocMinFrequency(),
+                        PartitionAttribute: CurrentPartitionAttribute,
+                        ExcludedWords: CoocFilterListWindow.Active?.Words,
+                        MaxPerLevel: 40,
+                        MaxParallelism: 8,
+                        PartFilter: ReadCoocPartFilter()),
                         result.Lines);
                 }
                 finally

@@ -122,7 +122,7 @@ private async void RunButton_OnClick(object sender, RoutedEventArgs e)
                 try
                 {
                     var target = _activeWorkspace.PathFor(
-                        TextObserver.Core.Workspaces.WorkspaceFolder.IndexTables,
+                        TextObserver.Core.Workspaces.WorkspaceFolder.Tables,
                         $"{Path.GetFileNameWithoutExtension(input)}{Strings.IndexFileExt}");
                     // Copies from the temporary index before the finally block deletes it, so the
                     // snapshot has to happen inside the try. An existing table of the same name is
@@ -207,18 +207,18 @@ private async void SpecifButton_OnClick(object sender, RoutedEventArgs e)
             }
 
             // Mode d'analyse selon l'entrée choisie dans la liste.
-            var mode = modeText == Strings.ModePartition ? SpecificitesMode.Partition
-                     : (modeText == Strings.ModeFreqMaxPct || modeText == Strings.ModeFreqMaxPctEn) ? SpecificitesMode.Pattern
-                     : SpecificitesMode.Word;
+            var mode = modeText == Strings.ModePartition ? SpecificitesMode.Multiple
+                     : (modeText == Strings.ModeFreqMaxPct || modeText == Strings.ModeFreqMaxPctEn) ? SpecificitesMode.Motif
+                     : SpecificitesMode.Simple;
 
             // Mode motif : le calcul est délégué au service, qui produit un
             // résultat spécif complet rendu tel quel.
-                if (mode == SpecificitesMode.Pattern)
+                if (mode == SpecificitesMode.Motif)
                 {
                     // Pattern mode does not use the filtered table or the split terms; it works
                     // from the raw trimmed text and returns early. A null result leaves the
                     // previous display unchanged.
-                    var analysis = await ComputePatternSpecificitesAsync(raw, fr, continueOnMissing: true);
+                    var analysis = await ComputePatternSpecificitesAsync(raw, fr, bareTextIsRegex: true);
                     if (analysis is not null)
                     {
                         RenderSpecificitesAnalysis(analysis, fr);
@@ -247,7 +247,7 @@ private async Task<bool> ExecuteLexicalTablesAsync(string input, LexicalTablesDi
 
         // Source texte résolue (archive éventuellement décompressée) ; à défaut,
         // l'entrée telle quelle.
-        var textPath = ResolveCorpusTextSource(input) ?? input;
+        var textPath = ResolveCorpusTextSource(input, false) ?? input;
 
         var outDir  = dlg.OutputDirectory;
         var corpusId = input.StartsWith(Strings.MainCorpusIdPrefix, StringComparison.OrdinalIgnoreCase) ? input[Strings.MainCorpusIdPrefix.Length..] : null;
@@ -258,17 +258,12 @@ private async Task<bool> ExecuteLexicalTablesAsync(string input, LexicalTablesDi
         try
         {
             LexicalTableSetBuilder.Report report;
-            // A sidecar-format file given directly as a path goes through the file runner;
-            // registered corpora and every other format go through the set builder.
-            if (corpusId is null && File.Exists(textPath) && CorpusFormatDetector.Detect(textPath) == CorpusFormat.TmlCwbSidecar)
+            // An XML corpus file given directly as a path goes through the file runner;
+            // registered corpora and every other format go through the one-by-one index build.
+            if (corpusId is null && File.Exists(textPath) && CorpusFormatDetector.Detect(textPath) == CorpusFormat.Xml)
                 report = await LexicalTableFilesRunner.WriteAsync(textPath, parts, props, outDir);
             else
-                report = await Task.Run(() => new LexicalTableSetBuilder(_analysisService, _toolLocator).Write(
-                    new LexicalTableSetRequest(
-                        SolraBex: input, PartitionAttribute: corpusId is null ? null : "text",
-                        Partitions: parts, Properties: props, CorpusId: corpusId,
-                        CwbPath: _toolLocator.VendoredCwbExecutable, CwbDatadir: RegistryPath(corpusId),
-                        OutputDirectory: outDir, SortMode: sortMode, Reverse: reverse)));
+                report = await Task.Run(() => WriteLexicalTableFilesOneByOne(input, corpusId, parts, props, outDir, sortMode, reverse));
             // The overlay is hidden before the report dialog opens, so it does not sit over the
             // dialog; the catch hides it too, since there is no finally.
             HideLoadingOverlay();

@@ -197,7 +197,7 @@ public partial class MainWindow : Window
 
             // The origin label becomes the space prefix of the written file, which keeps
             // Concordance and Specificités extracts apart.
-            string extractedPath = CorpusSubsetExtractor.WriteToFile(extracted, filePath: null, spacePrefix: origin);
+            string extractedPath = CorpusSubsetExtractor.WriteToFile(extracted, path: null, prefix: origin);
             // The cloud title carries the part constraint.
             string cloudTitle = parts is null ? query : query + " [" + parts;
             var window = new TreeCloudWindow(_treeCloudService, fr ? T.Regions() : T.Regions(), extractedPath, cloudTitle)

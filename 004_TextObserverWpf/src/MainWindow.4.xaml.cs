@@ -190,7 +190,7 @@ public partial class MainWindow : Window
     
         switch (_semanticZoom.Update(zoom, part, distance))
         {
-            case SemanticZoomController.Decision.Consider:
+            case SemanticZoomController.Decision.Enter:
                 string? target = _semanticZoom.PendingPart;
                 // Entry is skipped while the pending part is the one just refused, which stops the
                 // timer from re-entering it every 200 ms.
@@ -201,7 +201,7 @@ public partial class MainWindow : Window
                     _ = EnterPartitionAsync(target);
                 }
                 break;
-            case SemanticZoomController.Decision.Descend:
+            case SemanticZoomController.Decision.Exit:
                 ExitPartition();
                 break;
         }
@@ -288,7 +288,7 @@ public partial class MainWindow : Window
         var built = await _analysisClient.BuildDrillFineAsync();
         // A failed build or an empty corpus returns null and leaves the previous cache untouched.
         if (built is null || built.Response.Segments.Count == 0) { return null; }
-        var fine = new PartitionDrillDown.FineCorpus(built.Response.Segments, built.Response.AttributeNames);
+        var fine = PartitionDrillDown.FineCorpus.Prepare(built.Response.Segments);
         _drillFine = fine;
         _drillFineSource = source;
         _drillCache.Clear();

@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         var neighbours = ReadTrajectoryNeighbours();
         // No prompt during a trajectory run; the request is built with whatever source is already
         // linked, possibly none.
-        var corpus = ResolveCorpusTextSource(InputPathTextBox.Text, promptIfMissing: false);
+        var corpus = ResolveCorpusTextSource(InputPathTextBox.Text, prompt: false);
         var partition = CurrentPartitionAttribute;
 
         // The button stays disabled until finally, so Enter or a second click cannot start an
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
         var cats = trajectory.Points.Select(p => p.Part).ToList();
 
         // Labels rotate once there are more than 8 parts so category names do not overlap.
-        var catAxis = GroupedBarChart.CategoryAxis(cats, rotate: cats.Count > 8);
+        var catAxis = GroupedBarChart.CategoryAxis(cats, rotateLabels: cats.Count > 8);
         catAxis.TextColor = ThemeManager.OxyText();
         catAxis.TicklineColor = ThemeManager.OxyAxis();
         model.Axes.Add(catAxis);

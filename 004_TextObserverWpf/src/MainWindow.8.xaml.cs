@@ -196,7 +196,7 @@ public partial class MainWindow : Window
                 // Saving the registry is a separate step from importing. A failure here does not
                 // fail the import: it only changes the trailing note in the summary.
                 manager.SaveChanges();
-                existsReg = $"{Environment.NewLine} Registre {install.Registry.FullName} enregistre.";
+                existsReg = $"{Environment.NewLine} Registre {Path.GetFullPath(install.RegistryPath)} enregistre.";
             }
             catch
             {
@@ -849,7 +849,7 @@ public partial class MainWindow : Window
                 // same span share one annotation.
                 var key = BuildAnnotationKey(r.StartTokenIndex, r.EndTokenIndex);
                 var ann = _annotationStore != null && _annotationStore.Annotations.TryGetValue(key, out var a) ? a : string.Empty;
-                return new ConcordanceGridRow(r, mi, ann, populatedPosCache.TryGetValue(r.CenterForm, out var p) ? p : "");
+                return new ConcordanceGridRow(mi, r.LeftContext, r.CenterForm, ann, r.RightContext, r.StartTokenIndex, r.EndTokenIndex, r.Partition);
             }).ToList();
             ConcordanceGrid.ItemsSource = grid;
             OutputTextBox.Text = fr
@@ -863,7 +863,7 @@ public partial class MainWindow : Window
             // reset here so the next local run broadcasts again.
             if (!_applyingRemoteConcordance)
             {
-                _collab.BroadcastConcordanceStateAsync(input, query, left, right, partFilter);
+                _ = _collab.BroadcastStateAsync(TextObserver.Core.Collaboration.CollaborationChannels.Concordance, new TextObserver.Core.Collaboration.ConcordanceSyncState(query, left, right, partFilter));
             }
             else
             {

@@ -75,9 +75,7 @@ public partial class MainWindow
                     // source corpus would produce it, then align the PROPERTY matching the
                     // displayed 2D factorial map
                     var table = await Task.Run(() =>
-                        _legacyWorkflow.BuildIndex(file, minFreq, maxTerms, sortMode, reverse,
-                            partition: null, structuralUnit: LegacyWorkflowService.StructuralUnitPages,
-                            sourceFilter: null, excludePunctuation: excludePunct));
+                        _legacyWorkflow.BuildIndex(file, minFreq, maxTerms, sortMode, reverse, excludePunctuation: excludePunct));
                     table = _legacyWorkflow.ApplySelectionAndColumnFilters(table, null, null);
                     // A table needs at least 3 selected rows and 3 columns. Fewer would not give
                     // the three axes of a 3D cloud.
@@ -247,7 +245,7 @@ public partial class MainWindow
                         OutputDir: outDir,
                         SplitPartition: dlg.SplitPartition,
                         Form: dlg.Form,
-                        SortAlphabetically: dlg.Sort == VocabularySortMode.Alphabetical,
+                        SortAlphabetically: dlg.Sort == VocabularySortMode.Lexicographic,
                         Reverse: dlg.Reverse,
                         CorpusId: dlg.CorpusId,
                         ExcludePunctuation: dlg.ExcludePunctuation,
@@ -306,18 +304,18 @@ public partial class MainWindow
             // The finally block below resets the cursor even on this early return.
             if (report is null) return;
 
-            if (report.Created.Count == 0)
+            if (report.Files.Count == 0)
             {
                 MessageBox.Show(this,
-                    fr ? $"Aucune table lexicale n’a pu être construite ({liveCombos} combinaison(s) évaluée(s), {report.Ignored.Count} ignorée(s)).\n" +
+                    fr ? $"Aucune table lexicale n’a pu être construite ({liveCombos} combinaison(s) évaluée(s), {report.Skipped.Count} ignorée(s)).\n" +
                          "Le corpus d’étude contient probablement trop peu de propriétés indexées ; choisissez une autre base de données."
-                       : $"No lexical table could be built ({liveCombos} combination(s) evaluated, {report.Ignored.Count} ignored).\n" +
+                       : $"No lexical table could be built ({liveCombos} combination(s) evaluated, {report.Skipped.Count} ignored).\n" +
                          "The study corpus probably has too few indexed properties; choose another database.",
                     PageTitle, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
 
-            foreach (var created in report.Created)
+            foreach (var created in report.Files)
             {
                 var analysis = AnalysisExchange.ReadAlik(created.Path);
                 var attribute = dlg.CorpusId is null
@@ -347,15 +345,15 @@ public partial class MainWindow
             fr ? "Construction terminée ({0} combinaisonation(s) testée(s), {1} nuage(s) exporté(s), {2} ignorée(s)){3} — nuages prêts dans « Document panes ».\nRésultats dans {4}"
                : "Build complete ({0} combination(s) evaluated, {1} cloud(s) exported, {2} ignored){3} — clouds ready in \"Document panes\".\nResults in {4}",
             liveCombos,
-            report.Created.Count,
-            report.Ignored.Count,
+            report.Files.Count,
+            report.Skipped.Count,
             unknownNote,
             outDir);
 
         SetStatus(statusText);
         string resultMessage = fr
-            ? $"Construction des nuages terminée.\n\n{report.Created.Count} nuage(s) 3D prêts dans « Database > Open system ».\nRésultats exportés dans :\n{outDir}"
-            : $"Cloud build complete.\n\n{report.Created.Count} 3D cloud(s) ready in \"Database > Open system\".\nExported to:\n{outDir}";
+            ? $"Construction des nuages terminée.\n\n{report.Files.Count} nuage(s) 3D prêts dans « Database > Open system ».\nRésultats exportés dans :\n{outDir}"
+            : $"Cloud build complete.\n\n{report.Files.Count} 3D cloud(s) ready in \"Database > Open system\".\nExported to:\n{outDir}";
         MessageBox.Show(this, resultMessage, PageTitle, MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
@@ -365,8 +363,8 @@ public partial class MainWindow
 
     private async System.Threading.Tasks.Task<bool> WriteLexicalTableFilesAsync(LexicalTablesDialog dlg, string input, bool fr)
     {
-        var sortMode = dlg.Sort == VocabularySortMode.Alphabetical
-            ? VocabularySortMode.Alphabetical
+        var sortMode = dlg.Sort == VocabularySortMode.Lexicographic
+            ? VocabularySortMode.Lexicographic
             : VocabularySortMode.Frequency;
         bool reverse = dlg.Reverse;
 
@@ -422,7 +420,7 @@ public partial class MainWindow
                     // A frequency floor of 1 and no term cap keep the whole vocabulary. The
                     // partition is ignored when a corpus id is given.
                     var table = _legacyWorkflow.BuildIndex(input, 1, int.MaxValue, sortMode, reverse, corpusId,
-                        property, partition: corpusId is null ? partition : null);
+                        property, partitionAttribute: corpusId is null ? partition : null);
                     // Tables with fewer than 3 columns are recorded as ignored instead of
                     // exported.
                     if (table.ColumnNames.Count < 3)

@@ -216,14 +216,14 @@ namespace TextObserver.Wpf
                 }
                 else if (_vocabLookup.Count > 0)
                 {
-                    maxRawFreq = Math.Max(1.0, _vocabLookup.Values.Max(r => r.Freq));
+                    maxRawFreq = Math.Max(1.0, _vocabLookup.Values.Max(r => r.Total));
                 }
             }
 
             // Prefers row totals, then column totals, then the vocabulary; 1.0 when all are empty.
             double totalCorpusFreq = result.RowTotals is { Length: > 0 } rt ? rt.Sum()
                                    : result.ColumnTotals is { Length: > 0 } ct ? ct.Sum()
-                                   : _vocabLookup.Count > 0 ? _vocabLookup.Values.Sum(r => (double)r.Freq)
+                                   : _vocabLookup.Count > 0 ? _vocabLookup.Values.Sum(r => (double)r.Total)
                                    : 1.0;
 
 

@@ -25,7 +25,7 @@ public partial class MainWindow
             ? VocabularySortMode.LemmatizedAlphabetical
             : selected == "By First Line"
                 ? VocabularySortMode.SourceOrder
-                : VocabularySortMode.Alphabetical;
+                : VocabularySortMode.Lexicographic;
     }
 
     private void PointScaleSlider_ValueChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)

@@ -444,7 +444,7 @@ public partial class MainWindow : Window
         {
             // Marked words are restored with the current mark color and size, not ones saved with
             // the document.
-            ApplyMarquageState(new MarquageState(doc.Marked, _markColor.ToString(), _markSizeMultiplier), propagate: false);
+            ApplyMarquageState(new MarquageState(doc.Marked, _markColor.ToString(), _markSizeMultiplier), announce: false);
         }
         CloudNameLabel.Text = (IsFrenchUi() ? "Cloud : " : "Cloud: ") + doc.Name;
     }
@@ -488,7 +488,7 @@ public partial class MainWindow : Window
         }
         // The layer gets its own copy of the result, so later changes to the active cloud leave
         // the pinned layer as it was.
-        var layer = AddCloudLayer(CloudAlignment.Copy(_lastResult), CurrentCloudName(), InputPathTextBox.Text ?? "", manual: false);
+        var layer = AddCloudLayer(CloudAlignment.Copy(_lastResult), CurrentCloudName(), InputPathTextBox.Text ?? "", align: false);
         SetStatus(fr ? $"Cloud '{layer.Name}' épinglé sur le plan ixnevanien (panneau Assistance)."
                      : $"Cloud '{layer.Name}' pinned on the ixnevanian plane (Assistant panel).");
     }
@@ -501,7 +501,7 @@ public partial class MainWindow : Window
             return;
         }
         // No serial is added here, so repeated duplicates of the same cloud share one layer name.
-        var layer = AddCloudLayer(CloudAlignment.Copy(_lastResult), CurrentCloudName() + (fr ? " (duplicata" : " (copy") + ")", InputPathTextBox.Text ?? "", manual: false);
+        var layer = AddCloudLayer(CloudAlignment.Copy(_lastResult), CurrentCloudName() + (fr ? " (duplicata" : " (copy") + ")", InputPathTextBox.Text ?? "", align: false);
         SetStatus(fr ? $"Cloud courant ajouté en nouveau nuage '{layer.Name}'." : $"Current cloud added as new cloud '{layer.Name}'.");
     }
 }

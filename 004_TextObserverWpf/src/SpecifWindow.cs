@@ -416,7 +416,7 @@ public partial class SpecifWindow : Window
                 LegendBorder     = OxyColor.FromRgb(46, 51, 73),
             });
 
-        var cat = GroupedBarChart.CategoryAxis(partLabels, tiltLabels: partLabels.Length > 6);
+        var cat = GroupedBarChart.CategoryAxis(partLabels, rotateLabels: partLabels.Length > 6);
         cat.TextColor = axisColor;
         cat.TicklineColor = gridColor;
         cat.MajorGridlineStyle = LineStyle.Solid;
@@ -454,9 +454,9 @@ public partial class SpecifWindow : Window
             // Series colours repeat after five, so the sixth word shares the first word's colour.
             groups.Add(new GroupedBarChart.Group(seriesLabels[si], specifPerSeries[si], palette[si % palette.Length]));
         }
-        // signed: true lets the bars extend below zero, which negative scores need. The extra
+        // AddGroups lets the bars extend below zero, which negative scores need. The extra
         // gridline at 0 marks the baseline.
-        GroupedBarChart.AddGroups(model, partLabels.Length, groups, 220, 130, signed: true);
+        GroupedBarChart.AddGroups(model, partLabels.Length, groups, 220, 130);
 
         WordSpecifPlot.Model = model;
     }

@@ -279,10 +279,10 @@ public partial class TreeCloudWindow : Window
 			var inputTypeIndex = InputTypeComboBox.SelectedIndex;
 			TreeCloudInputType inputType = inputTypeIndex switch
 			{
-				0 => TreeCloudInputType.OccurrencesCorpus,
-				1 => TreeCloudInputType.CorpusContextPhrase,
-				2 => TreeCloudInputType.CorpusContextPhraseWithId,
-				_ => TreeCloudInputType.OccurrencesCorpus
+				0 => TreeCloudInputType.Text,
+				1 => TreeCloudInputType.Concordance,
+				2 => TreeCloudInputType.UnitexHtmlConcordance,
+				_ => TreeCloudInputType.Text
 			};
 
 			// Taxa is the only numeric field that blocks the run; Window, Step and JPEG quality
@@ -326,11 +326,11 @@ public partial class TreeCloudWindow : Window
 			var request = new TreeCloudRequest(
 				InputPath: input,
 				InputType: inputType,
-				Window: window > 0 ? window : 10,
-				Step: step > 0 ? step : 2,
-				Taxa: taxa > 0 ? taxa : 30,
+				WindowSize: window > 0 ? window : 10,
+				StepSize: step > 0 ? step : 2,
+				NumberOfTaxa: taxa > 0 ? taxa : 30,
 				RemoveStopwords: RemoveStopwordsCheckBox.IsChecked == true,
-				StopwordsLanguage: SelectedStopwordsLanguage(),
+				Language: SelectedStopwordsLanguage(),
 				StopwordsPath: string.IsNullOrWhiteSpace(StopwordsPathTextBox.Text) ? null : StopwordsPathTextBox.Text.Trim(),
 				LocatePattern: locatePattern,
 				Formula: formula,
@@ -339,7 +339,7 @@ public partial class TreeCloudWindow : Window
 				ExportPdf: ExportPdfCheckBox.IsChecked == true,
 				ExportJpeg: ExportJpegCheckBox.IsChecked == true,
 				JpegQuality: jpegQuality > 0 ? jpegQuality : 95,
-				PoleWord: _poleWord);
+				OutputBaseName: _poleWord);
 
 			// The continuation resumes on the UI thread, so the controls below can be updated
 			// directly.

@@ -126,9 +126,9 @@ public partial class WordTopologyWindow : Window
                     if (ls < 0) continue;
                     localHits.Add(ls);
                     // Highlighting stores global positions because ShowCluster looks tokens up
-                    // after mapping a local index through _view. A span is marked from start to
-                    // end even if only its first token falls in the scope.
-                    for (int t = gs; t <= ge; t++) hitTokens.Add(t);
+                    // after mapping a local index through _view. A span (start, length) is marked
+                    // whole even if only its first token falls in the scope.
+                    for (int t = gs; t < gs + ge; t++) hitTokens.Add(t);
                 }
                 Map m = WordTopology.Build(total, localHits, clusterSize, forms, colourScale);
                 return (loaded, m, active, hitTokens);
