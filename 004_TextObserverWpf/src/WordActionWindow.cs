@@ -9,7 +9,7 @@ namespace TextObserver.Wpf;
 /// <summary>
 /// The pop-up of a point of the map, reused from click to click: its frequencies per part (for a column, the
 /// part's most frequent forms), its specificities per part, its concordance (with a tree cloud of the contexts)
-/// and its co-occurrents. Closing only hides it.
+/// and its co-occurrents. Closing only hides it, until its owner closes.
 /// </summary>
 public sealed class WordActionWindow : Window
 {
@@ -27,6 +27,7 @@ public sealed class WordActionWindow : Window
     private IReadOnlyList<ConcordanceLine> _lines = Array.Empty<ConcordanceLine>();
     private string _label = "";
     private int _serial;
+    private bool _ownerClosing;
 
     public WordActionWindow(IConcordanceService concordanceService, ICooccurrenceService cooccurrenceService,
         IAnalysisService analysisService, ITreeCloudService treeCloudService)
@@ -58,7 +59,12 @@ public sealed class WordActionWindow : Window
         dock.Children.Add(_status);
         dock.Children.Add(_tabs);
         Content = dock;
-        Closing += (_, e) => { e.Cancel = true; Hide(); };
+        Closing += (_, e) =>
+        {
+            if (_ownerClosing) return;
+            e.Cancel = true;
+            Hide();
+        };
     }
 
     private static DataGrid Grid(params (string Header, string Path)[] columns)
@@ -72,7 +78,8 @@ public sealed class WordActionWindow : Window
     public void ShowFor(string label, bool isRow, string corpusPath, VocabularyRow? row, VocabularyTable? table,
         WordActionKind tab, string? partitionAttribute)
     {
-        int serial = ++_serial;
+        if (_serial++ == 0 && Owner is not null) Owner.Closing += (_, e) => _ownerClosing = !e.Cancel;
+        int serial = _serial;
         _label = label;
         Title = (isRow ? "" : (_fr ? "Partie : " : "Part: ")) + label;
         _status.Text = "";
