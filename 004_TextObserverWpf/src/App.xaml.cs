@@ -91,14 +91,14 @@ public partial class App : Application
                     TextObserver.Core.TreeCloud.TreeCloudService>();
 
                 // -------- Auth (v1.1+) --------
-                services.AddSingleton<IUserStore, SqliteUserStore>();
-                services.AddSingleton<IFriendService, SqliteFriendStore>();
+                services.AddSingleton<IUserStore, InMemoryUserStore>();
+                services.AddSingleton<IFriendService, InMemoryFriendStore>();
                 services.AddSingleton<ISyncService, InMemorySyncService>();
                 services.AddSingleton<IShareService, InMemoryShareStore>();
                 // Exposes the bound options as one shared instance so the writes after startup
                 // reach every consumer.
                 services.AddSingleton<AuthOptions>(sp => sp.GetRequiredService<IOptions<AuthOptions>>().Value);
-                services.AddSingleton<ITokenStore, SqliteTokenStore>();
+                services.AddSingleton<ITokenStore, InMemoryTokenStore>();
                 services.AddSingleton<IAuthService, AuthService>();
                 services.AddSingleton<AuthState>();
 
@@ -127,7 +127,7 @@ public partial class App : Application
         // every service that resolves it afterwards, overriding whatever the configuration
         // supplied.
         authOptions.AuthEnabled = false;
-        authOptions.Mode = AppMode.Local;
+        authOptions.Mode = AppMode.Offline;
 
         var mainWindow = _host.Services.GetRequiredService<MainWindow>();
         MainWindow = mainWindow;

@@ -5,6 +5,7 @@ namespace TextObserver.Core.Auth;
 
 public sealed class AuthOptions
 {
+    public const string SectionName = "Auth";
     public bool AuthEnabled { get; set; } = false;
     public AppMode Mode { get; set; }
     public PasswordHashingOptions Hashing { get; set; } = new PasswordHashingOptions();
