@@ -20,11 +20,11 @@ public static class AppLog
     public static event Action<AppLogEntry>? EntryAdded;
     public static event Action? Cleared;
 
-    public static void Info(string text, string otherText, string category) => Add(AppLogLevel.Info, text, otherText, category);
+    public static void Info(string text, string otherText, string category = "") => Add(AppLogLevel.Info, text, otherText, category);
 
-    public static void Success(string text, string otherText, string category) => Add(AppLogLevel.Success, text, otherText, category);
+    public static void Success(string text, string otherText, string category = "") => Add(AppLogLevel.Success, text, otherText, category);
 
-    public static void Warn(string text, string otherText, string category) => Add(AppLogLevel.Warning, text, otherText, category);
+    public static void Warn(string text, string otherText, string category = "") => Add(AppLogLevel.Warning, text, otherText, category);
 
     public static void Raw(string text, AppLogLevel level = AppLogLevel.Info, string category = "") => Add(level, text, text, category);
 
@@ -52,4 +52,10 @@ public static class AppLog
         }
         EntryAdded?.Invoke(entry);
     }
+}
+
+/// <summary>Categories of application log entries.</summary>
+public static class Category
+{
+    public const string InterfaceUtilisateur = "Interface utilisateur";
 }
