@@ -163,6 +163,10 @@ public partial class MainWindow : Window
         // header.
         File.WriteAllText(dlg.FileName, sb.ToString(), new UTF8Encoding(false));
         OutputTextBox.Text = (IsFrenchUi() ? "💾 Exportation SVG : " : "💾 SVG exported to : ") + dlg.FileName;
+
+        // The labels of one side (rows or columns) as an SVG text group.
+        void AppendSvgScatterPlotText(bool isRow, string legend, string color, int size, string weight)
+            => AppendLabelGroup(sb, projected, viewport, isRow, legend, color, size, weight);
     }
     private void BrowseInput_Click(object sender, RoutedEventArgs e)
     {

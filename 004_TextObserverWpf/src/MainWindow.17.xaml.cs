@@ -340,6 +340,6 @@ public partial class MainWindow : Window
             (LanguageComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString()
             ?? UiMessages.FrLocaleCode;
 
-        ApplyLanguage(selected);
+        ApplyLanguage(IsFrenchUi() ? "fr" : selected);
     }
 }

@@ -285,10 +285,9 @@ public partial class MainWindow : Window
         {
             return _drillFine;
         }
-        var built = await _analysisClient.BuildDrillFineAsync();
-        // A failed build or an empty corpus returns null and leaves the previous cache untouched.
-        if (built is null || built.Response.Segments.Count == 0) { return null; }
-        var fine = new PartitionDrillDown.FineCorpus(built.Response.Segments, built.Response.AttributeNames);
+        var fine = await Task.Run(() => PartitionDrillDown.LoadFine(source));
+        // An empty corpus returns null and leaves the previous cache untouched.
+        if (fine.Segments.Count == 0) { return null; }
         _drillFine = fine;
         _drillFineSource = source;
         _drillCache.Clear();

@@ -626,6 +626,24 @@ FactorialMap3D.Children.Add(colLabelVisual);            }
             {
                 ApplyCloudRotation();
             }
+
+            string GetRowLabel(int i) => i < result.RowLabels.Length
+                ? result.RowLabels[i]
+                : string.Concat(Research.Text.Value("fm_row_prefix"), i + 1);
+
+            // A row's raw frequency: its total in the result, else its vocabulary total, else its
+            // mass (relative only).
+            double RowScore(int i, string label) => result.RowTotals is { } rt && i < rt.Length ? rt[i]
+                : _vocabLookup.TryGetValue(label, out var row) ? row.Total
+                : result.RowMass is { } rm && i < rm.Length ? rm[i] : 0;
+
+            // A column's raw frequency: its total, else its mass times the corpus size.
+            double ColumnScore(int i) => result.ColumnTotals is { } ct && i < ct.Length ? ct[i]
+                : result.ColumnMass is { } cm && i < cm.Length ? cm[i] * totalCorpusFreq : 0;
+
+            // Bar height on the scale where the most frequent row reaches barHeightUnit; never
+            // below the floor height.
+            double BarHeight(double score) => Math.Max(minBarH, barHeightUnit * score / maxRawFreq);
         }
     }
 }

@@ -111,11 +111,12 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Base URL for the bridge control endpoints.
+    /// Base URL for the bridge control endpoints, as configured (Textan:Bridge).
     /// </summary>
     private string ResolveBridgeBaseUrl()
     {
-        return "http://bridge.example/";
+        var options = _services.GetService(typeof(Microsoft.Extensions.Options.IOptions<BridgeOptions>)) as Microsoft.Extensions.Options.IOptions<BridgeOptions>;
+        return (options?.Value.BaseUrl ?? new BridgeOptions().BaseUrl).TrimEnd('/') + "/";
     }
 
     private void OpenAdmin_Click(object sender, RoutedEventArgs e)
