@@ -155,6 +155,12 @@ public partial class MainWindow
     internal Button ExportConcordanceCsvButton = new();
     internal Button ExportCorpusMetadataCsvButton = new();
 
+    /// <summary>Input paths naming a registered (indexed) corpus rather than a file: the prefix before the corpus id.</summary>
+    private static class IndexedDocumentReader
+    {
+        public const string Prefix = SyntheticPrefix;
+    }
+
     /// <summary>A morphology service: part-of-speech analyses of word forms, keyed by form.</summary>
     private interface ICogitoClient
     {
