@@ -56,6 +56,7 @@ public partial class MainWindow
         foreach (var tab in new[] { BuildInputTab(), BuildCwbTab(), BuildAnalysisTab(), Tab(WordFilterTabItem, WordFilterPanelControl),
                      BuildResultsTab(), BuildWorkspacesTab(), BuildTerminalTab(), BuildSharedWorkspaceTab() })
             tabs.Items.Add(tab);
+        tabs.SelectedIndex = ResultsTabControl.SelectedIndex = 0;
         main.Children.Add(tabs);
         var splitter = new GridSplitter { Width = 5, HorizontalAlignment = HorizontalAlignment.Stretch };
         Grid.SetColumn(splitter, 1);
