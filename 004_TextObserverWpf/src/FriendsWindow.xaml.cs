@@ -39,7 +39,7 @@ public partial class FriendsWindow : Window
 
         // Accepted friends
         FriendsListBox.ItemsSource = list
-            .Where(static f => f.Status == FriendStatus.Accepted)
+            .Where(static f => f.Status == FriendStatuses.Accepted())
             .Select(f =>
             {
                 // A relation stores the pair as UserA/UserB in either order, so the other party is
@@ -58,7 +58,7 @@ public partial class FriendsWindow : Window
 
         // Pending friends for current user
         PendingListBox.ItemsSource = list
-            .Where(f => f.Status == FriendStatus.Pending && f.UserB == currentUser.Id)
+            .Where(f => f.Status == FriendStatuses.Pending() && f.UserB == currentUser.Id)
             .Select(f =>
             {
                 // Only requests where the current user is UserB are shown, so the sender is read
