@@ -115,6 +115,17 @@ public sealed class DesktopJobsATests : IDisposable
     }
 
     [Fact]
+    public async Task DemoCorrespondenceAnalysisReadsTheShippedTable()
+    {
+        // Analysis › Demo: the table shipped beside the program, with the window's request.
+        var path = Path.Combine(AppContext.BaseDirectory, "exemples", "atlas_mots.tsv");
+        var ca = await _r.RunCorrespondenceAnalysisAsync(new AnalysisRequest(path, 2000, 5));
+        var table = VocabularyTable.LoadFromTabFile(path);
+        Assert.Equal(table.ColumnNames, ca.ColumnLabels);
+        Assert.Equal(table.Rows.Where(r => r.Total >= 5).Select(r => r.Signature).Order(), ca.RowLabels.Order());
+    }
+
+    [Fact]
     public async Task CorrespondenceAnalysisOfACorpusGivesItsInertia()
     {
         var index = ExportIndex(BuildIndex(_corpus));
