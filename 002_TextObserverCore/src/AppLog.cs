@@ -3,8 +3,8 @@ namespace TextObserver.Core;
 /// <summary>One line of the application log, kept in two languages.</summary>
 public sealed record AppLogEntry(DateTime Time, AppLogLevel Level, string Category, string Primary, string Secondary)
 {
-    /// <summary>The French text when <paramref name="fr"/> is true, else the other one.</summary>
-    public string Text(bool fr) => fr ? Secondary : Primary;
+    /// <summary>The French text (the first one the callers pass) when <paramref name="fr"/> is true, else the other one.</summary>
+    public string Text(bool fr) => fr ? Primary : Secondary;
 }
 
 /// <summary>

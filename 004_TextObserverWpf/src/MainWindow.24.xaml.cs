@@ -57,8 +57,8 @@ public partial class MainWindow
                 left,
                 right,
                 MaxLines: 200,
-                CorpusId: InputPathTextBox.Text.StartsWith(CwbCorpusEntry.VirtualPrefix, StringComparison.OrdinalIgnoreCase)
-                         ? InputPathTextBox.Text[CwbCorpusEntry.VirtualPrefix.Length..]
+                CorpusId: InputPathTextBox.Text.StartsWith(IndexedDocumentReader.Prefix, StringComparison.OrdinalIgnoreCase)
+                         ? InputPathTextBox.Text[IndexedDocumentReader.Prefix.Length..]
                          : null,
                 LimitStructure: ReadLimitStructure(),
                 LimitAttribute: ReadLimitAttribute(),
@@ -169,8 +169,8 @@ public partial class MainWindow
                 MinCount: 1,
                 MinScore: double.NegativeInfinity,
                 MaxResults: 500,
-                CorpusId: InputPathTextBox.Text.StartsWith(CwbCorpusEntry.VirtualPrefix, StringComparison.OrdinalIgnoreCase)
-                         ? InputPathTextBox.Text[CwbCorpusEntry.VirtualPrefix.Length..]
+                CorpusId: InputPathTextBox.Text.StartsWith(IndexedDocumentReader.Prefix, StringComparison.OrdinalIgnoreCase)
+                         ? InputPathTextBox.Text[IndexedDocumentReader.Prefix.Length..]
                          : null,
                 LimitStructure: ReadLimitStructure(),
                 LimitAttribute: ReadLimitAttribute(),

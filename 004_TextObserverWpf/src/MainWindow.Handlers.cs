@@ -51,6 +51,7 @@ public partial class MainWindow
                 input, minFreq, maxTerms, sortMode, reverse, corpusId, pAttr, limitStruct, indexPartition, limitValues, limitExclude, excludePunct));
             _lastBuiltTable = built;
             RebuildVocabLookup();
+            RefreshWordFilterTab();
             var table = _legacyWorkflow.ApplySelectionAndColumnFilters(built, ReadRowsSelection(), ReadColumnsToRemove());
             int rows = table.Rows.Count(r => r.Selected);
             OutputTextBox.Text = fr
