@@ -40,11 +40,13 @@ public static class RBridge
 
     /// <summary>
     /// Writes one words × (property value) table per property, "&lt;corpus&gt;_&lt;form&gt;_&lt;property&gt;.re", over the texts
-    /// whose value is known; false when the corpus holds no text or no property.
+    /// whose value is known; false when the corpus (a folder, or the folder of a file in it) holds no text or no property.
     /// </summary>
     public static bool BuildFullIndexStudy(string corpusPath, string outputDir, bool splitPartition, Enumerations.Form form, bool sortAlphabetically,
         bool reverse, string? corpusId, bool excludePunctuation, bool parallel, string descriptor)
     {
+        // The desktop app hands on the file picked in the study corpus (README.tig.xml, a text…): its folder is the corpus.
+        if (File.Exists(corpusPath)) corpusPath = Path.GetDirectoryName(Path.GetFullPath(corpusPath))!;
         if (!Directory.Exists(corpusPath)) return false;
         var files = Directory.EnumerateFiles(corpusPath, "*.txt", SearchOption.AllDirectories)
             .Select(p => new IndexStudyBundle.TextFile(p, File.ReadAllText(p))).ToList();

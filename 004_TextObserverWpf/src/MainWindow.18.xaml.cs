@@ -775,7 +775,7 @@ public partial class MainWindow : Window
         RunDemoCaMenuItem.Click += RunDemoCa_Click;
         RunMergedDemoCaMenuItem.Click += RunMergedDemoCa_Click;
         RunCurrentCaMenuItem.Click += RunCurrentInputCa_Click;
-        RunConcordanceMenuItem.Click += RunConcordance_Click;
+        RunConcordanceMenuItem.Click += ConcordanceGo_Click;
         RunCoocMenuItem.Click += RunCooccurrence_Click;
         RunSpecifMenuItem.Click += RunSpecificites_Click;
         RunChecksMenuItem.Click += RunCalibration_Click;
@@ -910,7 +910,7 @@ public partial class MainWindow : Window
         RunMergedButton.Click += RunMergedDemoCa_Click;
         RunCurrentButton.Click += RunCurrentInputCa_Click;
         ConcordancePartCombo.SelectionChanged += ConcordancePartCombo_SelectionChanged;
-        RunConcordanceButton.Click += RunConcordance_Click;
+        RunConcordanceButton.Click += ConcordanceGo_Click;
         ConcordanceSpecificityButton.Click += ConcordanceSpecificity_Click;
         RunCooccurrenceButton.Click += RunCooccurrence_Click;
         // CoocRecGraphButton goes to CoocGraph_Click, while CoocGraphButton and the View menu go

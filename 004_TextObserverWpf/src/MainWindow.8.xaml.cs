@@ -895,11 +895,11 @@ public partial class MainWindow : Window
             ConcordancePartCombo.SelectedItem = state.PartFilter;
         }
 
-        // The flag must be set before the call so RunConcordance_Click skips the broadcast. That
+        // The flag must be set before the call so ConcordanceGo_Click skips the broadcast. That
         // handler is async void and is not awaited, so the status text below is set before the
         // query finishes.
         _applyingRemoteConcordance = true;
-        RunConcordance_Click(this, new RoutedEventArgs());
+        ConcordanceGo_Click(this, new RoutedEventArgs());
         SetStatus("Requête partagée appliquée : " + state.Query + ".");
     }
 

@@ -169,7 +169,9 @@ public partial class MainWindow : Window
     }
 
 
-    private async void RunDhyper_Click(object sender, RoutedEventArgs e)
+    private async void RunDhyper_Click(object sender, RoutedEventArgs e) => await RunDhyperAsync();
+
+    private async Task RunDhyperAsync()
     {
         var isFr = IsFrenchUi();
         try
@@ -299,9 +301,9 @@ public partial class MainWindow : Window
             MinimumPadding = 0,
             MaximumPadding = 0.05
         };
-        // The axis is pinned at zero unless count mode has a negative value, which must stay
+        // The axis is pinned at zero unless score mode has a negative value, which must stay
         // visible below the base line.
-        if (!useCount || top.All(l => l.Count >= 0))
+        if (useCount || top.All(l => l.Score >= 0))
         {
             valueAxis.AbsoluteMinimum = 0;
         }
@@ -319,7 +321,7 @@ public partial class MainWindow : Window
 
         foreach (var line in top)
         {
-            barSeries.Items.Add(new BarItem(useCount ? line.Score : line.Count));
+            barSeries.Items.Add(new BarItem(useCount ? line.Count : line.Score));
         }
 
         model.Series.Add(barSeries);
@@ -415,7 +417,7 @@ public partial class MainWindow : Window
         ConcordanceQueryTextBox.Text = line.Token;
         // A double-click runs the concordance straight away, while the context menu item only
         // fills in the query and switches tabs.
-        RunConcordance_Click(sender, e);
+        ConcordanceGo_Click(sender, e);
     }
 
     private void CopyCooccurrenceGrid_Click(object sender, RoutedEventArgs e)

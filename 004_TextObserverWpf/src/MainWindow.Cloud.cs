@@ -406,7 +406,7 @@ namespace TextObserver.Wpf
             // leaves the main tab's values as they are.
             if (int.TryParse(ConcTabLeftBox.Text, out int l) && l > 0) LeftWindowTextBox.Text = l.ToString();
             if (int.TryParse(ConcTabRightBox.Text, out int r) && r > 0) RightWindowTextBox.Text = r.ToString();
-            RunConcordance_Click(sender, e);
+            ConcordanceGo_Click(sender, e);
         }
 
         // Enter launches the search.
@@ -458,15 +458,14 @@ namespace TextObserver.Wpf
         }
 
         // Lexical Spécificités tab ▶ : forward the query + hypergeometric parameters to the main tab and run.
-        private void DhyperTabRun_Click(object sender, RoutedEventArgs e)
+        private async void DhyperTabRun_Click(object sender, RoutedEventArgs e)
         {
             DhyperQTextBox.Text = DhyperTabQBox.Text;
             DhyperMTextBox.Text = DhyperTabMBox.Text;
             DhyperNTextBox.Text = DhyperTabNBox.Text;
             DhyperKTextBox.Text = DhyperTabKBox.Text;
-            RunDhyper_Click(sender, e);
-            // Reads the main result after RunDhyper_Click returns, which assumes that handler
-            // writes its result synchronously.
+            await RunDhyperAsync();
+            // Reads the main result once the run has written it.
             DhyperTabResultLabel.Text = DhyperResultTextBlock.Text;
         }
 

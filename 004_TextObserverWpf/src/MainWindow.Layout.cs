@@ -130,8 +130,14 @@ public partial class MainWindow
         return bar;
     }
 
+    // The one-click run (index, CA, map) and the table analysis, for which MainWindow.18 names no button.
+    internal Button RunButton = new();
+    internal Button RunAnalysisButton = new();
+
     private TabItem BuildInputTab()
     {
+        RunButton.Click += RunButton_OnClick;
+        RunAnalysisButton.Click += RunAnalysisButton_Click;
         DockRow(RecentCorporaPanel, RecentCorporaLabel, RecentCorporaComboBox);
         RecentCorporaComboBox.DisplayMemberPath = "Display";
         DockRow(PartitionVarPanel, PartitionVarLabel, PartitionVarComboBox);
@@ -186,7 +192,7 @@ public partial class MainWindow
             Bold(RowColFilterLabelTextBlock), H(RowsSelectLabelTextBlock, WordPickerButton), RowsSelectTextBox,
             ColsRemoveLabelTextBlock, ColsRemoveTextBox, W(Box(ColsRegexTextBox, 160), ColsRegexAddBtn, ColsRegexRemoveBtn),
             RegexMarkExpander, ThematicListsExpander, AxisContribExpander,
-            W(RunCaButton, BuildIndexButton, LexicalTablesButton)), scroll: true);
+            W(RunCaButton, BuildIndexButton, RunButton, RunAnalysisButton, LexicalTablesButton)), scroll: true);
     }
 
     private TabItem BuildCwbTab()
@@ -579,7 +585,8 @@ public partial class MainWindow
                      (UpdateStatusButton, "⬆"), (OpenAdminButton, "Admin"), (ColsRegexAddBtn, "+"), (ColsRegexRemoveBtn, "−"), (RegexShowBtn, "👁"),
                      (RegexHideBtn, "⊘"), (ColorPickerBtn, "🎨"), (RegexMarkBtn, "✔"), (RegexUnmarkBtn, "✖"), (RegexUnmarkAllBtn, "✖✖"),
                      (ThematicCopyRegexButton, "→ Regex"), (BrowseCwbImportFolderButton, "…"), (CwbImportButton, "CWB ⇪"), (RunDemoButton, "Démo / Demo"),
-                     (RunMergedButton, "Démo ⊕ / Demo ⊕"), (LexicalExportButton, "⇩"), (CoocDetachButton, "⧉"), (SpecifHelpButton, "?"),
+                     (RunMergedButton, "Démo ⊕ / Demo ⊕"), (RunButton, "Index ▶ AFC / CA"), (RunAnalysisButton, "Analyse / Analysis"),
+                     (LexicalExportButton, "⇩"), (CoocDetachButton, "⧉"), (SpecifHelpButton, "?"),
                      (SpecifHistogramDetachButton, "⧉"), (TrajectoryRunButton, "▶"), (TrajectoryCsvButton, "CSV"), (DiversityCsvButton, "CSV"),
                      (CalibrationTabRunButton, "▶"), (DhyperTabRunButton, "▶"), (StopHostingButton, "■"), (DisconnectButton, "⏏"),
                      (OpenLogFileButton, "📄"), (CopyCodeButton, "⧉"), (ClearDiagButton, "⌫"), (SendChatButton, "➤"), (InfoPanelCloseButton, "✕"),

@@ -234,7 +234,7 @@ public partial class MainWindow
                 selectedSignatures.Add(v.Signature);
         }
 
-        // Columns: the inactive ones go to the removal field as a regex alternation.
+        // Columns: the inactive ones go to the removal field, comma-separated as its reader splits it.
         string[] inactiveColumns = InactiveLexicalColumns();
         int activeColumnCount = _lexicalColumns.Count - inactiveColumns.Length;
         if (activeColumnCount < 3)
@@ -255,7 +255,7 @@ public partial class MainWindow
             return;
         }
 
-        ColsRemoveTextBox.Text = string.Join("|", inactiveColumns);
+        ColsRemoveTextBox.Text = string.Join(",", inactiveColumns);
 
         HashSet<string> keep = new(selectedSignatures, StringComparer.Ordinal);
         foreach (VocabularyRow v in _lastBuiltTable.Rows)
@@ -522,7 +522,7 @@ public partial class MainWindow
             && _concordanceAllRows.Count > 0
             && !string.IsNullOrWhiteSpace(_lastConcordanceQuery))
         {
-            RunConcordance_Click(this, new RoutedEventArgs());
+            ConcordanceGo_Click(this, new RoutedEventArgs());
         }
 
         await Task.CompletedTask;

@@ -95,11 +95,17 @@ public sealed class DesktopCoreTypesTests : IDisposable
         Assert.Equal(["One", "2"], RBridge.ReadTitles(files));
         Assert.True(RBridge.ReadAuthors(files).All(IndexStudyBundle.IsUnknown));
         Assert.Equal(["poem", "novel"], RBridge.ReadOtherCols(files)["genre"]);
-        var request = new IndexStudy.IndexStudyRequest(corpus, Path.Combine(_dir, "out"), false, Enumerations.Form.Titles, false, false, "C", true, false, null);
+        // CreateLexicalTables_Click hands on the file picked in its OpenFileDialog, not the folder.
+        var picked = Path.Combine(corpus, "README.tig.xml");
+        File.WriteAllText(picked, "<corpus/>");
+        var request = new IndexStudy.IndexStudyRequest(picked, Path.Combine(_dir, "out"), false, Enumerations.Form.Titles, false, false, "C", true, false, null);
         Assert.True(RBridge.BuildFullIndexStudy(request.CorpusPath, request.OutputDir, request.SplitPartition, request.Form, request.SortAlphabetically,
             request.Reverse, request.CorpusId, request.ExcludePunctuation, request.Parallel, request.ToDescriptor()));
         var table = VocabularyTable.LoadFromTabFile(Path.Combine(_dir, "out", "C_Titles_genre.re"));
         Assert.Equal(["poem", "novel"], table.ColumnNames);
-        Assert.Equal(new[] { 2, 1 }, table.Rows.Single(r => r.Signature == "rose").Counts);
+        var bodies = files.Select(f => f.Content.Split("\n\n")[1].Split([' ', '\n'], StringSplitOptions.RemoveEmptyEntries)).ToList();
+        foreach (var word in bodies.SelectMany(b => b).Distinct())
+            Assert.Equal(bodies.Select(b => b.Count(w => w == word)).ToArray(), table.Rows.Single(r => r.Signature == word).Counts);
+        Assert.Equal(3, table.Rows.Count);
     }
 }

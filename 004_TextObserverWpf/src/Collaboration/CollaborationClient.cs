@@ -181,7 +181,7 @@ public sealed class CollaborationClient : IAsyncDisposable
             if (bytes.Length > 5 * 1024 * 1024) return; // >5MB: omitir
             string b64 = Convert.ToBase64String(bytes);
             var payload = new CorpusPayload(_displayName, Path.GetFileName(filePath), b64);
-            await _conn!.InvokeAsync("BroadcastCorpus", payload);
+            await _conn!.InvokeAsync("BroadcastCorpusLoaded", payload);
             Log($"⊳ CORPUS enviado ({_displayName}): {Path.GetFileName(filePath)}");
         }
         catch { }
@@ -190,7 +190,7 @@ public sealed class CollaborationClient : IAsyncDisposable
     public async Task SendChatAsync(string text)
     {
         if (!IsConnected || string.IsNullOrWhiteSpace(text)) return;
-        await _conn!.InvokeAsync("SendChat", text);
+        await _conn!.InvokeAsync("BroadcastChat", text);
         Log($"⊳ CHAT _{_displayName}_: {text}");
     }
 
@@ -245,7 +245,7 @@ public sealed class CollaborationClient : IAsyncDisposable
                 AnalysisResultReceived?.Invoke(payload);
             }));
 
-        _conn.On<CorpusPayload>("CorpusLoaded", payload =>
+        _conn.On<CorpusPayload>("CorpusLoadedReceived", payload =>
             System.Windows.Application.Current.Dispatcher.Invoke(() =>
             {
                 Log($"⊲ CORPUS de {payload.SentBy}: {payload.FileName}");
