@@ -56,8 +56,10 @@ public static class CaRunner
         // A null timeout means two minutes; the value is cast to int milliseconds, so a span past
         // about 24 days overflows.
         timeout ??= TimeSpan.FromMinutes(2);
-        // Stdout and stderr are redirected but read only after exit, so a script that writes more
-        // than the pipe buffer can block until the timeout fires.
+        // Stdout and stderr are drained while the process runs, so a script that writes more
+        // than the pipe buffer does not block on a full pipe.
+        var stdoutTask = process.StandardOutput.ReadToEndAsync();
+        var stderrTask = process.StandardError.ReadToEndAsync();
         if (!process.WaitForExit((int)timeout.Value.TotalMilliseconds))
         {
             try { process.Kill(); } catch { }
@@ -66,8 +68,8 @@ public static class CaRunner
 
         if (process.ExitCode != 0)
         {
-            var stderr = process.StandardError.ReadToEnd();
-            var stdout = process.StandardOutput.ReadToEnd();
+            var stderr = stderrTask.GetAwaiter().GetResult();
+            var stdout = stdoutTask.GetAwaiter().GetResult();
             throw new InvalidOperationException($"Rscript failed (exit {process.ExitCode}). Stdout: {stdout} Stderr: {stderr}");
         }
 
