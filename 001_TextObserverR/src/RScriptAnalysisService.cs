@@ -108,10 +108,12 @@ public sealed class RScriptAnalysisService : IAnalysisService
 			using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start Rscript process.");
 			// There is no timeout here; only the cancellation token stops the wait, and cancelling
 			// leaves the Rscript process running.
+			_ = process.StandardOutput.ReadToEndAsync(cancellationToken);
+			var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
 			await process.WaitForExitAsync(cancellationToken);
 			if (process.ExitCode != 0)
 			{
-				var stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
+				var stderr = await stderrTask;
 				throw new InvalidOperationException($"Rscript dhyper failed with exit code {process.ExitCode}: {stderr}");
 			}
 
@@ -165,10 +167,12 @@ public sealed class RScriptAnalysisService : IAnalysisService
 
 			ConfigureShortPaths(startInfo);
 			using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start Rscript process.");
+			_ = process.StandardOutput.ReadToEndAsync(cancellationToken);
+			var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
 			await process.WaitForExitAsync(cancellationToken);
 			if (process.ExitCode != 0)
 			{
-				var stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
+				var stderr = await stderrTask;
 				throw new InvalidOperationException($"Rscript proba_binom_vec failed with exit code {process.ExitCode}: {stderr}");
 			}
 
@@ -228,10 +232,12 @@ public sealed class RScriptAnalysisService : IAnalysisService
 
 			ConfigureShortPaths(startInfo);
 			using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start Rscript process.");
+			_ = process.StandardOutput.ReadToEndAsync(cancellationToken);
+			var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
 			await process.WaitForExitAsync(cancellationToken);
 			if (process.ExitCode != 0)
 			{
-				var stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
+				var stderr = await stderrTask;
 				throw new InvalidOperationException($"Rscript specificites failed with exit code {process.ExitCode}: {stderr}");
 			}
 
@@ -299,10 +305,12 @@ public sealed class RScriptAnalysisService : IAnalysisService
 
 			ConfigureShortPaths(startInfo);
 			using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("Unable to start Rscript process.");
+			_ = process.StandardOutput.ReadToEndAsync(cancellationToken);
+			var stderrTask = process.StandardError.ReadToEndAsync(cancellationToken);
 			await process.WaitForExitAsync(cancellationToken);
 			if (process.ExitCode != 0)
 			{
-				var stderr = await process.StandardError.ReadToEndAsync(cancellationToken);
+				var stderr = await stderrTask;
 				// Known R failure texts become bilingual user messages; anything else keeps the
 				// raw stderr.
 				throw BuildCaFailureException(process.ExitCode, stderr);
