@@ -9,7 +9,7 @@ namespace TextObserver.Core;
 public static class CleanCorpus
 {
 	private static readonly Regex CitQueryBoundaryRegex = new(
-		@"(?<!\s)(?=<(?:query||/query|/text|text>))",
+		@"(?<!\s)(?=<(?:query|/query|/text|text>))",
 		RegexOptions.Compiled);
 
 	public static void AddXmlTagsToTxtFile(string filePath, string encodingName = "UTF-8")
