@@ -111,7 +111,7 @@ namespace TextObserver.Core
                     var matches = Regex.Match(rest, "(?<TOKEN>[^>]+>)(?<AFTER>.*)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                     if (matches.Success)
                     {
-                        rest = matches.Groups[3].Value;
+                        rest = matches.Groups["AFTER"].Value;
                         this.state = "start";
 
                         if(!Regex.IsMatch(rest, @"^</ph>[ \t]*$"))
@@ -165,7 +165,7 @@ namespace TextObserver.Core
                     if(matchesSgml.Success)
                     {
                         this.state = "start";
-                        rest = matchesSgml.Groups[2].Value;
+                        rest = matchesSgml.Groups[1].Value;
                         if (string.IsNullOrWhiteSpace(rest))
                         {
                             break;
@@ -241,7 +241,7 @@ namespace TextObserver.Core
                         var matchSgmlEnd = Regex.Match(rest, @"^((?:<[^>]+>\p{Zs}*)*\P{L}*)((?:<[^>]+>[ \t]*)+)(.*)[ \t]*$", RegexOptions.Singleline);
                         if (matchSgmlEnd.Success)
                         {
-                            rest = matchSgmlEnd.Groups[2].Value;
+                            rest = matchSgmlEnd.Groups[3].Value;
                         }
                         else
                         {
@@ -258,12 +258,12 @@ namespace TextObserver.Core
                     {
                         rest = matchWordStart.Groups[3].Value;
                         var closingTag = matchWordStart.Groups[1].Value;
-                        var matchSpanEnd = Regex.Match(rest, @"^\p{L}*" + Regex.Escape(closingTag) + @"(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                        var matchSpanEnd = Regex.Match(rest, @"^(\p{L}*)" + Regex.Escape(closingTag) + @"(.*)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                         if (matchSpanEnd.Success)
                         {
                             var updated = matchSpanEnd.Groups[1].Value;
                             updated = Regex.Replace(updated, @"^\s+", string.Empty, RegexOptions.Singleline);
-                            rest = matchSpanEnd.Groups[3].Value;
+                            rest = matchSpanEnd.Groups[2].Value;
                             DivideStringToWords(result, updated);
                         }
                         else
