@@ -14,7 +14,7 @@ public class WorkspaceSession
     public string HostConnectionId { get; set; } = "";
     public string HostName { get; set; } = "";
     /// <summary>
-    /// A plain list mutated from several callers without locking.
+    /// A plain list; the service locks on it when adding or removing members.
     /// </summary>
     public List<SessionMember> Members { get; } = [];
     public string? LastCorpusFileName { get; set; }
@@ -56,7 +56,12 @@ public class InMemoryCollaborationService : ICollaborationService
     public void AddMember(string sessionId, SessionMember member)
     {
         if (!_sessions.TryGetValue(sessionId, out var session)) return;
-        session.Members.Add(member);
+        lock (session.Members)
+        {
+            session.Members.Add(member);
+            // Restores the session if the last member left between the lookup and the lock.
+            _sessions.TryAdd(sessionId, session);
+        }
         // A connection maps to one session; joining another session overwrites the earlier
         // mapping.
         _connectionToSession[member.ConnectionId] = sessionId;
@@ -67,10 +72,13 @@ public class InMemoryCollaborationService : ICollaborationService
         // Removing the mapping first makes a repeat call for the same connection a no-op.
         if (!_connectionToSession.TryRemove(connectionId, out var sid)) return;
         if (!_sessions.TryGetValue(sid, out var session)) return;
-        session.Members.RemoveAll(m => m.ConnectionId == connectionId);
-        // The session is discarded once its last member leaves, host included.
-        if (session.Members.Count == 0)
-            _sessions.TryRemove(sid, out _);
+        lock (session.Members)
+        {
+            session.Members.RemoveAll(m => m.ConnectionId == connectionId);
+            // The session is discarded once its last member leaves, host included.
+            if (session.Members.Count == 0)
+                _sessions.TryRemove(sid, out _);
+        }
     }
 
     public void UpdateAnalysisResult(string sessionId, string corpusName, string resultJson)

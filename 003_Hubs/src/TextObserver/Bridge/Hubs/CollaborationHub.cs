@@ -25,10 +25,12 @@ public sealed class CollaborationHub : Hub
 
         await Clients.OthersInGroup(session.Id).SendAsync("MemberJoined", displayName, session.Members.Count);
 
+        List<string> names;
+        lock (session.Members) names = session.Members.Select(m => m.DisplayName).ToList();
         return new SessionSnapshot(
             session.Id,
             session.Code,
-            session.Members.Select(m => m.DisplayName).ToList(),
+            names,
             session.LastCorpusFileName,
             session.LastCorpusContentBase64,
             session.LastAnalysisResultJson,
@@ -77,7 +79,8 @@ public sealed class CollaborationHub : Hub
         var session = _collab.GetSessionByConnectionId(Context.ConnectionId);
         if (session is not null)
         {
-            var member = session.Members.FirstOrDefault(m => m.ConnectionId == Context.ConnectionId);
+            SessionMember? member;
+            lock (session.Members) member = session.Members.FirstOrDefault(m => m.ConnectionId == Context.ConnectionId);
             _collab.RemoveMember(Context.ConnectionId);
             if (member is not null)
                 await Clients.Group(session.Id).SendAsync("MemberLeft", member.DisplayName, session.Members.Count);
