@@ -208,7 +208,7 @@ public static class CoocGraphDot
 
     private static string F(int v)
     {
-        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{v}, {v}, {v}");
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"#{v:X2}{v:X2}{v:X2}");
     }
 
     private static string F(double v) => v.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);

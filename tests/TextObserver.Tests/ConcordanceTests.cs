@@ -119,6 +119,7 @@ public sealed class ConcordanceTests : IDisposable
         Assert.All(level1.Where(l => l.Score > 0), l =>
             Assert.Contains($"\"chat\" -> \"{l.Token}\" [label=\"CF: {l.Count}\", color=\"{CoocGraphDot.LevelColours[0]}\"", dot));
         Assert.Contains(lines, l => l.Level == 2 && dot.Contains($"\"{l.Via}\" -> \"{l.Token}\" [label=\"CF: {l.Count}\", color=\"{CoocGraphDot.LevelColours[1]}\""));
+        Assert.All(System.Text.RegularExpressions.Regex.Matches(dot, "fontcolor=\"([^\"]*)\""), m => Assert.Matches("^#([0-9A-F]{2})\\1\\1$", m.Groups[1].Value));
 
         // Graph button: the recursive graph itself, rendered by Graphviz.
         var graph = await recursive.BuildAsync(request);
