@@ -56,7 +56,7 @@ public sealed class CorpusCleaner
         => ReplaceWordInFile(file, @"\t", " ", encoding);
 
     public FileInfo ReplaceQuotationMarks(FileInfo file, string encoding)
-        => ReplaceWordInFile(file, "\"", "\\“", encoding);
+        => ReplaceWordInFile(file, "\"", "“", encoding);
 
     public FileInfo ReplaceLessThanSign(FileInfo file, string encoding)
         => ReplaceWordInFile(file, "<", " ", encoding);
@@ -86,9 +86,7 @@ public sealed class CorpusCleaner
         => ReplaceWordInFile(file, "§", " - ", encoding);
 
     /// <summary>
-    /// Each character is tried as its own regex first. Metacharacters such as '[' or '\' fail to
-    /// parse and fall back to a literal match, but '$', '+' and '.'-like characters parse and do
-    /// not match literally.
+    /// Each character is escaped and matched literally.
     /// </summary>
     public static FileInfo ReplaceSpecialChars(FileInfo file, string encoding)
     {
@@ -98,7 +96,7 @@ public sealed class CorpusCleaner
         for (var i = 0; i < pattern.Length; i++)
         {
             var c = pattern[i];
-            ReplaceWordInFile(file, c.ToString(), " ", encoding);
+            ReplaceWordInFile(file, System.Text.RegularExpressions.Regex.Escape(c.ToString()), " ", encoding);
         }
 
         return file;
