@@ -76,7 +76,11 @@ public static class CorpusSubsetExtractor
     public static string WriteToFile(string content, string? path = null, string prefix = "extrait")
     {
         path ??= Path.Combine(Path.GetTempPath(), $"{readOnly.extractFileLead()}{prefix}_{Guid.NewGuid():N}.txt");
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        string? directory = Path.GetDirectoryName(path);
+        if (!string.IsNullOrEmpty(directory))
+        {
+            Directory.CreateDirectory(directory);
+        }
         File.WriteAllText(path, content, new UTF8Encoding(false));
         return path;
     }
