@@ -68,11 +68,11 @@ public sealed class CwbIndexer
         if (!File.Exists(encodeExe)) encodeExe = Path.Combine(_cwbBinDir, "cwb-encode");
         if (!File.Exists(encodeExe)) throw new FileNotFoundException("cwb-encode not found in " + _cwbBinDir);
 
-        // Each token line carries two tab-separated columns: the word and its lowercase form. Both
-        // are declared here as positional attributes "pos" and "wordUp", and -xsB applies to the
-        // structural markup.
+        // Each token line carries two tab-separated columns: the word and its lowercase form. The
+        // lowercase form is declared as positional attribute "wordUp" ("pos" follows with no column
+        // of its own), text and p are declared as structures, and -xsB applies to the structural markup.
         await RunAsync(encodeExe,
-            $"-d \"{outputDir}\" -f \"{merged}\" -R \"{Path.Combine(_registryDir, corpusId.ToLowerInvariant())}\" -P pos -xsB -P wordUp",
+            $"-d \"{outputDir}\" -f \"{merged}\" -R \"{Path.Combine(_registryDir, corpusId.ToLowerInvariant())}\" -P wordUp -P pos -S text:0+id+author+date -S p -xsB",
             progress, ct);
 
         // ── Step 3: index ────────────────────────────────────────────────────
