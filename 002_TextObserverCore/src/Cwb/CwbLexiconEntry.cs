@@ -28,10 +28,10 @@ public sealed class CwbLexiconService
     public int GetCorpusSize(CwbRegistryEntry entry, string runRoot)
     {
         string homePath = entry.ResolveHomePath(runRoot);
-        string lexiconPath = Path.Combine(homePath, "word.lexicon");
+        string lexiconPath = Path.Combine(homePath, "word.frequency");
         if (!File.Exists(lexiconPath))
         {
-            // When the word lexicon is absent, this falls back to the first registered
+            // When the word frequency file is absent, this falls back to the first registered
             // p-attribute. With none registered, it returns 0.
             string? firstPAttribute = entry.PAttributes.FirstOrDefault();
             if (firstPAttribute is null)
@@ -39,7 +39,7 @@ public sealed class CwbLexiconService
                 return 0;
             }
 
-            lexiconPath = Path.Combine(homePath, firstPAttribute + ".lexicon");
+            lexiconPath = Path.Combine(homePath, firstPAttribute + ".frequency");
         }
 
         if (!File.Exists(lexiconPath))
@@ -47,9 +47,9 @@ public sealed class CwbLexiconService
             return 0;
         }
 
-        // The size is taken as the lexicon file length divided by four bytes. For example, a
-        // 4000-byte file gives 1000.
-        return (int)(new FileInfo(lexiconPath).Length / 4);
+        // The size is taken as the sum of all per-form counts in the frequency file, since every
+        // token of the attribute is counted exactly once there.
+        return (int)CwbRegistryParser.ReadInt32File(lexiconPath).Sum(frequency => (long)frequency);
     }
 
     public Dictionary<string, int> GetFrequencies(
