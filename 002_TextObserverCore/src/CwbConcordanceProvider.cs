@@ -207,7 +207,7 @@ public sealed class CwbConcordanceProvider : IConcordanceProvider
         if (count < 0) return [];
 
         var values = new string[count];
-        // Each token is a 4-byte little-endian lexicon id, so position p starts at byte 4p; the
+        // Each token is a 4-byte big-endian lexicon id, so position p starts at byte 4p; the
         // long cast avoids int overflow.
         tokens.Seek((long)startInclusive * 4, SeekOrigin.Begin);
         Span<byte> buffer = stackalloc byte[4];
@@ -215,7 +215,7 @@ public sealed class CwbConcordanceProvider : IConcordanceProvider
         {
             // A short read at end of file returns only the tokens read so far.
             if (tokens.Read(buffer) != buffer.Length) return values.Take(index).ToArray();
-            int lexiconId = BinaryPrimitives.ReadInt32LittleEndian(buffer);
+            int lexiconId = BinaryPrimitives.ReadInt32BigEndian(buffer);
             // Ids outside the lexicon render as empty strings rather than throwing.
             values[index] = lexiconId >= 0 && lexiconId < lexicon.Length ? lexicon[lexiconId] : string.Empty;
         }
