@@ -228,9 +228,9 @@ public static class FileManager
                 // extension.
                 writer.WriteLine("<QUERTY id=\"" + Path.GetFileNameWithoutExtension(file.Name) + "\">");
                 var content = File.ReadAllText(file.FullName, System.Text.Encoding.GetEncoding(encoding));
-                // [\s\S]* is greedy, so the match runs from the first <pre id=" to the last "> in
-                // the file and removes everything between.
-                content = System.Text.RegularExpressions.Regex.Replace(content, "\\<pre id=\"[\\s\\S]*\">", string.Empty);
+                // [\s\S]*? is lazy, so each match runs from a <pre id=" to the nearest following ">
+                // and removes only that opening tag.
+                content = System.Text.RegularExpressions.Regex.Replace(content, "\\<pre id=\"[\\s\\S]*?\">", string.Empty);
                 writer.WriteLine(content);
                 writer.WriteLine("</QUERTY>");
             }
@@ -356,13 +356,13 @@ public static class FileManager
                         // Skipped when the line has a period followed by ".", "?" or "!".
                         if (!MatchesEffect(@"[.][.?!]", line))
                         {
-                            // Each pass replaces two or more periods after "…" with "….", e.g. "…
+                            // Each pass replaces two or more periods after "…" with ".", e.g. "…
                             // . ." becomes "….", and appends a NUL; the loop repeats until no such
                             // run is left.
-                            line = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=…)(\s?\.){2,}", "….") + "\0";
+                            line = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=…)(\s?\.){2,}", ".") + "\0";
                             while (MatchesEffect(@"(?<=…)(\s?\.){2,}", line))
                             {
-                                line = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=…)(\s?\.){2,}", "….") + "\0";
+                                line = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=…)(\s?\.){2,}", ".") + "\0";
                             }
                         }
                     }
@@ -416,10 +416,10 @@ public static class FileManager
                         line = System.Text.RegularExpressions.Regex.Replace(line, @"<cl11(z)? dig[a]?t\[i\] together clo[sc][ea](s)?>", "\0");
                     if (!MatchesEffect(@"[.][.?!]", line))
                     {
-                        line = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=…)(\s?\.){2,}", "….") + "\0";
+                        line = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=…)(\s?\.){2,}", ".") + "\0";
                         while (MatchesEffect(@"(?<=…)(\s?\.){2,}", line))
                         {
-                            line = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=…)(\s?\.){2,}", "….") + "\0";
+                            line = System.Text.RegularExpressions.Regex.Replace(line, @"(?<=…)(\s?\.){2,}", ".") + "\0";
                         }
                     }
                     if (MatchesEffect(@"(add(\()?ed(\)))|(generally)", line))
