@@ -139,6 +139,12 @@ namespace TextObserver.Core
             // 2. environment variable
             string? env = Environment.GetEnvironmentVariable("GRAPHVIZ_DIR");
             if (!string.IsNullOrWhiteSpace(env) && File.Exists(env)) return env;
+            if (!string.IsNullOrWhiteSpace(env) && Directory.Exists(env))
+                foreach (var candidate in DotCandidateNames)
+                {
+                    string p = Path.Combine(env, candidate);
+                    if (File.Exists(p)) return p;
+                }
             // 3. app-bundled binary
             string bundled = Path.Combine(AppContext.BaseDirectory, "GraphViz", "bin", DotCandidateNames[^1]);
             if (File.Exists(bundled)) return bundled;
