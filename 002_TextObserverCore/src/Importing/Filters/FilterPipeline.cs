@@ -103,7 +103,7 @@ public static class FilterPipeline
                     tempFiles.Add(currentOutput);
                 }
 
-                Run(currentInput, currentOutput, filterFactories[i], inputEncoding, outputEncoding);
+                Run(currentInput, currentOutput, filterFactories[i], i == 0 ? inputEncoding : outputEncoding, outputEncoding);
                 currentInput = currentOutput;
             }
         }
