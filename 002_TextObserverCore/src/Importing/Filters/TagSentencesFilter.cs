@@ -104,10 +104,10 @@ namespace TextObserver.Core.Importing.Filters
 
         private void ProcessModeNone(string a)
         {
-            // Any line ending in a closing tag starts a numbered segment by rewriting a bare
-            // "<seg>" on it, then switches to sentence mode.
+            // A line carrying a bare "<seg>" and ending in a closing tag starts a numbered segment
+            // by rewriting that "<seg>", then switches to sentence mode.
             var b = Regex.Match(a, "(^.+)(" + @"</.+>" + ")" + @"(\s*$)", RegexOptions.IgnoreCase | RegexOptions.Singleline);
-            if (b.Success)
+            if (b.Success && Regex.IsMatch(a, @"<seg>", RegexOptions.IgnoreCase))
             {
                 ssnum++;
                 var md = Regex.Replace(a, @"<seg>", $"<seg corresp=\"#SEG{ssnum}\">", RegexOptions.IgnoreCase);
