@@ -65,7 +65,7 @@ public sealed class TokeniserFilter : LineFilterBase
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
         this.wordTagPattern = new Regex("^<w>\\s*(?<toks>(<toktag>.+?</toktag>\\s*)+)<name>(?<name>" + this.tagAll + ")</name>\\s*</w>\\s*\\z",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
-        this.tagPrefixPattern = new Regex("\\A\\s*<w>\\s*(<toktag>.+?</toktag>\\s*)+(<name>(?<name>[^<]+)</name>)\\s*(<w>\\s*(?<token>.*)$)?",
+        this.tagPrefixPattern = new Regex("\\A\\s*<w>\\s*(?<prefix>(?:<toktag>.+?</toktag>\\s*)+<name>(?<name>[^<]+)</name>)\\s*(<w>\\s*(?<token>.*)$)?",
             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
         // Under Singleline the greedy prior group runs up to the last whitespace before the tag,
         // so only the final tag and its trailing text are split off.
@@ -134,9 +134,9 @@ public sealed class TokeniserFilter : LineFilterBase
                 var m = Regex.Match(remaining, "^(?<before>\\s*<tok)\\s+mwu=\"" + this.wordTags + "[^\"]*\">(?<rest>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                 if (m.Success)
                 {
-                    remaining = m.Groups[3].Value;
+                    remaining = m.Groups["rest"].Value;
                     this.state = TokeniserStates.SearchWordTagPair;
-                    this.Output.Write(m.Groups[1].Value);
+                    this.Output.Write(m.Groups["before"].Value);
                     this.Output.Write("<s pos=\"SENT_BEGIN\" mwu=\"\" class=\"SUP\" proc=\"OM\">");
                     this.Output.Write(this.LineSeparator);
 
@@ -158,10 +158,10 @@ public sealed class TokeniserFilter : LineFilterBase
                 if (m.Success)
                 {
                     this.state = TokeniserStates.SearchWordTagPair;
-                    this.Output.Write(m.Groups[1].Value);
+                    this.Output.Write(m.Groups["before"].Value);
                     this.Output.Write("</sl>\n");
                     this.Output.Write(this.LineSeparator);
-                    remaining = m.Groups[2].Value;
+                    remaining = m.Groups["rest"].Value;
                     if (Regex.IsMatch(remaining, "^\\s*</s>\\n"))
                     {
                         break;
@@ -177,7 +177,7 @@ public sealed class TokeniserFilter : LineFilterBase
             else if (string.Equals(this.state, TokeniserStates.SearchMwuTokTag, StringComparison.Ordinal))
             {
                 // An empty or whitespace-only captured value means no sentence-begin line was
-                // seen. The line is then passed through and the state stays unchanged.
+                // seen. The line is then passed through and the state returns to SearchWordTagPair.
                 if (!string.IsNullOrWhiteSpace(this.originalSentBegin))
                 {
                     // The captured value is escaped because it is literal text and may contain
@@ -198,6 +198,7 @@ public sealed class TokeniserFilter : LineFilterBase
                     return;
                 }
 
+                this.state = TokeniserStates.SearchWordTagPair;
                 this.Output.Write(remaining);
                 return;
             }
@@ -207,8 +208,9 @@ public sealed class TokeniserFilter : LineFilterBase
                 if (m.Success)
                 {
                     this.state = TokeniserStates.SearchWordTagPair;
-                    this.Output.Write(m.Groups[1].Value);
+                    this.Output.Write(m.Groups["before"].Value);
                     this.Output.Write("<tok");
+                    this.Output.Write(m.Groups["rest"].Value);
                     this.Output.Write(this.LineSeparator);
                     return;
                 }
@@ -244,8 +246,8 @@ public sealed class TokeniserFilter : LineFilterBase
                 var m3 = this.tagPrefixPattern.Match(remaining);
                 if (m3.Success)
                 {
-                    remaining = m3.Groups[2].Value;
-                    var prefix = m3.Groups[1].Value;
+                    remaining = m3.Groups["token"].Value;
+                    var prefix = m3.Groups["prefix"].Value;
                     this.Output.Write(this.LineSeparator);
                     this.Output.Write("<w>");
                     this.Output.Write(prefix);
@@ -336,8 +338,8 @@ public sealed class TokeniserFilter : LineFilterBase
                         var m10 = Regex.Match(remaining, "^<tok[^>]+mwu=\"" + Regex.Escape(fragment) + "[^\"]*\">(?<rest>.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
                         if (m10.Success)
                         {
-                            var punctRest = Regex.Replace(m10.Groups[1].Value, "</tok[^>]*", "</tok", RegexOptions.Singleline);
-                            remaining = m10.Groups[3].Value;
+                            var punctRest = Regex.Replace(remaining.Substring(0, m10.Groups["rest"].Index), "</tok[^>]*", "</tok", RegexOptions.Singleline);
+                            remaining = m10.Groups["rest"].Value;
                             this.Output.Write(punctRest);
                             this.Output.Write("<s pos=\"SENT_BEGIN\" mwu=\"\" class=\"SUP\" proc=\"OM\">");
                             this.Output.Write(this.LineSeparator);
@@ -364,7 +366,7 @@ public sealed class TokeniserFilter : LineFilterBase
                     var mSpace = this.spacePrefixPattern.Match(remaining);
                     if (mSpace.Success)
                     {
-                        remaining = mSpace.Groups[2].Value;
+                        remaining = mSpace.Groups["rest"].Value;
                         var tokText = Regex.Replace(mSpace.Groups[1].Value, "</tok[^>]*", "</tok", RegexOptions.Singleline);
                         this.Output.Write("<sl pos=\"TAG\">");
                         this.Output.Write(tokText);
@@ -395,6 +397,7 @@ public sealed class TokeniserFilter : LineFilterBase
                         this.RecordInvalid(word);
                         this.Output.Write("<sl li=\"");
                         this.Output.Write(word);
+                        this.Output.Write("\">");
                         this.Output.Write("<s pos=\"SENT_BEGIN\" mwu=\"\" class=\"SUP\" proc=\"OM\">");
                         this.Output.Write(this.LineSeparator);
                         continue;
