@@ -22,9 +22,9 @@ public class TXMFCAImporter : Importer
             return false;
         }
 
-        // Reads with the default encoding, not the encoding passed to the constructor; files
-        // without the doctype return false without loading anything.
-        var content = File.ReadAllText(path);
+        // Reads with the encoding passed to the constructor (UTF-8 by default); files without the
+        // doctype return false without loading anything.
+        var content = File.ReadAllText(path, Encoding.GetEncoding(encoding));
         if (content.Contains(LanguageStd.TXM_SCHEMA_DOCTYPE_HEADER))
         {
             LoadDataFromString(content);
