@@ -158,7 +158,7 @@ public static class LexicalTableSetBuilder
         {
             counts[p] = new Dictionary<string, int[]>[usings.Count];
             for (int u = 0; u < usings.Count; u++)
-                counts[p][u] = new Dictionary<string, int[]>(annotateMatches ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
+                counts[p][u] = new Dictionary<string, int[]>(annotateMatches || !request.Lowercase ? StringComparer.Ordinal : StringComparer.OrdinalIgnoreCase);
         }
 
         progress?.Report(
