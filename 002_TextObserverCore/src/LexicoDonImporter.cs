@@ -7,7 +7,7 @@ public static class LexicoDonImporter
     /// <summary>Number format whose decimal separator is a comma.</summary>
     public static readonly IFormatProvider DecimalCommaProbe = new System.Globalization.NumberFormatInfo { NumberDecimalSeparator = "," };
 
-    private static readonly Regex FormatLine = new(@"^\s*\$?[XW]\d+[XW]\d+\s+[TWX]\d+[XW]\d+\s+[TWX]\d+[XW]\d+\s+[NI]\d+[XW]\d+$", RegexOptions.Compiled);
+    private static readonly Regex FormatLine = new(@"^\s*\$?[XW]\d+[XW]\d+\s+[TWX][HW]?\d+[XW]\d+\s+[TWX][HW]?\d+[XW]\d+\s+[NI]\d+[XW]\d+$", RegexOptions.Compiled);
     private static readonly Regex SkipWidthInLine = new(@"TW(\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex PairWidthInLine = new(@"TH(\d+)X(\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex NumberTripleInLine = new(@"N(\d+)X(\d+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);

@@ -239,6 +239,18 @@ public sealed class DesktopJobsBTests : IDisposable
         Assert.Equal(["chat"], vocabulary.Table!.Rows.Where(r => r.Selected).Select(r => r.Signature));
     }
 
+    // A Lexico OUT.DON table: the descriptor line sets the row number, word and count widths.
+    [Fact]
+    public void DonTableIsReadFromItsDescriptor()
+    {
+        var file = Path.Combine(_dir, "out.don");
+        string Row(int n, string word, params int[] counts) => $"{n,-5}{word,-30}" + string.Concat(counts.Select(c => $"{c,6}"));
+        File.WriteAllLines(file, ["Auteur: Chapitre", "X5W30 TW5X1 TH3X10 N3X6", Row(0, "maison", 2, 0, 1), Row(1, "chat", 1, 3, 0)]);
+        var table = VocabularyTable.LoadFromTabFile(file);
+        Assert.Equal([2, 0, 1], table.Rows.Single(r => r.Signature == "maison").Counts);
+        Assert.Equal(["1", "2", "3"], table.ColumnNames);
+    }
+
     [Theory]
     [InlineData("[%GT:FORMES]\nx\t3\nid\tA\tB\tC\n")]
     [InlineData("[%GT:FORMES]\n")]
