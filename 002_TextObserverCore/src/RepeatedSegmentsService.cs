@@ -36,7 +36,7 @@ namespace TextObserver.Core
         {
             // A single word is never a segment and a single occurrence is never a repetition, so
             // both lower bounds are raised to at least 2.
-            int minLength = Math.Max(2, request.MinLength);
+            int minLength = Math.Clamp(request.MinLength, 2, LengthCeiling);
             // A MaxLength below minLength is raised to it, so a request with MinLength 5 and
             // MaxLength 3 searches only length 5.
             int maxLength = Math.Clamp(request.MaxLength, minLength, LengthCeiling);

@@ -230,6 +230,8 @@ public sealed class DesktopJobsATests : IDisposable
         var bigrams = runs.SelectMany(r => r).SelectMany(r => r.Zip(r.Skip(1), (x, y) => x + " " + y)).GroupBy(b => b).Where(g => g.Count() >= 2).Select(g => g.Key);
         Assert.Equal(bigrams.Order(), result.Segments.Where(s => s.Length == 2).Select(s => s.Text).Order());
         Assert.False(result.Segments.Single(s => s.Text == "chat dort").IsMaximal); // always after "le"
+        // A minimum length above the ceiling searches the ceiling alone.
+        Assert.All(new RepeatedSegmentsService().Analyse(new RepeatedSegmentsRequest(_corpus, "part", 25, 30)).Segments, s => Assert.Equal(RepeatedSegmentsService.LengthCeiling, s.Length));
     }
 
     [Fact]
