@@ -35,8 +35,8 @@ public sealed class TextConcordanceService : IConcordanceService
 
             try
             {
-                // Cancellation surfaces as an exception and is caught below, so the next provider
-                // still runs.
+                // Cancellation of the caller's token surfaces as an exception and propagates to
+                // the caller without trying the remaining providers.
                 return await provider.BuildAsync(request, cancellationToken);
             }
             catch (MissingCorpusTextException ex)
@@ -46,7 +46,7 @@ public sealed class TextConcordanceService : IConcordanceService
                 missingCorpus = ex;
                 failures.Add($"{provider.GetType().Name}: {ex.Message}");
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException && cancellationToken.IsCancellationRequested))
             {
                 failures.Add($"{provider.GetType().Name}: {ex.Message}");
             }
