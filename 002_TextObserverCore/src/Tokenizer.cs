@@ -71,9 +71,10 @@ public static class Tokenizer
             // the loop below a whitespace-only tail once all the text is consumed, and that ends
             // the loop.
             string remaining = line + "\n";
-            // A line that starts with a tag, after leading whitespace, is written whole as one
-            // trimmed token. It is never split, and the state is left as it was.
-            if (TagLineStartRegex.IsMatch(remaining))
+            // In the NORMAL state, a line that starts with a tag other than SCRIPT or STYLE, after
+            // leading whitespace, is written whole as one trimmed token. It is never split, and
+            // the state is left as it was.
+            if (state == "NORMAL" && !IgnoredBlockHeadRegex.IsMatch(remaining) && TagLineStartRegex.IsMatch(remaining))
             {
                 writer.WriteLine(remaining.Trim());
                 continue;
@@ -230,8 +231,14 @@ public static class Tokenizer
                 {
                     // The plain text is written untrimmed, unlike the other tokens. It may include
                     // the appended newline.
-                    writer.WriteLine(plainTextMatch.Value);
-                    int consumed = plainTextMatch.Index + plainTextMatch.Length;
+                    string plain = plainTextMatch.Value;
+                    if (plain.Length == 0)
+                    {
+                        int next = remaining.IndexOf('<', 1);
+                        plain = next < 0 ? remaining : remaining.Substring(0, next);
+                    }
+                    writer.WriteLine(plain);
+                    int consumed = plainTextMatch.Index + plain.Length;
                     if (consumed < remaining.Length)
                     {
                         remaining = remaining.Substring(consumed);

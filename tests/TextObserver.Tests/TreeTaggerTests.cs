@@ -77,6 +77,16 @@ public sealed class TreeTaggerTests : IDisposable
         Assert.Equal(new CorpusSegmentReader.AnnotatedToken("seul", null, null), Assert.Single(segments[1].Tokens));
     }
 
+    // A '<' that opens no tag is kept as text, and the rest of the line after it is not lost.
+    [Fact]
+    public void TokenizerKeepsTextAfterAStrayLessThanSign()
+    {
+        string input = Path.Combine(_dir, "lt.txt"), output = Path.Combine(_dir, "lt.tok");
+        File.WriteAllText(input, "<text id=\"a\">\nIl a 3 < 5 pommes.\n</text>\n");
+        Tokenizer.TokenizeFile(input, output);
+        Assert.Equal(["<text id=\"a\">", "Il a 3 ", "< 5 pommes.", "", "</text>"], File.ReadAllLines(output));
+    }
+
     [Fact]
     public void MissingTaggerFolderGivesTheServiceError()
     {
