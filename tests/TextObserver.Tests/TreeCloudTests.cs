@@ -92,6 +92,16 @@ public sealed class TreeCloudTests : IDisposable
         Assert.Contains(present, result.Taxa);
     }
 
+    // Token Locating with a word outside the cloud still draws the cloud.
+    [Fact]
+    public async Task TokenLocatingWithAWordOutsideTheCloudStillDrawsIt()
+    {
+        var input = Write("themes.txt", Themes);
+        var result = await new TreeCloudService().GenerateAsync(new TreeCloudRequest(
+            input, LocatePattern: "zebra", ColorMode: "Token Locating", OutputDirectory: _dir));
+        Assert.Contains("garden", result.Taxa);
+    }
+
     [Theory]
     [InlineData(TreeCloudInputType.Text, "boat harbour sea")]
     [InlineData(TreeCloudInputType.Concordance, "boat harbour sea")]

@@ -720,7 +720,7 @@ namespace TextObserver.Core.TreeCloud
 
                     similarity[i, j] = formula switch
                     {
-                        "Chi2" => (cA * dB * cB * aD) > 0 ? (1000d - 1d * n * (c * d - a * b) * (c * d - a * b) / (cA * dB * cB * aD)) : 0d,
+                        "Chi2" => (1d * cA * dB * cB * aD) > 0 ? (1000d - 1d * n * (1d * c * d - 1d * a * b) * (1d * c * d - 1d * a * b) / (1d * cA * dB * cB * aD)) : 0d,
                         "TAP" => Math.Log(1d * Math.Max(1e-13, c) / Math.Max(1e-13, chance1)),
                         "Dice" or "Jaccard" => 1d - 1d * c / Math.Max(1e-11, c + a + b),
                         "RBF" => 1d - Math.Log(Math.Max(1e-11, (c / 1d) * d / Math.Max(1e-11, (a / 1d) * b))),
@@ -950,10 +950,10 @@ namespace TextObserver.Core.TreeCloud
 
         private static (Dictionary<string, double> FirstWeights, Dictionary<string, double> SecondWeights) ComputeLocateWeights(string target, Dictionary<string, int> tokenMap, double[,] similarityMatrix)
         {
-            // The target must survive the reduction to finalMap, or this throws.
+            // If the target did not survive the reduction to finalMap, no weights are returned.
             if (!tokenMap.ContainsKey(target))
             {
-                throw new InvalidOperationException("The locate target must exist in the filtered token map.");
+                return (new Dictionary<string, double>(StringComparer.Ordinal), new Dictionary<string, double>(StringComparer.Ordinal));
             }
 
             var first = new Dictionary<string, double>(StringComparer.Ordinal);
