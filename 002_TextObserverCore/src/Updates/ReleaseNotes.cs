@@ -58,8 +58,8 @@ public static class ReleaseNotesSource
             return null;
         }
 
-        // Searching backwards from the anchor finds the quote that opens the title string.
-        int open = source.LastIndexOf('"', at);
+        // Searching forwards from the anchor's start finds the quote that opens the title string.
+        int open = source.IndexOf('"', at);
         if (open < 0)
         {
             return null;
