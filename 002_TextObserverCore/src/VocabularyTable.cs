@@ -148,10 +148,9 @@ public sealed class VocabularyTable
             throw new InvalidOperationException("Не вдалося знайти заголовок матриці у TAB-файлі.");
 
         table.Rows.AddRange(rowsBySignature.Values);
-        // Only column names are snapshotted on load and OriginalCounts stays unset, so
-        // ResetColumns restores the names but leaves each row's current, possibly shorter, Counts
-        // unless SnapshotOriginalState was called.
-        table.SnapshotOriginalColumns();
+        // Column names and each row's Counts are snapshotted on load, so ResetColumns restores
+        // both the names and the full-length Counts.
+        table.SnapshotOriginalState();
         // Zero columns are removed before zero rows are unselected; at this point every row is
         // still selected, so only columns empty across the whole file go.
         table.RemoveZeroFrequencyColumns();
