@@ -7,7 +7,11 @@ using TextObserver.R;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Services.AddSignalR();
-builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
+var allowedOrigins = builder.Configuration.GetSection("Cors:AllowedOrigins").Get<string[]>() ?? Array.Empty<string>();
+builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.SetIsOriginAllowed(origin =>
+        (Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback)
+        || allowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase))
+    .AllowAnyHeader().AllowAnyMethod()));
 builder.Services.AddSingleton<IAnalysisService, RScriptAnalysisService>();
 builder.Services.AddSingleton<IConcordanceProvider, CwbConcordanceProvider>();
 builder.Services.AddSingleton<IConcordanceProvider, RegexFallbackConcordanceProvider>();

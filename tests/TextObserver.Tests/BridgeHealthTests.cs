@@ -12,5 +12,13 @@ public sealed class BridgeHealthTests
         using var client = factory.CreateClient();
         var body = await client.GetFromJsonAsync<Dictionary<string, string>>("/health");
         Assert.Equal("ok", body!["ok"]);
+        foreach (var (origin, allowed) in new[] { ("http://localhost:3000", true), ("https://pages.example", false) })
+        {
+            using var preflight = new HttpRequestMessage(HttpMethod.Options, "/api/analysis/ca");
+            preflight.Headers.Add("Origin", origin);
+            preflight.Headers.Add("Access-Control-Request-Method", "POST");
+            using var answer = await client.SendAsync(preflight);
+            Assert.Equal(allowed, answer.Headers.Contains("Access-Control-Allow-Origin"));
+        }
     }
 }

@@ -40,7 +40,8 @@ public sealed class EmbeddedBridgeHost : IAsyncDisposable
             o.ClientTimeoutInterval = TimeSpan.FromSeconds(8);
         });
         builder.Services.AddCors(o => o.AddDefaultPolicy(p =>
-            p.AllowAnyOrigin().AllowAnyHeader().AllowAnyMethod()));
+            p.SetIsOriginAllowed(origin => Uri.TryCreate(origin, UriKind.Absolute, out var originUri) && originUri.IsLoopback)
+                .AllowAnyHeader().AllowAnyMethod()));
         builder.Services.AddSingleton<ICollaborationService, InMemoryCollaborationService>();
 
         _app = builder.Build();
