@@ -143,15 +143,15 @@ namespace TextObserver.Wpf
                         : $"{p.Percent}% - {p.Index}/{p.Total} - {p.CurrentFile}";
                 });
                 var result = await System.Threading.Tasks.Task.Run(() => _treatmentService.TreatDirectory(dir, encoding, progress, System.Threading.CancellationToken.None));
-                if (result.FilesFailed > 0)
-                {
-                    DetailsTextBox.Text = string.Join(Environment.NewLine, result.Errors);
-                }
-                SummaryTextBlock.Text = fr
-                    ? $"Corpus traité : {result.FilesTreated} fichier(s), {result.FilesFailed} échec(s).\n"
-                    : $"Corpus treated: {result.FilesTreated} file(s), {result.FilesFailed} failure(s).\n";
                 // Rebuilds the grid and decides whether Treat is enabled again.
                 AnalyzeDirectory();
+                if (result.FilesFailed > 0)
+                {
+                    DetailsTextBox.Text = string.Join(Environment.NewLine, result.Errors) + Environment.NewLine + DetailsTextBox.Text;
+                }
+                SummaryTextBlock.Text = (fr
+                    ? $"Corpus traité : {result.FilesTreated} fichier(s), {result.FilesFailed} échec(s).\n"
+                    : $"Corpus treated: {result.FilesTreated} file(s), {result.FilesFailed} failure(s).\n") + SummaryTextBlock.Text;
             }
             catch (Exception ex)
             {
