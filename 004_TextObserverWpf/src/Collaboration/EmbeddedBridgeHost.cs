@@ -167,7 +167,9 @@ public sealed class EmbeddedBridgeHost : IAsyncDisposable
         // reused on every call.
         File.WriteAllLines(script, lines);
 
-        var psi = new ProcessStartInfo("cmd.exe", $"/c \"{script}\"")
+        var psi = new ProcessStartInfo("cmd.exe", elevated
+            ? $"/s /c \"{string.Join(" & ", lines)}\""
+            : $"/c \"{script}\"")
         {
             UseShellExecute = elevated,
             CreateNoWindow = !elevated,
@@ -176,8 +178,8 @@ public sealed class EmbeddedBridgeHost : IAsyncDisposable
         if (elevated) psi.Verb = "runas";
 
         using var p = Process.Start(psi);
-        // Waits at most 10 s; a UAC prompt still open after that leaves the script running, and
-        // the script file may already be deleted when it runs.
+        // Waits at most 10 s; a UAC prompt still open after that leaves the elevated commands
+        // running, which are passed inline and do not read the script file.
         p?.WaitForExit(10_000);
         try { File.Delete(script); } catch { }
     }
