@@ -321,6 +321,8 @@ public partial class ConcordanceTextWindow : Window
             // token's text plus that space. A needle spanning two tokens, such as "de la", never
             // matches.
             var text = pointer.GetTextInRun(LogicalDirection.Forward);
+            var runEnd = pointer.GetPositionAtOffset(text.Length);
+            var runHits = new List<TextRange>();
             var offset = 0;
             while (offset < text.Length)
             {
@@ -334,9 +336,7 @@ public partial class ConcordanceTextWindow : Window
                 var end = start?.GetPositionAtOffset(needle.Length);
                 if (start is not null && end is not null)
                 {
-                    var range = new TextRange(start, end);
-                    range.ApplyPropertyValue(TextElement.BackgroundProperty, SearchHitBrush);
-                    _searchHits.Add(range);
+                    runHits.Add(new TextRange(start, end));
                 }
 
                 // Scanning resumes after the whole match, so hits do not overlap: "aa" in "aaa"
@@ -344,7 +344,15 @@ public partial class ConcordanceTextWindow : Window
                 offset = index + needle.Length;
             }
 
-            pointer = pointer.GetNextContextPosition(LogicalDirection.Forward);
+            // Highlights are applied from the last hit back, so splitting the run never shifts the
+            // offsets of hits not yet highlighted.
+            for (var i = runHits.Count - 1; i >= 0; i--)
+            {
+                runHits[i].ApplyPropertyValue(TextElement.BackgroundProperty, SearchHitBrush);
+            }
+
+            _searchHits.AddRange(runHits);
+            pointer = (runEnd ?? pointer).GetNextContextPosition(LogicalDirection.Forward);
         }
     }
 
