@@ -425,7 +425,7 @@ public partial class CorpusTextWindow : Window
         var (start, _) = _hits[_currentHit];
 
         // Trouver le TextPointer + faire défiler
-        var ptr = GetTextPointerAtOffset(TextViewer.Document.ContentStart, start);
+        var ptr = GetTextPointerAtOffset(TextViewer.Document.ContentStart, RenderedOffset(start));
         if (ptr is null) return;
 
         // BringIntoView on the paragraph scrolls the hit into view. Setting the caret then moves
@@ -433,6 +433,22 @@ public partial class CorpusTextWindow : Window
         ptr.Paragraph?.BringIntoView();
         TextViewer.CaretPosition = ptr;
         TextViewer.ScrollToVerticalOffset(TextViewer.VerticalOffset);
+    }
+
+    // Converts an offset in _rawText to an offset in the rendered text, where the trailing '\r'
+    // characters of each line are not shown and each '\n' is rendered as CorpusNewline.
+    private int RenderedOffset(int rawOffset)
+    {
+        int skipped = 0;
+        for (int i = 0; i < rawOffset && i < _rawText.Length; i++)
+        {
+            if (_rawText[i] == '\n') skipped += 1 - LanguageService.CorpusNewline.Length;
+            if (_rawText[i] != '\r') continue;
+            int j = i;
+            while (j < _rawText.Length && _rawText[j] == '\r') j++;
+            if (j == _rawText.Length || _rawText[j] == '\n') skipped++;
+        }
+        return rawOffset - skipped;
     }
 
     private static TextPointer? GetTextPointerAtOffset(TextPointer start, int offset)
