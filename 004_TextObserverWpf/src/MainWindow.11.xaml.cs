@@ -377,7 +377,7 @@ public partial class MainWindow
         if (t.Length == 0) return string.Empty;
         // Invariant culture is tried first so "1.5" is a number everywhere; current culture then
         // catches forms like "1,5" under a comma-decimal locale.
-        if (double.TryParse(t, System.Globalization.NumberStyles.Any,
+        if (double.TryParse(t, System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out var v) ||
             double.TryParse(t, System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.CurrentCulture, out v))
