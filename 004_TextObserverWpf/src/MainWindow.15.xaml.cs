@@ -380,16 +380,20 @@ namespace TextObserver.Wpf
             };
         }
 
+        private Point _barPressPoint;
+
         private void BarCam_LeftDown(object sender, MouseButtonEventArgs e)
         {
             _barDraggingLeft = true;
             _barDragStart    = e.GetPosition(FactorialMap3D);
+            _barPressPoint   = _barDragStart;
             FactorialMap3D.CaptureMouse();
         }
         private void BarCam_RightDown(object sender, MouseButtonEventArgs e)
         {
             _barDraggingRight = true;
             _barDragStart     = e.GetPosition(FactorialMap3D);
+            _barPressPoint    = _barDragStart;
             FactorialMap3D.CaptureMouse();
         }
 
@@ -398,7 +402,7 @@ namespace TextObserver.Wpf
             var pos     = e.GetPosition(FactorialMap3D);
             // A release within 6 pixels of the press counts as a click rather than a drag, so it
             // picks a bar or opens the menu instead.
-            bool isClick = (pos - _barDragStart).Length < 6;
+            bool isClick = (pos - _barPressPoint).Length < 6;
             _barDraggingLeft = _barDraggingRight = false;
             FactorialMap3D.ReleaseMouseCapture();
 
