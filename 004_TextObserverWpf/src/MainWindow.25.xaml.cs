@@ -138,6 +138,7 @@ private async void RunButton_OnClick(object sender, RoutedEventArgs e)
         }
         catch (Exception ex)
         {
+            HideLoadingOverlay();
             ShowOperationalError(Strings.CaAnalysisFailedTitle, Strings.MainCaAnalysisFailed, ex);
             ShowOutputTab();
         }
