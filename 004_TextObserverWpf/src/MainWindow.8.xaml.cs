@@ -801,6 +801,10 @@ public partial class MainWindow : Window
                 IsFrenchUi() ? "Échec de l'AFC sur le corpus." : "CA on corpus failed.",
                 ex);
         }
+        finally
+        {
+            HideLoadingOverlay();
+        }
     }
 
     private async void RunConcordance_Click(object sender, RoutedEventArgs e)
