@@ -135,7 +135,7 @@ namespace TextObserver.Wpf
                 foreach (int idx in barRowIndices)
                 {
                     // Only the ranked bars count toward the extent, while every column does.
-                    if (result.RowCoordinates[idx].Length >= 2)
+                    if (result.RowCoordinates[idx].Length > Math.Max(safeX, safeY))
                     {
                         // Extent is measured on scaled coordinates, because bars are placed at 3.5
                         // times the raw position.
@@ -146,7 +146,7 @@ namespace TextObserver.Wpf
                 }
                 for (int i = 0; i < result.ColumnCoordinates.Length; i++)
                 {
-                    if (result.ColumnCoordinates[i].Length >= 2)
+                    if (result.ColumnCoordinates[i].Length > Math.Max(safeX, safeY))
                     {
                         double x = Math.Abs(result.ColumnCoordinates[i][safeX] * vizScale);
                         double z = Math.Abs(result.ColumnCoordinates[i][safeY] * vizScale);
@@ -284,6 +284,11 @@ namespace TextObserver.Wpf
                         // The drag filter applies after top-N selection, so a selection can show
                         // fewer than N bars.
                         if (draggedRowSet is not null && !draggedRowSet.Contains(documentName))
+                        {
+                            continue;
+                        }
+
+                        if (result.RowCoordinates[i].Length <= Math.Max(safeX, safeY))
                         {
                             continue;
                         }
@@ -427,9 +432,9 @@ namespace TextObserver.Wpf
 
                     for (int i = 0; i < result.ColumnCoordinates.Length; i++)
                     {
-                        // Needs at least two coordinates for the floor position; hidden columns
+                        // Needs the selected X and Y coordinates for the floor position; hidden columns
                         // are not filtered in bar mode.
-                        if (result.ColumnCoordinates[i].Length >= 2)
+                        if (result.ColumnCoordinates[i].Length > Math.Max(safeX, safeY))
                         {
                             string layerName = i < result.ColumnLabels.Length && !string.IsNullOrWhiteSpace(result.ColumnLabels[i])
                                 ? result.ColumnLabels[i]
