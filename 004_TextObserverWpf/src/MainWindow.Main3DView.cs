@@ -15,13 +15,14 @@ namespace TextObserver.Wpf {
             // Hit radius in device-independent pixels: only a point whose projection lies strictly
             // within 30 px of the mouse can be picked, and the nearest one wins.
             double bestDist = 30;
+            Transform3D cloudTransform = CurrentCloudTransform();
             foreach (RenderedPoint rp in _renderedPoints) {
                 // Rows hidden by the contribution slider are still in _renderedPoints, so they are
                 // skipped here to stop an invisible word from being picked.
                 if (rp.IsRow && IsHiddenByContribSlider(rp.Label)) {
                     continue;
                 }
-                System.Windows.Point p2d = Viewport3DHelper.Point3DtoPoint2D(FactorialMap3D.Viewport, rp.Pos);
+                System.Windows.Point p2d = Viewport3DHelper.Point3DtoPoint2D(FactorialMap3D.Viewport, cloudTransform.Transform(rp.Pos));
                 // A point that cannot be projected (for example behind the camera) comes back as
                 // NaN or infinite and would spoil the distance test.
                 if (double.IsNaN(p2d.X) || double.IsInfinity(p2d.X)) {
@@ -412,6 +413,19 @@ namespace TextObserver.Wpf {
             rhizoMenu.Click += (_, _) => BuildInterpolatedSequence_Click(this, new RoutedEventArgs());
             menu.Items.Add(rhizoMenu);
             return menu;
+        }
+        // Returns the transform currently set on the rendered cloud items (lights excluded).
+        private Transform3D CurrentCloudTransform() {
+            foreach (Visual3D child in FactorialMap3D.Children) {
+                if (child is ModelVisual3D modelVisual && modelVisual.Content is Light) {
+                    continue;
+                }
+                if (child is LightSetup) {
+                    continue;
+                }
+                return child.Transform ?? Transform3D.Identity;
+            }
+            return Transform3D.Identity;
         }
         // Nested submenu builder for a rotation axis (0=X, 1=Y, 2=Z).
         private System.Windows.Controls.MenuItem BuildAngleMenu(string label, int axis) {
