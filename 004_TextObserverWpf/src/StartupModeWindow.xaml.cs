@@ -11,6 +11,7 @@ public partial class StartupModeWindow : Window
     /// </summary>
     private readonly AuthOptions _options;
     private bool _isInitializing;
+    private bool _selectionApplied;
 
     public StartupModeWindow(AuthOptions options)
     {
@@ -32,6 +33,10 @@ public partial class StartupModeWindow : Window
         }
 
         _isInitializing = false;
+
+        // Click also fires on the radio that is already checked, where Checked does not.
+        OfflineRadio.Click += (s, e) => ApplySelection(AppMode.Offline);
+        OnlineRadio.Click += (s, e) => ApplySelection(AppMode.Online);
     }
 
     private void OfflineRadio_Checked(object sender, RoutedEventArgs e)
@@ -52,6 +57,8 @@ public partial class StartupModeWindow : Window
     /// </summary>
     private void ApplySelection(AppMode mode)
     {
+        if (_selectionApplied) return;
+        _selectionApplied = true;
         _options.Mode = mode;
         // AuthEnabled is kept in step with the mode, true only for Online.
         _options.AuthEnabled = mode == AppMode.Online;
