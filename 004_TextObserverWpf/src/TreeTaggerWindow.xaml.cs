@@ -197,11 +197,11 @@ public partial class TreeTaggerWindow : Window
             // must stay identical or the placeholder would be passed on as an attribute name.
             VariableCombo.Items.Add("(none)");
             foreach (var variable in variables) { VariableCombo.Items.Add(variable); }
-            // The comparison ignores case, but the stored item is the string as it was captured,
-            // so a choice typed as "Speaker" stays selected even if the detected attribute is
-            // "speaker".
-            VariableCombo.SelectedItem = current is not null && variables.Contains(current, StringComparer.OrdinalIgnoreCase)
-                ? current : "(none)";
+            // The comparison ignores case, and the detected spelling is the item selected,
+            // so a choice typed as "Speaker" stays selected as "speaker" if that is the
+            // detected attribute.
+            VariableCombo.SelectedItem = (current is null ? null : variables.FirstOrDefault(v => string.Equals(v, current, StringComparison.OrdinalIgnoreCase)))
+                ?? "(none)";
 
             var alreadyTagged = previews.Count(p => p.AlreadyTagged);
             // Already-tagged files add nothing to the count of prototypes to produce, so with
