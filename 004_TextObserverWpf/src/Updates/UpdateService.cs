@@ -152,15 +152,16 @@ namespace TextObserver.Wpf.Updates
             {
                 // This try also wraps an automatic download, so the gate stays held until that
                 // download finishes or fails.
+                var previous = State;
                 Raise(UpdateState.Checking);
                 var (result, manifest) = await FetchManifestAsync(ct);
 
                 if (result == FetchResult.Unreachable)
                 {
                     _consecutiveFailures++;
-                    // Re-raising the current state keeps an Available or Ready update on screen
+                    // Re-raising the state from before the check keeps an Available or Ready update on screen
                     // through a failed check.
-                    Raise(Available is null ? UpdateState.Idle : State);   // keep showing a known update
+                    Raise(Available is null ? UpdateState.Idle : previous);   // keep showing a known update
                     return CheckOutcome.Unreachable;
                 }
 
