@@ -232,7 +232,7 @@ internal sealed class UpdateWindow : Window
 				// Shutdown happens only when the launch reports success. Otherwise the app keeps
 				// running and the window stays open.
 				if (UpdateInstaller.Launch(installer, manifest)) Application.Current.Shutdown();
-				else { _state.Text = L.UpdateInstallFailed; Render(); }
+				else { Render(); _state.Text = L.UpdateInstallFailed; }
 				break;
 			default:
 				Close();
