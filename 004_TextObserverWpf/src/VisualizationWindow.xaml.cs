@@ -479,8 +479,10 @@ public partial class VisualizationWindow : Window
         StopAnimation();
         PlayPauseButton.Content = Properties.Resources.AnimPlay;
         // Adding Count before the modulo keeps the index non-negative, so with 3 datasets and
-        // _fromDataset 0 this targets (0 - 1 + 3) % 3 = 2.
-        BeginTransition((_fromDataset - 1 + _datasets.Count) % _datasets.Count);
+        // _toDataset 0 this targets (0 - 1 + 3) % 3 = 2.
+        BeginTransition((_toDataset - 1 + _datasets.Count) % _datasets.Count);
+        StartAnimation();
+        _animating = false;
     }
 
     private void NextDataset_Click(object sender, RoutedEventArgs e)
@@ -489,6 +491,7 @@ public partial class VisualizationWindow : Window
         PlayPauseButton.Content = Properties.Resources.AnimPlay;
         AdvanceToNext();
         StartAnimation();
+        _animating = false;
     }
 
     /// <summary>
@@ -552,6 +555,8 @@ public partial class VisualizationWindow : Window
             AdvanceToNext();
             StartAnimation();
         }
+        else if (_lerpT >= 1.0)
+            _animTimer?.Stop();
     }
 
     private void RenderInterpolated3D()
