@@ -812,8 +812,12 @@ public partial class VisualizationWindow : Window
 
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
-        using FileStream fs = File.Create(dialog.FileName);
-        encoder.Save(fs);
+        try
+        {
+            using FileStream fs = File.Create(dialog.FileName);
+            encoder.Save(fs);
+        }
+        catch (Exception ex) { System.Windows.MessageBox.Show(ex.Message, Properties.Resources.MSG_Title_Error, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error); }
     }
 
     /// <summary>One term in the Info panel's frequency breakdown for the selected word.</summary>

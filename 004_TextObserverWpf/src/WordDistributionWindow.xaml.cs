@@ -446,15 +446,23 @@ public partial class WordDistributionWindow : Window
         };
         if (dlg.ShowDialog(this) != true) return;
 
-        using var stream = File.Create(dlg.FileName);
-        // The width depends on the model, while the height is always 900 pixels.
-        var exporter = new PngExporter
+        try
         {
-            Width = PlotExportSize.WidthFor(DistPlot.Model),
-            Height = 900
-        };
-        exporter.Export(DistPlot.Model, stream);
-        FooterLabel.Text = MainWindow.IsFrenchUiStatic() ? "Graphique exporté : " + dlg.FileName : "Chart exported: " + dlg.FileName;
+            using var stream = File.Create(dlg.FileName);
+            // The width depends on the model, while the height is always 900 pixels.
+            var exporter = new PngExporter
+            {
+                Width = PlotExportSize.WidthFor(DistPlot.Model),
+                Height = 900
+            };
+            exporter.Export(DistPlot.Model, stream);
+            FooterLabel.Text = MainWindow.IsFrenchUiStatic() ? "Graphique exporté : " + dlg.FileName : "Chart exported: " + dlg.FileName;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, MainWindow.IsFrenchUiStatic() ? "Erreur" : "Error",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 
     private void ExportCsv_Click(object sender, RoutedEventArgs e)
@@ -514,7 +522,15 @@ public partial class WordDistributionWindow : Window
 
         // The UTF-8 byte order mark is written so spreadsheet programs detect the encoding of
         // accented words.
-        File.WriteAllText(dlg.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
-        FooterLabel.Text = MainWindow.IsFrenchUiStatic() ? "Exporté : " + dlg.FileName : "Exported: " + dlg.FileName;
+        try
+        {
+            File.WriteAllText(dlg.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
+            FooterLabel.Text = MainWindow.IsFrenchUiStatic() ? "Exporté : " + dlg.FileName : "Exported: " + dlg.FileName;
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, ex.Message, fr ? "Erreur" : "Error",
+                MessageBoxButton.OK, MessageBoxImage.Error);
+        }
     }
 }
