@@ -10,7 +10,7 @@ using TextObserver.Core;
 
 namespace TextObserver.Wpf;
 
-/// <summary>Handlers MainWindow.18 wires whose bodies exist under other names, and the index-only build.</summary>
+/// <summary>Handlers MainWindow.Controls wires whose bodies exist under other names, and the index-only build.</summary>
 public partial class MainWindow
 {
     private void RunCooccurrence_Click(object sender, RoutedEventArgs e) => CoocGo_Click(sender, e);

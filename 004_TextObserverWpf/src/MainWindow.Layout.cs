@@ -8,7 +8,7 @@ using System.Windows.Shapes;
 namespace TextObserver.Wpf;
 
 /// <summary>
-/// The window's visual tree, built in code from the control fields of MainWindow.18 (which wires
+/// The window's visual tree, built in code from the control fields of MainWindow.Controls (which wires
 /// their events once the tree is initialized): a menu bar, the corpus / analysis tabs on the left,
 /// the plot toolbar and the 3D viewport on the right, and a status bar.
 /// </summary>
@@ -130,7 +130,7 @@ public partial class MainWindow
         return bar;
     }
 
-    // The one-click run (index, CA, map) and the table analysis, for which MainWindow.18 names no button.
+    // The one-click run (index, CA, map) and the table analysis, for which MainWindow.Controls names no button.
     internal Button RunButton = new();
     internal Button RunAnalysisButton = new();
 

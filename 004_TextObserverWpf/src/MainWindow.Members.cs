@@ -149,7 +149,7 @@ public partial class MainWindow
     private const double AnimHoldFraction = 0.5;
     private const double SpecificFormMinScale = 0.75;
 
-    // Elements the code-behind uses beside those of MainWindow.18.
+    // Elements the code-behind uses beside those of MainWindow.Controls.
     internal TextBox OutputPathTextBox = new();
     internal ComboBox PartitionAttributeComboBox = new();
     internal Button ExportConcordanceCsvButton = new();
