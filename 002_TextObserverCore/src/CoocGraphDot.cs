@@ -71,13 +71,13 @@ public static class CoocGraphDot
                 double edgeLength = GetAutoEdgeLength(edge, levelEdges);
 
                 // Conditionally compute the label based on the user preference
-                string tooltip = showCoFrequencyLabels ? $"CF: {edge.CoFrequency}" : string.Empty;
+                string edgeLabel = showCoFrequencyLabels ? $"CF: {edge.CoFrequency}" : string.Empty;
 
                 // A word reached by several edges is written once per edge; Graphviz keeps the
                 // last attributes it sees for that node.
-                sb.AppendLine($"\"{E(edge.To)}\" [fontsize={F(fontSize)}, fontcolor=\"{F(greyValue)}\"];");
+                sb.AppendLine($"\"{E(edge.To)}\" [fontsize={F(fontSize)}, fontcolor=\"{Grey(greyValue)}\"];");
 
-                sb.AppendLine($"\"{E(edge.From)}\" -> \"{E(edge.To)}\" [label=\"{tooltip}\", color=\"{nodeFillColour}\", len={F(edgeLength)}, penwidth={F(penWidth)}];");
+                sb.AppendLine($"\"{E(edge.From)}\" -> \"{E(edge.To)}\" [label=\"{edgeLabel}\", color=\"{nodeFillColour}\", len={F(edgeLength)}, penwidth={F(penWidth)}];");
             }
         }
 
@@ -111,14 +111,14 @@ public static class CoocGraphDot
 
     private static FontNormalizationRange GetAutoFontNormalizationRange(IReadOnlyList<RecursiveCooccurrenceService.CoocEdge> edges)
     {
-        int minCf = edges.Max(e => e.CoFrequency);
-        int maxCf = edges.Min(e => e.CoFrequency);
+        int maxCf = edges.Max(e => e.CoFrequency);
+        int minCf = edges.Min(e => e.CoFrequency);
 
-        if (minCf == maxCf)
-            return new FontNormalizationRange(maxCf, minCf < 12 ? 15.0 : 0.0);
+        if (maxCf == minCf)
+            return new FontNormalizationRange(minCf, maxCf < 12 ? 15.0 : 0.0);
 
-        double scale = (MaxWordSize - MinWordSize) / (double)(minCf - maxCf);
-        return new FontNormalizationRange(maxCf, scale);
+        double scale = (MaxWordSize - MinWordSize) / (double)(maxCf - minCf);
+        return new FontNormalizationRange(minCf, scale);
     }
 
     private static ColourNormalizationRange GetAutoGreyNormalizationRange(IReadOnlyList<RecursiveCooccurrenceService.CoocEdge> edges, bool useScore)
@@ -170,10 +170,10 @@ public static class CoocGraphDot
         double maxScore = scores.Max();
         double minScore = scores.Min();
         if (maxScore <= minScore)
-            return Math.Clamp(Math.Round(maxScore), 1.0, 4.0);
+            return Math.Clamp(Math.Round(maxScore), 1.0, MaxPenWidth);
 
         double normalized = (edge.Score - minScore) / (maxScore - minScore);
-        return Math.Clamp(1.0 + (normalized * 3.0), 1.0, 4.0);
+        return Math.Clamp(1.0 + (normalized * 3.0), 1.0, MaxPenWidth);
     }
 
     private static List<RecursiveCooccurrenceService.CoocEdge> GetAutoEdges(RecursiveCooccurrenceService.CoocGraph graph, bool useScore)
@@ -206,7 +206,7 @@ public static class CoocGraphDot
         return autoEdges;
     }
 
-    private static string F(int v)
+    private static string Grey(int v)
     {
         return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"#{v:X2}{v:X2}{v:X2}");
     }

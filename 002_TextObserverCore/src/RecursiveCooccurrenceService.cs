@@ -9,7 +9,7 @@ public sealed class RecursiveCooccurrenceService
     public const int MaxDepth = 3;
 
     private readonly IConcordanceService _concordance;
-    private readonly ICooccurrenceService? _reteSequences;
+    private readonly ICooccurrenceService? _cooccurrence;
 
     /// <summary>Forme normalisée : minuscules + clitiques élidés retirés ("d'eau" → "eau", "l'Italie" → "italie").</summary>
     public static string Normalise(string token)
@@ -58,7 +58,7 @@ public sealed class RecursiveCooccurrenceService
     public RecursiveCooccurrenceService(IConcordanceService concordanceService, ICooccurrenceService? cooccurrenceService = null)
     {
         _concordance = concordanceService;
-        _reteSequences = cooccurrenceService;
+        _cooccurrence = cooccurrenceService;
     }
 
     public async Task<CoocGraph> BuildAsync(Request request, CancellationToken cancellationToken = default)
@@ -117,7 +117,7 @@ public sealed class RecursiveCooccurrenceService
     /// </summary>
     public async Task<IReadOnlyList<CooccurrenceLine>> LinesAsync(Request request, IReadOnlyList<CooccurrenceLine>? level1 = null, CancellationToken cancellationToken = default)
     {
-        if (_reteSequences is null)
+        if (_cooccurrence is null)
         {
             throw new InvalidOperationException("Le service de cooccurrences est requis pour le calcul récursif.");
         }
@@ -192,7 +192,7 @@ public sealed class RecursiveCooccurrenceService
     {
         // The score threshold is negative infinity so lines are returned whatever their score;
         // LinesAsync filters on the score itself when choosing the next poles.
-        var coocResult = await _reteSequences!.ComputeAsync(new CooccurrenceRequest(
+        var coocResult = await _cooccurrence!.ComputeAsync(new CooccurrenceRequest(
             request.InputPath,
             pole,
             request.LeftWindow,
@@ -241,11 +241,11 @@ public sealed class RecursiveCooccurrenceService
 
     private async Task<List<(string Token, int Count, double Score)>> ComputeForPoleAsync(string pole, Request request, CancellationToken cancellationToken)
     {
-        if (_reteSequences is not null)
+        if (_cooccurrence is not null)
         {
             // Same request as FetchLinesAsync except the score threshold is 0, so this path keeps
             // only lines scoring at least 0.
-            var coocResult = await _reteSequences.ComputeAsync(new CooccurrenceRequest(
+            var coocResult = await _cooccurrence.ComputeAsync(new CooccurrenceRequest(
                 request.InputPath,
                 pole,
                 request.LeftWindow,

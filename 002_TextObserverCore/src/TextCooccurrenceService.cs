@@ -12,18 +12,18 @@ namespace TextObserver.Core;
 /// </summary>
 public sealed class TextCooccurrenceService : ICooccurrenceService
 {
-    private readonly IConcordanceService bdd;
+    private readonly IConcordanceService _concordance;
 
     public TextCooccurrenceService(IConcordanceService concordanceService, IAnalysisService analysisService)
     {
-        bdd = concordanceService;
+        _concordance = concordanceService;
     }
 
     public async Task<CooccurrenceResult> ComputeAsync(CooccurrenceRequest request, CancellationToken cancellationToken = default)
     {
         // Pull more KWIC lines than max results so per-line containment cap does not hide rare types.
         var linesCap = Math.Clamp(Math.Max(2000, request.MaxResults * 200), 2000, 50_000);
-        var conc = await bdd.BuildAsync(new ConcordanceRequest(
+        var conc = await _concordance.BuildAsync(new ConcordanceRequest(
             request.InputPath,
             request.Query,
             request.LeftWindow,
