@@ -39,12 +39,11 @@ public static class CloudAlignment
     {
         // The with expression copies the other members by reference, so label arrays stay shared
         // with the original.
-        AnalysisResult copy = r with
+        return r with
         {
             RowCoordinates = r.RowCoordinates.Select(c => (double[])c.Clone()).ToArray(),
             ColumnCoordinates = r.ColumnCoordinates.Select(c => (double[])c.Clone()).ToArray(),
         };
-        return copy;
     }
 
     /// <summary>
@@ -86,63 +85,63 @@ public static class CloudAlignment
         }
 
         // True when at least half of the pairs that are non-zero on zIdx have opposite signs.
-        bool dataIs3d = Informative(pairs, zIdx);
+        bool flipZ = IsReversed(pairs, zIdx);
 
-        bool bestFlipZ = false;
-        double bestCross = -1;
-        double bestCy = 0, bestCx = 0;
+        bool bestFlipX = false;
+        double bestLength = -1;
+        double bestCross = 0, bestDot = 0;
 
         // Two candidates: the other cloud as is, and with its x negated.
-        foreach (bool flipZ in new[] { false, true })
+        foreach (bool flipX in new[] { false, true })
         {
-            double cy = 0, cx = 0;
+            double cross = 0, dot = 0;
 
             foreach ((var rv, var ov) in pairs)
             {
                 double rx = At(rv, xIdx), ry = At(rv, yIdx);
                 // Only x is negated for the second candidate; y and z are left alone.
-                double ox = At(ov, xIdx) * (flipZ ? -1 : 1), oy = At(ov, yIdx);
+                double ox = At(ov, xIdx) * (flipX ? -1 : 1), oy = At(ov, yIdx);
 
                 // Cross and dot sums of the other cloud against the reference in the xy plane
-                cy += ox * ry - oy * rx;
+                cross += ox * ry - oy * rx;
                 // atan2 of these sums gives the rotation that best turns other onto reference.
-                // Example: reference (0,1), other (1,0): cy = 1, cx = 0, angle 90°, and
+                // Example: reference (0,1), other (1,0): cross = 1, dot = 0, angle 90°, and
                 // R(90°)(1,0) = (0,1).
-                cx += ox * rx + oy * ry;
+                dot += ox * rx + oy * ry;
             }
 
-            double len = Math.Sqrt(cy * cy + cx * cx);
+            double len = Math.Sqrt(cross * cross + dot * dot);
             // The candidate must be longer by more than 1e-12, so a tie keeps the unnegated
             // candidate.
-            if (len > bestCross + 1e-12)
+            if (len > bestLength + 1e-12)
             {
-                bestFlipZ = flipZ;
-                bestCross = len;
-                bestCy = cy;
-                bestCx = cx;
+                bestFlipX = flipX;
+                bestLength = len;
+                bestCross = cross;
+                bestDot = dot;
             }
         }
 
         // With no usable signal, for example all points at the origin, the angle is 0.
-        double angle = bestCross > 0 ? Math.Atan2(bestCy, bestCx) * 180.0 / Math.PI : 0.0;
+        double angle = bestLength > 0 ? Math.Atan2(bestCross, bestDot) * 180.0 / Math.PI : 0.0;
 
         // A half-turn equals negating both x and y: keep the angle within ±90°
         // and carry the remaining half-turn as flips.
-        bool flipZForced = false;
+        bool flipY = false;
         // Example: 150° becomes -30°. The dropped half-turn is carried by toggling the x negation
         // and setting the second flag.
         if (Math.Abs(angle) > 90.0)
         {
             angle += angle > 0 ? -180.0 : 180.0;
-            if (bestFlipZ)
+            if (bestFlipX)
             {
-                bestFlipZ = false;
-                flipZForced = true;
+                bestFlipX = false;
+                flipY = true;
             }
             else
             {
-                bestFlipZ = true;
-                flipZForced = true;
+                bestFlipX = true;
+                flipY = true;
             }
         }
 
@@ -155,7 +154,7 @@ public static class CloudAlignment
 
         // The fields are filled in this order: the chosen x negation, the half-turn flag, then the
         // z vote.
-        return new Adjustment(bestFlipZ, flipZForced, dataIs3d, angle, pairs.Count);
+        return new Adjustment(bestFlipX, flipY, flipZ, angle, pairs.Count);
     }
 
     /// <summary>
@@ -194,12 +193,11 @@ public static class CloudAlignment
             return o;
         }
 
-        var copied = other with
+        return other with
         {
             RowCoordinates = other.RowCoordinates.Select(Transform).ToArray(),
             ColumnCoordinates = other.ColumnCoordinates.Select(Transform).ToArray(),
         };
-        return copied;
     }
 
     /// <summary>
@@ -216,12 +214,11 @@ public static class CloudAlignment
             return o;
         }
 
-        var copy = r with
+        return r with
         {
             RowCoordinates = r.RowCoordinates.Select(Flip).ToArray(),
             ColumnCoordinates = r.ColumnCoordinates.Select(Flip).ToArray(),
         };
-        return copy;
     }
 
     /// <summary>
@@ -249,18 +246,18 @@ public static class CloudAlignment
     {
         // This map is built from other's labels and coordinates. On a duplicate label the first
         // one wins, empty labels are skipped, and arrays of unequal length are cut to the shorter.
-        var referenceByLabel = new Dictionary<string, double[]>(StringComparer.Ordinal);
+        var otherByLabel = new Dictionary<string, double[]>(StringComparer.Ordinal);
         for (int i = 0; i < otherLabels.Length && i < otherCoords.Length; i++)
         {
             if (!string.IsNullOrEmpty(otherLabels[i]))
             {
-                referenceByLabel.TryAdd(otherLabels[i], otherCoords[i]);
+                otherByLabel.TryAdd(otherLabels[i], otherCoords[i]);
             }
         }
 
         for (int i = 0; i < referenceLabels.Length && i < referenceCoords.Length; i++)
         {
-            if (!string.IsNullOrEmpty(referenceLabels[i]) && referenceByLabel.TryGetValue(referenceLabels[i], out var o))
+            if (!string.IsNullOrEmpty(referenceLabels[i]) && otherByLabel.TryGetValue(referenceLabels[i], out var o))
             {
                 into.Add((referenceCoords[i], o));
             }
@@ -271,7 +268,7 @@ public static class CloudAlignment
     /// Whether a dimension is reversed between the analyses: among the paired points that are
     /// non-zero in both, at least half lie on opposite sides of zero.
     /// </summary>
-    private static bool Informative(List<(double[] A, double[] B)> pairs, int axis)
+    private static bool IsReversed(List<(double[] A, double[] B)> pairs, int axis)
     {
         int scored = 0;
         int opposed = 0;
@@ -296,7 +293,7 @@ public static class CloudAlignment
     }
 
     /// <summary>
-    /// An axis missing from a point reads as 0 and so is skipped by Informative.
+    /// An axis missing from a point reads as 0 and so is skipped by IsReversed.
     /// </summary>
     private static double At(double[] coords, int axis) => axis < coords.Length ? coords[axis] : 0.0;
 
