@@ -18,13 +18,13 @@ public sealed class CorpusCleaner
     private readonly List<int> detectedQuotation_ = new();
     private readonly List<int> detectedSimpleQuote_ = new();
     private readonly List<int> detectedLessThanSymbol_ = new();
-    private readonly List<int> detectedRegisteredSigle_ = new();
+    private readonly List<int> detectedCopyrightSign_ = new();
     private readonly List<int> detectedAtSymbol_ = new();
     private readonly List<int> detectedAmpersand_ = new();
-    private readonly List<int> detectedZipMark_ = new();
-    private readonly List<int> detectedNbmes_ = new();
-    private readonly List<int> detectedMch_ = new();
-    private readonly List<int> detectedPid_ = new();
+    private readonly List<int> detectedDoubleApostrophes_ = new();
+    private readonly List<int> detectedPoints_ = new();
+    private readonly List<int> detectedTrademark_ = new();
+    private readonly List<int> detectedParagraphSign_ = new();
     private readonly List<int> detectedThreePoints_ = new();
 
     /// <summary>Encodage du corpus (UTF-8 par défaut).</summary>
@@ -214,15 +214,15 @@ public sealed class CorpusCleaner
     {
         detectedTab_.Clear();
         detectedQuotation_.Clear();
-        detectedRegisteredSigle_.Clear();
+        detectedCopyrightSign_.Clear();
         detectedLessThanSymbol_.Clear();
-        detectedMch_.Clear();
+        detectedTrademark_.Clear();
         detectedAtSymbol_.Clear();
         detectedAmpersand_.Clear();
         detectedSimpleQuote_.Clear();
-        detectedZipMark_.Clear();
-        detectedNbmes_.Clear();
-        detectedPid_.Clear();
+        detectedDoubleApostrophes_.Clear();
+        detectedPoints_.Clear();
+        detectedParagraphSign_.Clear();
         detectedThreePoints_.Clear();
     }
 
@@ -242,15 +242,15 @@ public sealed class CorpusCleaner
             {
                 CorpusCleanerService.Rules.Tabs => detectedTab_,
                 CorpusCleanerService.Rules.TripleQuotes => detectedQuotation_,
-                "copyright" => detectedRegisteredSigle_,
+                "copyright" => detectedCopyrightSign_,
                 CorpusCleanerService.Rules.LessThan => detectedLessThanSymbol_,
-                CorpusCleanerService.Rules.Trademark => detectedMch_,
+                CorpusCleanerService.Rules.Trademark => detectedTrademark_,
                 CorpusCleanerService.Rules.AtSymbol => detectedAtSymbol_,
                 "ampersand" => detectedAmpersand_,
                 CorpusCleanerService.Rules.ApostrophesRule => detectedSimpleQuote_,
-                CorpusCleanerService.Rules.DoubleQuotesRule => detectedZipMark_,
-                CorpusCleanerService.Rules.Points => detectedNbmes_,
-                "paragraph" => detectedPid_,
+                CorpusCleanerService.Rules.DoubleQuotesRule => detectedDoubleApostrophes_,
+                CorpusCleanerService.Rules.Points => detectedPoints_,
+                "paragraph" => detectedParagraphSign_,
                 CorpusCleanerService.Rules.Ellipsis => detectedThreePoints_,
                 _ => null,
             };
@@ -310,14 +310,14 @@ public sealed class CorpusCleaner
     /// </summary>
     public List<int> GetTabList() => detectedTab_;
     public List<int> GetQuotationList() => detectedQuotation_;
-    public List<int> GetCopyrightSignList() => detectedRegisteredSigle_;
+    public List<int> GetCopyrightSignList() => detectedCopyrightSign_;
     public List<int> GetLessThanSignList() => detectedLessThanSymbol_;
-    public List<int> GetRegitredTradeMarkList() => detectedMch_;
+    public List<int> GetRegitredTradeMarkList() => detectedTrademark_;
     public List<int> GetAtSymbolList() => detectedAtSymbol_;
     public List<int> GetAmpersandList() => detectedAmpersand_;
     public List<int> GetApostrophesList() => detectedSimpleQuote_;
-    public List<int> GetApostrophesDoublesList() => detectedZipMark_;
-    public List<int> GetSmallBigPointsList() => detectedNbmes_;
-    public List<int> GetParagraphSignList() => detectedPid_;
+    public List<int> GetApostrophesDoublesList() => detectedDoubleApostrophes_;
+    public List<int> GetSmallBigPointsList() => detectedPoints_;
+    public List<int> GetParagraphSignList() => detectedParagraphSign_;
     public List<int> GetThreePointsList() => detectedThreePoints_;
 }

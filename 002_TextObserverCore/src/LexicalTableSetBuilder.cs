@@ -186,7 +186,7 @@ public static class LexicalTableSetBuilder
             }
 
             string source = CorpusImportService.Clean(string.Join(" ",
-                ((IEnumerable<XNode>)record.DescendantNodes()).OfType<XText>().Select(t => t.Value)));
+                record.DescendantNodes().OfType<XText>().Select(t => t.Value)));
 
             foreach (Match match in CorpusImportService.SentenceMarkup.Matches(source))
             {

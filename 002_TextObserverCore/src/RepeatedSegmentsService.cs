@@ -119,7 +119,6 @@ namespace TextObserver.Core
 
             // Index arrays: plain array element accesses in the inner loop
             // rather than record field reads or chained dictionary indexers.
-            var wordsArr = words;
             int[] wordSegmentId = wordSegmentIds.ToArray();
             int[] nextSegment = nextSegmentId.ToArray();
 
@@ -133,11 +132,11 @@ namespace TextObserver.Core
             var results = new List<RepeatedSegment>();
 
             // Seed with all 1-grams (for building).
-            for (int i = 0; i < wordsArr.Count; i++)
+            for (int i = 0; i < words.Count; i++)
             {
-                if (!levelCandidates.TryGetValue(wordsArr[i], out var seeds))
+                if (!levelCandidates.TryGetValue(words[i], out var seeds))
                 {
-                    levelCandidates[wordsArr[i]] = seeds = new List<int>();
+                    levelCandidates[words[i]] = seeds = new List<int>();
                 }
                 seeds.Add(i);
             }
@@ -164,7 +163,7 @@ namespace TextObserver.Core
                         if (lastIndex >= nextSegment[start]) continue;
                         // Keys are joined with single spaces. Two candidates match only if every
                         // word matches verbatim, after the optional lower-casing.
-                        string candidate = seed + " " + wordsArr[lastIndex];
+                        string candidate = seed + " " + words[lastIndex];
                         if (!nextLevel.TryGetValue(candidate, out var starts))
                         {
                             nextLevel[candidate] = starts = new List<int>();
@@ -211,7 +210,7 @@ namespace TextObserver.Core
                             length,
                             starts.Count,
                             BuildSegmentFrequencies(starts, wordSegmentId, segmentCount),
-                            IsMaximal(starts, wordsArr, wordSegmentId,
+                            IsMaximal(starts, words, wordSegmentId,
                                       nextSegment, length)));
                     }
                 }

@@ -71,12 +71,12 @@ public sealed class VocabularyTable
                 // When the dialect keeps the label column, the first header cell names the
                 // property and the data columns start at the second cell. Otherwise every cell is
                 // a data column and a default property name is used.
-                var omitLabel = !dialect.HeaderOmitsLabelColumn;
-                table.PropertiesName = omitLabel ? headerFields[0] : FileLabels.DefaultPropertyHeader;
+                var hasLabelColumn = !dialect.HeaderOmitsLabelColumn;
+                table.PropertiesName = hasLabelColumn ? headerFields[0] : FileLabels.DefaultPropertyHeader;
                 signaturesCaseSensitive = TaggedProperty.Parse(table.PropertiesName).Contains(TaggedProperty.Flags);
 
                 IEnumerable<string> columnHeaders =
-                    omitLabel ? headerFields.Skip(1) : headerFields;
+                    hasLabelColumn ? headerFields.Skip(1) : headerFields;
                 foreach (var column in columnHeaders)
                     table.ColumnNames.Add(string.IsNullOrWhiteSpace(column)
                         ? FileLabels.DefaultColumnName

@@ -71,7 +71,7 @@ public partial class MainWindow : Window
                 // Only the part-of-speech and lemma attributes need tagged text; any other
                 // required attribute is left to the pattern itself.
                 List<string> tagAttrs = pattern.RequiredAttributes.Where(
-                    a => a == CorpusPattern.PostAttribute || a == CorpusPattern.LemmaAttribute).ToList();
+                    a => a == CorpusPattern.PosAttribute || a == CorpusPattern.LemmaAttribute).ToList();
                 // The exception thrown here reaches the CorpusPatternException handler below, so
                 // an untagged text gives the same warning box as a parse error.
                 if (tagAttrs.Count > 0 && !tokens.IsTagged)

@@ -11,7 +11,7 @@ public abstract class Importer
 {
     protected string encoding;
 
-    protected List<double> singularValues = [];
+    protected List<double> eigenvalues = [];
     protected List<double> variancePercents = [];
     protected List<double> accumulatedVariancePercents = [];
     protected List<double> minColsContributions = [];

@@ -43,7 +43,7 @@ public class TXMFCAImporter : Importer
 
         // Per-axis lists are cleared here and the per-label maps are recreated, so results from a
         // previous load never mix with the new ones.
-        singularValues?.Clear();
+        eigenvalues?.Clear();
         variancePercents?.Clear();
         accumulatedVariancePercents?.Clear();
 
@@ -70,7 +70,7 @@ public class TXMFCAImporter : Importer
         for (int k = 0; k < svalues.Length; k++)
         {
             double eig = svalues[k] * svalues[k];
-            singularValues.Add(eig);
+            eigenvalues.Add(eig);
 
             double varPct = sumSq > 0 ? (eig * 100.0) / sumSq : 0;
             variancePercents.Add(varPct);
@@ -86,20 +86,20 @@ public class TXMFCAImporter : Importer
         for (int i = 0; i < colLabels.Length && i < colCoordinates.Length; i++)
         {
             var builder = new StringBuilder();
-            var currentCollisions = new List<double>(capacity: colCoordinates[i].Length);
+            var currentContrib = new List<double>(capacity: colCoordinates[i].Length);
             for (int j = 0; j < colCoordinates[i].Length; j++)
             {
                 builder.Append('\t').Append(colCoordinates[i][j]);
 
                 // The 1e-12 floor keeps a zero or missing eigenvalue from causing a division by
                 // zero.
-                double lambda = singularValues.Count > j ? Math.Max(1e-12, singularValues[j]) : 1e-12;
+                double lambda = eigenvalues.Count > j ? Math.Max(1e-12, eigenvalues[j]) : 1e-12;
                 double pm = i < colMass.Length ? colMass[i] : 0.0;
                 // Contribution = mass × 100 × coordinate² / eigenvalue; mass 0.1, coordinate 0.5
                 // and eigenvalue 0.25 give 10.
                 double contrib = pm * 100.0 * (colCoordinates[i][j] * colCoordinates[i][j]) / lambda;
 
-                currentCollisions.Add(contrib);
+                currentContrib.Add(contrib);
 
                 // The lists grow one axis at a time, so the first value seen for an axis starts
                 // both its minimum and its maximum.
@@ -123,7 +123,7 @@ public class TXMFCAImporter : Importer
             }
             if (i < colLabels.Length)
             {
-                colsAxisContributions[colLabels[i]] = currentCollisions;
+                colsAxisContributions[colLabels[i]] = currentContrib;
                 colsCoordinates[colLabels[i]] = builder.ToString();
                 if (i < colMass.Length)
                 {
@@ -145,7 +145,7 @@ public class TXMFCAImporter : Importer
             {
                 builder.Append('\t').Append(rowCoordinates[i][j]);
 
-                double lambda = singularValues.Count > j ? Math.Max(1e-12, singularValues[j]) : 1e-12;
+                double lambda = eigenvalues.Count > j ? Math.Max(1e-12, eigenvalues[j]) : 1e-12;
                 double pf = i < rowMass.Length ? rowMass[i] : 0.0;
                 double contrib = pf * 100.0 * (rowCoordinates[i][j] * rowCoordinates[i][j]) / lambda;
 

@@ -3,7 +3,7 @@ namespace TextObserver.Core.Patterns;
 public sealed partial class CorpusPattern
 {
     /// <summary>Canonical names of the tag attributes a pattern can test (aliases: tag/c, l/lem).</summary>
-    public const string PostAttribute = "pos", LemmaAttribute = "lemma";
+    public const string PosAttribute = "pos", LemmaAttribute = "lemma";
 
     /// <summary>
     /// Alternatives are tried in order and the first one that matches wins, so their order sets

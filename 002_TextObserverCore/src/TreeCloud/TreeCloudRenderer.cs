@@ -7,7 +7,7 @@ namespace TextObserver.Core.TreeCloud;
 
 internal static class TreeCloudRenderer
 {
-    public static void RenderJpeg(string svgPath, string jpegPath, int scalePercent)
+    public static void RenderJpeg(string svgPath, string jpegPath, int quality)
     {
         if (string.IsNullOrWhiteSpace(svgPath))
         {
@@ -20,7 +20,7 @@ internal static class TreeCloudRenderer
         }
 
         // Used as JPEG quality, so values outside 1..100 are pulled back into that range.
-        var realScale = Math.Clamp(scalePercent, 1, 100);
+        var clampedQuality = Math.Clamp(quality, 1, 100);
 
         using var stream = File.OpenRead(svgPath);
         var svg = new SKSvg();
@@ -42,7 +42,7 @@ internal static class TreeCloudRenderer
         canvas.Flush();
 
         using var image = SKImage.FromBitmap(bitmap);
-        using var encodedData = image.Encode(SKEncodedImageFormat.Jpeg, realScale) 
+        using var encodedData = image.Encode(SKEncodedImageFormat.Jpeg, clampedQuality) 
             ?? throw new InvalidOperationException(AppText.Get("The JPEG image could not be encoded."));
 
         File.WriteAllBytes(jpegPath, encodedData.ToArray());

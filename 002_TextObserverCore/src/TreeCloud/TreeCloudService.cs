@@ -150,32 +150,32 @@ namespace TextObserver.Core.TreeCloud
             var svg = TreeCloudSvgRenderer.RenderSvg(layoutGraph.BuildNodes(), valueDesignation);
 
             string baseName = GetOutputBaseName(request, inputPath);
-            string datasetPath = Path.Combine(outputDirectory, baseName + ".svg");
-            string resultPath = Path.Combine(outputDirectory, baseName + ".txt");
+            string svgPath = Path.Combine(outputDirectory, baseName + ".svg");
+            string newickPath = Path.Combine(outputDirectory, baseName + ".txt");
             // The cluster listing is written before the SVG, so a failed SVG save still leaves the
             // .txt behind.
-            await File.WriteAllTextAsync(resultPath, clusterLines, cancellationToken);
-            await using (var stream = File.Create(datasetPath))
+            await File.WriteAllTextAsync(newickPath, clusterLines, cancellationToken);
+            await using (var stream = File.Create(svgPath))
             {
                 svg.Save(stream);
             }
 
-            string? imagePath = null;
+            string? pdfPath = null;
             string? jpgPath = null;
             if (request.ExportPdf)
             {
-                imagePath = Path.Combine(outputDirectory, baseName + ".pdf");
+                pdfPath = Path.Combine(outputDirectory, baseName + ".pdf");
                 // PDF and JPEG are both produced from the SVG already saved on disk, so the SVG
                 // must be written first.
-                TreeCloudRenderer.RenderPdf(datasetPath, imagePath);
+                TreeCloudRenderer.RenderPdf(svgPath, pdfPath);
             }
             if (request.ExportJpeg)
             {
                 jpgPath = Path.Combine(outputDirectory, baseName + ".jpg");
-                TreeCloudRenderer.RenderJpeg(datasetPath, jpgPath, request.JpegQuality);
+                TreeCloudRenderer.RenderJpeg(svgPath, jpgPath, request.JpegQuality);
             }
 
-            return new TreeCloudResult(datasetPath, resultPath, finalLabels, imagePath, jpgPath);
+            return new TreeCloudResult(svgPath, newickPath, finalLabels, pdfPath, jpgPath);
         }
 
         private static async Task<HashSet<string>> LoadStopwordsAsync(

@@ -13,7 +13,7 @@ public sealed class FusionHeaderFilter(
 {
     private readonly string _xmlHeaderFile = xmlHeaderFile;
 
-    private bool _headerInserted = true;
+    private bool _headerPending = true;
 
     public override bool Before()
     {
@@ -22,7 +22,7 @@ public sealed class FusionHeaderFilter(
             return false;
         }
 
-        _headerInserted = true;
+        _headerPending = true;
         return true;
     }
 
@@ -30,9 +30,9 @@ public sealed class FusionHeaderFilter(
     {
         // Only on the first line; an empty input therefore gets no header, and a missing header
         // file is skipped silently.
-        if (_headerInserted)
+        if (_headerPending)
         {
-            _headerInserted = false;
+            _headerPending = false;
 
             if (File.Exists(_xmlHeaderFile))
             {
