@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using Forms3D = HelixToolkit.Wpf;
+using HelixToolkit.Wpf;
 using TextObserver.Core;
 
 namespace TextObserver.Wpf
@@ -173,7 +173,7 @@ namespace TextObserver.Wpf
                 // floors.
                 double gridSpacing = Math.Max(0.5, barSpan / 20.0);
                 var gridColor = Color.FromArgb(80, 120, 120, 120);
-                var gridLines = new Forms3D.LinesVisual3D
+                var gridLines = new LinesVisual3D
                 {
                     Color = gridColor,
                     Thickness = 0.5
@@ -195,7 +195,7 @@ namespace TextObserver.Wpf
             }
             else
             {
-                FactorialMap3D.Children.Add(new Forms3D.SunLight());
+                FactorialMap3D.Children.Add(new SunLight());
             }
 
             AddAxes3D();
@@ -312,7 +312,7 @@ namespace TextObserver.Wpf
                         {
                             rowLabelCount++;
                             double fontSize = barLabelMin + ratio * (barLabelMax - barLabelMin);
-                            var visual = new Forms3D.BillboardTextVisual3D
+                            var visual = new BillboardTextVisual3D
                             {
                                 Text = documentName,
                                 Position = new Point3D(x, h + barHeightUnit * 0.035, z),
@@ -350,14 +350,14 @@ namespace TextObserver.Wpf
                 }
                 else
                 {
-                    var rowsView = new Forms3D.PointsVisual3D
+                    var rowsView = new PointsVisual3D
                     {
                         Color = Colors.RoyalBlue,
                         Size = 5.0 * pointScale
                     };
 
 
-                    var rowsNamed = new List<(string Name, Point3D Pos, Forms3D.BillboardTextVisual3D? Visual)>(result.RowCoordinates.Length);
+                    var rowsNamed = new List<(string Name, Point3D Pos, BillboardTextVisual3D? Visual)>(result.RowCoordinates.Length);
 
                     HashSet<string> rowLabelBudget = BuildScatterLabelBudget(
                         result.RowCoordinates,
@@ -398,7 +398,7 @@ namespace TextObserver.Wpf
                         rowsView.Points.Add(rowPos);
                         _renderedPoints.Add(new RenderedPoint(documentName, true, i, rowPos));
 
-                        Forms3D.BillboardTextVisual3D? visual = null;
+                        BillboardTextVisual3D? visual = null;
                         if (showLabels)
                         {
                             // A null budget means every visible label is allowed.
@@ -457,7 +457,7 @@ namespace TextObserver.Wpf
                             {
                                 // Column label size goes from 12 to 24 with bar height.
                                 double fontSize = 12 + ratio * 12;
-                                var visual = new Forms3D.BillboardTextVisual3D
+                                var visual = new BillboardTextVisual3D
                                 {
                                     Text = layerName,
                                     Position = new Point3D(x, h + barHeightUnit * 0.035, z),
@@ -539,7 +539,7 @@ namespace TextObserver.Wpf
                         double desiredSize = Math.Max(6.0, 13.0 * pointScale);
                         foreach (Point3D pos in accCoordsLocal)
                 {
-                    cloudVisual.Children.Add(new Forms3D.BillboardTextVisual3D
+                    cloudVisual.Children.Add(new BillboardTextVisual3D
                             {
                                 Text = "●",
                                 Position = pos,
@@ -570,7 +570,7 @@ namespace TextObserver.Wpf
                     }
                     else if (accCoordsLocal.Count > 0)
                     {
-                        var cloud = new Forms3D.PointsVisual3D
+                        var cloud = new PointsVisual3D
                         {
                             Color = Colors.IndianRed,
                             Size = 9.0 * pointScale

@@ -327,8 +327,8 @@ namespace TextObserver.Wpf
             try
             {
                 var result = await _analysisService.RunCorrespondenceAnalysisAsync(request);
-                var done = IsFrenchUi();
-                PushLoadingStep(done ? ala.axg.aHt() : ala.axg.aHT());
+                var fr = IsFrenchUi();
+                PushLoadingStep(fr ? ala.axg.aHt() : ala.axg.aHT());
                 OutputTextBox.Text =
                     ala.axg.ahq() + string.Join(ala.axg.CG(), result.SingularValues.Take(5).Select(v => v.ToString(ala.axg.qQ()))) +
                     (result.SingularValues.Length > 5 ? ala.axg.gU() : ala.axg.av()) + Environment.NewLine +
@@ -350,23 +350,23 @@ namespace TextObserver.Wpf
                 // segment as the label, e.g. "corpora/news/" gives "news".
                 var label = System.IO.Path.GetFileNameWithoutExtension(request.InputPath.TrimEnd('/'));
                 Title = AppTitle + ala.axg.Cf() + label;
-                var done2 = IsFrenchUi();
-                SetStatus(done2
+                var frNow = IsFrenchUi();
+                SetStatus(frNow
                     ? result.RowLabels.Length + ala.axg.Rd() + result.ColumnLabels.Length + ala.axg.ahs()
                     : result.RowLabels.Length + ala.axg.RD() + result.ColumnLabels.Length + ala.axg.ahS());
                 ShowOutputTab();
                 // Uses the UI language read before the await, while the status above re-reads it,
                 // so the two can differ if the language changed meanwhile.
-                PushLoadingStep(done ? ala.axg.aFL() : ala.axg.aFk());
+                PushLoadingStep(fr ? ala.axg.aFL() : ala.axg.aFk());
                 RefreshWordFilterTab();
             }
             catch (Exception ex)
             {
-                var fr2 = IsFrenchUi();
-                SetStatus(fr2 ? ala.axg.aht() : ala.axg.ahT());
-                OutputTextBox.Text = fr2 ? ala.axg.ahU() + Environment.NewLine + ex.Message : ala.axg.ahU() + Environment.NewLine + ex.Message;
+                var fr = IsFrenchUi();
+                SetStatus(fr ? ala.axg.aht() : ala.axg.ahT());
+                OutputTextBox.Text = fr ? ala.axg.ahU() + Environment.NewLine + ex.Message : ala.axg.ahU() + Environment.NewLine + ex.Message;
                 ShowOutputTab();
-                PushLoadingStep(fr2 ? ala.axg.aFu() : ala.axg.aFU());
+                PushLoadingStep(fr ? ala.axg.aFu() : ala.axg.aFU());
             }
             finally { await Task.Delay(MaxDocumentPaneLabels); HideLoadingOverlay(); }
         }

@@ -350,28 +350,28 @@ namespace TextObserver.Wpf {
                     : ala.axg.qa(),
             };
             cloudSymGLMenu.IsEnabled = hasData;
-            var cloudSymOMenu = new System.Windows.Controls.MenuItem {
+            var cloudSymXMenu = new System.Windows.Controls.MenuItem {
                 Header = fr
                     ? ala.axg.qC()
                     : ala.axg.qb(),
             };
-            cloudSymOMenu.Click += (_, _) => ApplyAxisSymmetry(0); // X
-            cloudSymGLMenu.Items.Add(cloudSymOMenu);
-            var cloudSymPMenu = new System.Windows.Controls.MenuItem {
+            cloudSymXMenu.Click += (_, _) => ApplyAxisSymmetry(0); // X
+            cloudSymGLMenu.Items.Add(cloudSymXMenu);
+            var cloudSymYMenu = new System.Windows.Controls.MenuItem {
                 Header = fr
                     ? ala.axg.qD()
                     : ala.axg.qc(),
             };
-            cloudSymPMenu.Click += (_, _) => ApplyAxisSymmetry(1); // Y
-            cloudSymGLMenu.Items.Add(cloudSymPMenu);
+            cloudSymYMenu.Click += (_, _) => ApplyAxisSymmetry(1); // Y
+            cloudSymGLMenu.Items.Add(cloudSymYMenu);
             if (!_is2DMode) {
-                var cloudSymSMenu = new System.Windows.Controls.MenuItem {
+                var cloudSymZMenu = new System.Windows.Controls.MenuItem {
                     Header = fr
                         ? ala.axg.qE()
                         : ala.axg.qd(),
                 };
-                cloudSymSMenu.Click += (_, _) => ApplyAxisSymmetry(2); // Z
-                cloudSymGLMenu.Items.Add(cloudSymSMenu);
+                cloudSymZMenu.Click += (_, _) => ApplyAxisSymmetry(2); // Z
+                cloudSymGLMenu.Items.Add(cloudSymZMenu);
             }
             cloudSymMenu.Items.Add(cloudSymGLMenu);
             menu.Items.Add(cloudSymMenu);

@@ -11,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using Microsoft.Win32;
 using TextObserver.Core;
-using Localization = TextObserver.Core;
 using static TextObserver.Core.WordTopology;
 
 namespace TextObserver.Wpf;
@@ -334,7 +333,7 @@ public partial class WordTopologyWindow : Window
         if (_map is null || _map.Cells.Count == 0) return;
         var dlg = new SaveFileDialog
         {
-            Filter = Localization.Loc.CsvFilter,
+            Filter = Loc.CsvFilter,
             FileName = "word_topology"
         };
         if (dlg.ShowDialog(this) != true) return;
@@ -364,7 +363,7 @@ public partial class WordTopologyWindow : Window
         if (_map is null || _map.Cells.Count == 0) return;
         var dlg = new SaveFileDialog
         {
-            Filter = Localization.Loc.PngFilter,
+            Filter = Loc.PngFilter,
             FileName = "word_topology"
         };
         if (dlg.ShowDialog(this) != true) return;
