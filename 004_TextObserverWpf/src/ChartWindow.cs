@@ -69,7 +69,7 @@ namespace TextObserver.Wpf
                 model.Background = OxyColors.White;
                 // Height is fixed at 900 and resolution at 96 dpi; only the width is derived from
                 // the model.
-                try { OxyPlot.Wpf.PngExporter.Export(model, dlg.FileName, PlotExportSize.WidthFor(model), 900, 96d); }
+                try { OxyPlot.Wpf.PngExporter.Export(model, dlg.FileName, PlotExportSize.WidthFor(model), PlotExportSize.Height, 96d); }
                 finally { model.Background = original; }
             }, dlg.FileName);
         }
@@ -86,7 +86,7 @@ namespace TextObserver.Wpf
                 try
                 {
                     using var stream = System.IO.File.Create(dlg.FileName);
-                    var exporter = new OxyPlot.SkiaSharp.SvgExporter { Width = (float)PlotExportSize.WidthFor(model), Height = 900f };
+                    var exporter = new OxyPlot.SkiaSharp.SvgExporter { Width = (float)PlotExportSize.WidthFor(model), Height = PlotExportSize.Height };
                     exporter.Export(model, stream);
                 }
                 finally { model.Background = original; }

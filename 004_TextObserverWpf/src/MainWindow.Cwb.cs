@@ -676,9 +676,7 @@ public partial class MainWindow : Window
                 var tasks = new List<Task<(List<string> order, Dictionary<string, Dictionary<string, int>> matrix, AnalysisResult result, string pAttr)>>();
                 foreach (var (rowCorpusId, rowPAttr) in BuildUci2DistinctRowEntries(_uci2Dataset))
                 {
-                    var p_copy = rowPAttr;
-                    var row_id = rowCorpusId;
-                    tasks.Add(_analysisService.BuildPartitionFrequencyMatrixAsync(_cwbInstall!, row_id, attr, partitionValues, p_copy));
+                    tasks.Add(_analysisService.BuildPartitionFrequencyMatrixAsync(_cwbInstall!, rowCorpusId, attr, partitionValues, rowPAttr));
                 }
 
                 var built = await Task.WhenAll(tasks);
@@ -915,8 +913,8 @@ public partial class MainWindow : Window
         if (corpus)
         {
             // The scope id uses the same trimmed, upper-case id form that ReadSelectedCorpusId
-            // produces. input[7..] removes the 7-character "corpus:" prefix.
-            scopeId = "CWB:" + input[7..].Trim().ToUpperInvariant();
+            // produces. input[SyntheticPrefix.Length..] removes the "corpus:" prefix.
+            scopeId = "CWB:" + input[SyntheticPrefix.Length..].Trim().ToUpperInvariant();
         }
         else
         {

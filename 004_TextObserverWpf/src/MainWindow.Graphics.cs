@@ -500,7 +500,7 @@ public partial class MainWindow
         // throws, the model stays white.
         model.Background = OxyColors.White;
         // The height is fixed at 900 px, and only the width depends on the model.
-        PngExporter.Export(model, dialog.FileName, PlotExportSize.WidthFor(model), 900, 96.0);
+        PngExporter.Export(model, dialog.FileName, PlotExportSize.WidthFor(model), PlotExportSize.Height, 96.0);
         model.Background = savedBackground;
 
         OutputTextBox.Text = (IsFrenchUi() ? "Onglet exporté : " : "Tab exported: ") + dialog.FileName;

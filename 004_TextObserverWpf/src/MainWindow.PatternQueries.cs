@@ -380,7 +380,7 @@ public partial class MainWindow : Window
             ? v
             : 1;
         // The recursion level is kept between 1 and 3, and any unreadable item counts as 1.
-        return Math.Clamp(level, 1, 3);
+        return Math.Clamp(level, 1, RecursiveCooccurrenceService.MaxDepth);
     }
 
     private int ReadCoocMinFrequency()

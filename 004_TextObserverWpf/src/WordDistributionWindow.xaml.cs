@@ -453,7 +453,7 @@ public partial class WordDistributionWindow : Window
             var exporter = new PngExporter
             {
                 Width = PlotExportSize.WidthFor(DistPlot.Model),
-                Height = 900
+                Height = PlotExportSize.Height
             };
             exporter.Export(DistPlot.Model, stream);
             FooterLabel.Text = MainWindow.IsFrenchUiStatic() ? "Graphique exporté : " + dlg.FileName : "Chart exported: " + dlg.FileName;
