@@ -24,7 +24,7 @@ namespace TextObserver.Wpf;
 public partial class MainWindow
 {
     // ------------------------------------------------------------------
-    // F-b — FCA 3D cloud computed from our own code
+    // FCA 3D cloud computed from our own code
     // ------------------------------------------------------------------
 
     /// <summary>
@@ -86,7 +86,7 @@ public partial class MainWindow
     }
 
     // ------------------------------------------------------------------
-    // F-b — Top labels rendered in 3D (HelixToolkit billboards)
+    // Top labels rendered in 3D (HelixToolkit billboards)
     // ------------------------------------------------------------------
 
     private static BillboardTextVisual3D MakeCloudLabel(string label, Point3D position)
@@ -101,7 +101,7 @@ public partial class MainWindow
         };
 
     // ------------------------------------------------------------------
-    // F-c — Constant point size
+    // Constant point size
     // ------------------------------------------------------------------
 
     private bool ConstantPointSizeEnabled { get; set; }

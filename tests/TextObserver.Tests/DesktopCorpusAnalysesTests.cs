@@ -5,7 +5,7 @@ using TextObserver.R;
 namespace TextObserver.Tests;
 
 // Desktop-app jobs run through the Core/R calls their WPF handlers make, on a tagged XML corpus.
-public sealed class DesktopJobsATests : IDisposable
+public sealed class DesktopCorpusAnalysesTests : IDisposable
 {
     private static readonly (string Name, string Text)[] Parts =
     [
@@ -17,7 +17,7 @@ public sealed class DesktopJobsATests : IDisposable
     private readonly string _corpus;
     private readonly RScriptAnalysisService _r = new();
 
-    public DesktopJobsATests() => _corpus = Corpus("c.xml", Parts);
+    public DesktopCorpusAnalysesTests() => _corpus = Corpus("c.xml", Parts);
 
     public void Dispose() => Directory.Delete(_dir, true);
 

@@ -11,8 +11,8 @@ using TextObserver.R;
 
 namespace TextObserver.Tests;
 
-// Desktop jobs run through their Core code as the WPF handlers call it (issue 13, second share).
-public sealed class DesktopJobsBTests : IDisposable
+// Desktop jobs run through their Core code as the WPF handlers call it.
+public sealed class DesktopViewsImportsAndAccountsTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("desktop-jobs-b-").FullName;
 
