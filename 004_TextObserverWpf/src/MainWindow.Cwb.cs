@@ -179,35 +179,35 @@ public partial class MainWindow : Window
                     ", ",
                     failed.Select(f =>
                     {
-                        var short1 = f.Message;
+                        var message = f.Message;
                         // Long failure messages are cut to 157 characters plus an ellipsis, so
                         // each entry stays within 158 characters. For example, a 300-character
                         // message shows its first 157 characters followed by "…".
-                        if (short1.Length > 160)
+                        if (message.Length > 160)
                         {
-                            short1 = short1[..157] + "…";
+                            message = message[..157] + "…";
                         }
-                        return $"{f.RelativePath} ({short1})";
+                        return $"{f.RelativePath} ({message})";
                     }));
 
-            var existsReg = default(string);
+            var registryNote = default(string);
             try
             {
                 // Saving the registry is a separate step from importing. A failure here does not
                 // fail the import: it only changes the trailing note in the summary.
                 manager.SaveChanges();
-                existsReg = $"{Environment.NewLine} Registre {Path.GetFullPath(install.RegistryPath)} enregistre.";
+                registryNote = $"{Environment.NewLine} Registre {Path.GetFullPath(install.RegistryPath)} enregistre.";
             }
             catch
             {
-                existsReg = fr
+                registryNote = fr
                     ? $"{Environment.NewLine} Impossible d'ecrire les registres (droits ou chemin) ; la ligne ci-dessus confirme l'import."
                     : $"{Environment.NewLine} Could not update the registry files ; the line above still confirms the import.";
             }
 
             OutputTextBox.Text = fr
-                ? $"Import CWB termine.{Environment.NewLine}Corpus : {string.Join(", ", built.Select(b => b.CorpusId))}.{Environment.NewLine} {fileLines}.{Environment.NewLine}Fichiers NON integres : {failLines}.{Environment.NewLine}{ FormatCwbImportCleaningSummaryFr(cl)}{existsReg}"
-                : $"CWB import finished.{Environment.NewLine}Corpora: {string.Join(", ", built.Select(b => b.CorpusId))}.{Environment.NewLine} {fileLines}.{Environment.NewLine}Files NOT added: {failLines}.{Environment.NewLine}{ FormatCwbImportCleaningSummaryEn(cl)}{existsReg}";
+                ? $"Import CWB termine.{Environment.NewLine}Corpus : {string.Join(", ", built.Select(b => b.CorpusId))}.{Environment.NewLine} {fileLines}.{Environment.NewLine}Fichiers NON integres : {failLines}.{Environment.NewLine}{ FormatCwbImportCleaningSummaryFr(cl)}{registryNote}"
+                : $"CWB import finished.{Environment.NewLine}Corpora: {string.Join(", ", built.Select(b => b.CorpusId))}.{Environment.NewLine} {fileLines}.{Environment.NewLine}Files NOT added: {failLines}.{Environment.NewLine}{ FormatCwbImportCleaningSummaryEn(cl)}{registryNote}";
             // The corpus list is refreshed so newly built corpora show up in the combo box. This
             // runs before finally hides the loading overlay.
             await RefreshCwbAsync();

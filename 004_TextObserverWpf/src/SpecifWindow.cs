@@ -220,10 +220,10 @@ public partial class SpecifWindow : Window
             if (unsupportedAttribute != null)
             {
                 bool frRegex = MainWindow.IsFrenchUiStatic();
-                string dbgTok = _vocabTable?.PropertiesName ?? Txt.VocabModePlain;
+                string currentAttribute = _vocabTable?.PropertiesName ?? Txt.VocabModePlain;
                 string msg = frRegex
-                    ? $"L'attribut [{unsupportedAttribute}] n'est pas disponible dans la table ouverte.\nAttribut courant\u00a0: {dbgTok}. Ouvrez une table -c {unsupportedAttribute} (analyse) ou -t {unsupportedAttribute} (sens)."
-                    : $"Attribute [{unsupportedAttribute}] is not available in the open table.\nCurrent attribute: {dbgTok}. Open a table with -c {unsupportedAttribute} (analysis) or -t {unsupportedAttribute} (sense).";
+                    ? $"L'attribut [{unsupportedAttribute}] n'est pas disponible dans la table ouverte.\nAttribut courant\u00a0: {currentAttribute}. Ouvrez une table -c {unsupportedAttribute} (analyse) ou -t {unsupportedAttribute} (sens)."
+                    : $"Attribute [{unsupportedAttribute}] is not available in the open table.\nCurrent attribute: {currentAttribute}. Open a table with -c {unsupportedAttribute} (analysis) or -t {unsupportedAttribute} (sense).";
                 MessageBox.Show(msg, frRegex ? Txt.LbSpecifWindowTitle : Txt.LbSpecifWindowTitleEn, MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }

@@ -32,24 +32,24 @@ internal static class CwbRegistryParser
     }
 
     /// <summary>
-    /// Lazily yields one (start, end) pair per 8 bytes; the file is read in full when enumeration
+    /// Lazily yields one (row, type) pair per 8 bytes; the file is read in full when enumeration
     /// begins, not when the method is called.
     /// </summary>
     public static IEnumerable<(int Row, int Type)> ReadAvxMappings(string path)
     {
         var bytes = File.ReadAllBytes(path);
-        // Each range takes 8 bytes, so any remainder means a partial pair.
+        // Each mapping takes 8 bytes, so any remainder means a partial pair.
         if (bytes.Length % 8 != 0)
         {
             throw new InvalidOperationException(jw.flr() + path + jw.euy());
         }
 
-        // Ranges are stored as adjacent big-endian int32 values: start, end, ...
+        // Mappings are stored as adjacent big-endian int32 values: row, type, ...
         for (var offset = 0; offset < bytes.Length; offset += 8)
         {
-            var start = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(offset, 4));
-            var end = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(offset + 4, 4));
-            yield return (start, end);
+            var row = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(offset, 4));
+            var type = BinaryPrimitives.ReadInt32BigEndian(bytes.AsSpan(offset + 4, 4));
+            yield return (row, type);
         }
     }
 

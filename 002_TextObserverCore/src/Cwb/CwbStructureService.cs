@@ -77,7 +77,7 @@ public sealed class CwbStructureService
         if (!File.Exists(idxPath) || !File.Exists(avxPath)) throw new FileNotFoundException(Infrastructure.LocalizationCatalog.Current.S9018() + structureName + Infrastructure.LocalizationCatalog.Current.S9013() + attributeName + Infrastructure.LocalizationCatalog.Current.S9017(), !File.Exists(idxPath) ? idxPath : avxPath);
 
         var regions = CwbRegistryParser.ReadRegions(regPath);
-        var stringMap = LoadAvxMap(idxPath);
+        var stringMap = LoadStringsByOffset(idxPath);
         // -1 marks regions that no avx mapping covers; those regions are left out of every part.
         var typeByRegion = new int[regions.Count];
         Array.Fill(typeByRegion, -1);
@@ -130,7 +130,7 @@ public sealed class CwbStructureService
     /// The idx file is a run of zero-terminated UTF-8 strings; each is keyed by its byte offset,
     /// e.g. "a\0bc\0" gives {0:"a", 2:"bc"}.
     /// </summary>
-    private static Dictionary<int, string> LoadAvxMap(string path)
+    private static Dictionary<int, string> LoadStringsByOffset(string path)
     {
         var data = File.ReadAllBytes(path);
         var dict = new Dictionary<int, string>(); int start = 0;
