@@ -242,11 +242,10 @@ public static class TreeTaggerPipeline
             return null;
         }
 
-        var attributes = new Dictionary<string, string>(StringComparer.Ordinal)
+        return new Dictionary<string, string>(StringComparer.Ordinal)
         {
             [partitionAttribute] = segment.Partition
         };
-        return attributes;
     }
 
     internal static string ReadAll(string path)

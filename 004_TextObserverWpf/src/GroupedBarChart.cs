@@ -17,7 +17,7 @@ internal static class GroupedBarChart
     /// </summary>
     internal static LinearAxis CategoryAxis(IReadOnlyList<string> categories, bool rotateLabels) {
         var names = new List<string>(categories);
-        var axis = new LinearAxis {
+        return new LinearAxis {
             Position = AxisPosition.Bottom,
             Minimum = -0.5,
             Maximum = Math.Max(0.5, names.Count - 0.5),
@@ -36,7 +36,6 @@ internal static class GroupedBarChart
                 return Math.Abs(v - i) < 1e-6 && i >= 0 && i < names.Count ? names[i] : string.Empty;
             }
         };
-        return axis;
     }
 
     // One bar group: a title, one value per category and a base colour.

@@ -216,8 +216,7 @@ internal sealed class WhatsNewWindow : Window
 
         // Centre alignment keeps the chip level with the heading text instead of sitting on its
         // baseline.
-        var container = new InlineUIContainer(chip) { BaselineAlignment = BaselineAlignment.Center };
-        return container;
+        return new InlineUIContainer(chip) { BaselineAlignment = BaselineAlignment.Center };
     }
 
     /// <summary>Opens the panel when this version's notes haven't been displayed yet.</summary>

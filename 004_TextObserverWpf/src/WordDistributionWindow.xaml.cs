@@ -138,9 +138,8 @@ public partial class WordDistributionWindow : Window
         var partition = _partitionAttribute;
         // The corpus is loaded once and cached in _stream; later calls reuse it. The fields are
         // copied to locals first so the background lambda does not read them.
-        var stream = _stream ??= await Task.Run(()
+        return _stream ??= await Task.Run(()
             => CorpusTokenStream.Load(path, partition));
-        return stream;
     }
 
     // ------------------------------------------------------------------

@@ -159,10 +159,9 @@ function deselectElement(evt) {
             }
         }
 
-        var doc = new XDocument(
+        return new XDocument(
             new XDeclaration("1.0", "UTF-8", "no"),
             root);
-        return doc;
     }
 
     /// <summary>
