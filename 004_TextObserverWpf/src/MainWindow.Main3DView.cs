@@ -417,16 +417,15 @@ namespace TextObserver.Wpf {
         // Returns the transform currently set on the rendered cloud items (lights excluded).
         private Transform3D CurrentCloudTransform() {
             foreach (Visual3D child in FactorialMap3D.Children) {
-                if (child is ModelVisual3D modelVisual && modelVisual.Content is Light) {
-                    continue;
+                if (!IsLight(child)) {
+                    return child.Transform ?? Transform3D.Identity;
                 }
-                if (child is LightSetup) {
-                    continue;
-                }
-                return child.Transform ?? Transform3D.Identity;
             }
             return Transform3D.Identity;
         }
+        // Bare light visuals and LightSetup objects stay fixed while the cloud turns.
+        private static bool IsLight(Visual3D child) =>
+            child is ModelVisual3D { Content: Light } || child is LightSetup;
         // Nested submenu builder for a rotation axis (0=X, 1=Y, 2=Z).
         private System.Windows.Controls.MenuItem BuildAngleMenu(string label, int axis) {
             var menu = new System.Windows.Controls.MenuItem {
@@ -517,10 +516,7 @@ namespace TextObserver.Wpf {
             // twice gives the same result. Both bare light visuals and LightSetup objects are
             // skipped so the lighting stays fixed while the cloud turns.
             foreach (Visual3D child in FactorialMap3D.Children) {
-                if (child is ModelVisual3D modelVisual && modelVisual.Content is Light) {
-                    continue;
-                }
-                if (child is LightSetup) {
+                if (IsLight(child)) {
                     continue;
                 }
                 child.Transform = transform;
