@@ -139,29 +139,23 @@ namespace TextObserver.Core
             // 2. environment variable
             string? env = Environment.GetEnvironmentVariable("GRAPHVIZ_DIR");
             if (!string.IsNullOrWhiteSpace(env) && File.Exists(env)) return env;
-            if (!string.IsNullOrWhiteSpace(env) && Directory.Exists(env))
-                foreach (var candidate in DotCandidateNames)
-                {
-                    string p = Path.Combine(env, candidate);
-                    if (File.Exists(p)) return p;
-                }
+            if (!string.IsNullOrWhiteSpace(env) && Directory.Exists(env) && FindIn(env) is { } inEnv) return inEnv;
             // 3. app-bundled binary
             string bundled = Path.Combine(AppContext.BaseDirectory, "GraphViz", "bin", DotCandidateNames[^1]);
             if (File.Exists(bundled)) return bundled;
             // 4. PATH lookup
+            // Entries are tried in PATH order, and for each directory "dot.exe" is tried before
+            // "dot".
             foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
-                foreach (var candidate in DotCandidateNames)
-                {
-                    string p = Path.Combine(dir, candidate);
-                    // Entries are tried in PATH order, and for each directory "dot.exe" is tried
-                    // before "dot".
-                    if (File.Exists(p)) return p;
-                }
+                if (FindIn(dir) is { } p) return p;
             // 5. common install locations
             foreach (var path in new[] { "/usr/bin/dot", "/usr/local/bin/dot", "/opt/homebrew/bin/dot" })
                 if (File.Exists(path)) return path;
             return null;
         }
+
+        private static string? FindIn(string dir) =>
+            DotCandidateNames.Select(candidate => Path.Combine(dir, candidate)).FirstOrDefault(File.Exists);
 
         private static string EscapeId(string token) => token.Replace("\"", "\\\"");
     }
