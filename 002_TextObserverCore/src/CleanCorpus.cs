@@ -49,9 +49,8 @@ public static class CleanCorpus
 		using (var reader = new StreamReader(filePath, encoding))
 		using (var writer = new StreamWriter(tempPath, false, encoding))
 		{
-			// The declaration always says UTF-8 even when another encoding is passed in and used
-			// for writing.
-			writer.WriteLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+			// The declaration names the encoding the file is written in.
+			writer.WriteLine($"<?xml version=\"1.0\" encoding=\"{encoding.WebName}\"?>");
 			writer.WriteLine("<corpus>");
 
 			string? line;

@@ -141,8 +141,7 @@ namespace TextObserver.Core
             if (!string.IsNullOrWhiteSpace(env) && File.Exists(env)) return env;
             if (!string.IsNullOrWhiteSpace(env) && Directory.Exists(env) && FindIn(env) is { } inEnv) return inEnv;
             // 3. app-bundled binary
-            string bundled = Path.Combine(AppContext.BaseDirectory, "GraphViz", "bin", DotCandidateNames[^1]);
-            if (File.Exists(bundled)) return bundled;
+            if (FindIn(Path.Combine(AppContext.BaseDirectory, "GraphViz", "bin")) is { } bundled) return bundled;
             // 4. PATH lookup
             // Entries are tried in PATH order, and for each directory "dot.exe" is tried before
             // "dot".

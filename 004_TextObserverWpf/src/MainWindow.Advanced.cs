@@ -151,6 +151,8 @@ public partial class MainWindow
         string input = dlgFile.FileName;
 
         var dimensions = IndexStudyBundle.Read(input);
+        // The dialog returns files only, so a picked text file stands for its folder.
+        if (dimensions is null && File.Exists(input)) input = Path.GetDirectoryName(Path.GetFullPath(input))!;
         // A folder with no bundle metadata is rebuilt from its .txt files, including subfolders.
         if (dimensions is null && Directory.Exists(input))
         {

@@ -142,4 +142,14 @@ public sealed class CorpusImportTests : IDisposable
             new TxtCorpusImportRequest(input, temp, true, "auteur", "token"));
         AssertTable("lexico", temp, result);
     }
+
+    // CleanCorpus wraps a plain text file as XML in the encoding it is read and written in.
+    [Fact]
+    public void TaggedTextFileDeclaresTheEncodingItIsWrittenIn()
+    {
+        var path = Path.Combine(_dir, "latin1.txt");
+        File.WriteAllText(path, Parts[2].Text + "\n", Encoding.Latin1);
+        CleanCorpus.AddXmlTagsToTxtFile(path, "ISO-8859-1");
+        Assert.Equal(Parts[2].Text, System.Xml.Linq.XDocument.Load(path).Root!.Element("text")!.Value);
+    }
 }

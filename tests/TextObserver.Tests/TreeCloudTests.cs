@@ -52,11 +52,30 @@ public sealed class TreeCloudTests : IDisposable
             .Take(12).Select(group => group.Key).ToArray();
         Assert.Equal(expected, result.Taxa);
         Assert.Equal(expected.Order(), Leaves(File.ReadAllText(result.NewickPath)).Order());
-        var labels = XDocument.Load(result.SvgPath).Descendants().Where(e => e.Name.LocalName == "text").Select(e => e.Value);
-        Assert.Equal(expected.Order(), labels.Order());
+        var svg = XDocument.Load(result.SvgPath).Descendants().ToList();
+        Assert.Equal(expected.Order(), svg.Where(e => e.Name.LocalName == "text").Select(e => e.Value).Order());
+        // The edges are drawn: a grey stroke one unit wide.
+        Assert.All(svg.Where(e => e.Name.LocalName == "path"), edge =>
+            Assert.Equal(("gray", "1"), (edge.Attribute("stroke")!.Value, edge.Attribute("stroke-width")!.Value)));
         Assert.StartsWith("%PDF", File.ReadAllText(result.PdfPath!));
         using var jpeg = SKBitmap.Decode(result.JpegPath);
         Assert.True(jpeg.Width > 100 && jpeg.Height > 100);
+    }
+
+    // A tree laid out around the origin: the box spans it, and a label takes its colour and the matrix the drag script moves.
+    [Fact]
+    public void SvgBoxSpansTheTreeAndLabelsAreColouredAndDraggable()
+    {
+        var nodes = new List<TreeNode>
+        {
+            new() { Name = "root", StartX = -120, StartY = -80, PathAttr = "M -120 -80 L 0 0" },
+            new() { Name = "sea", IsLeaf = true, EndX = 200, EndY = 40, FontColor = "rgb(0, 0, 255)" },
+        };
+        var svg = TreeCloudSvgRenderer.RenderSvg(nodes, "gray").Root!;
+        Assert.Equal("-170 -130 420 220", svg.Attribute("viewBox")!.Value);
+        var label = svg.Elements().Single(e => e.Name.LocalName == "text");
+        Assert.Equal("rgb(0, 0, 255)", label.Attribute("fill")!.Value);
+        Assert.Equal("matrix(1 0 0 1 0 0)", label.Attribute("transform")!.Value);
     }
 
     [Theory]

@@ -147,7 +147,8 @@ namespace TextObserver.Core.TreeCloud
             // The result is discarded. The call runs only for its side effects on the freshly
             // built nodes.
             _ = new TreeCloudClusterIdentifier().CountMeaningfulClusteredKeywords(layoutGraph.BuildNodes(), numberOfTaxa);
-            var svg = TreeCloudSvgRenderer.RenderSvg(layoutGraph.BuildNodes(), valueDesignation);
+            // Edges take the renderer's grey; the designation names the ranking and is no colour.
+            var svg = TreeCloudSvgRenderer.RenderSvg(layoutGraph.BuildNodes(), "gray");
 
             string baseName = GetOutputBaseName(request, inputPath);
             string svgPath = Path.Combine(outputDirectory, baseName + ".svg");

@@ -53,7 +53,7 @@ function deselectElement(evt) {
         XNamespace ns = "http://www.w3.org/2000/svg";
 
         var (minX, minY, maxX, maxY) = ComputeBounds(nodes);
-        double vbX = minX - 50, vbY = minY - 50, vbW = maxX + 50, vbH = maxY + 50;
+        double vbX = minX - 50, vbY = minY - 50, vbW = maxX - minX + 100, vbH = maxY - minY + 100;
         // Invariant culture keeps the decimal point a dot, so the viewBox parses under any locale.
         string viewBox = string.Create(CultureInfo.InvariantCulture,
             $"{vbX} {vbY} {vbW} {vbH}");
@@ -80,7 +80,7 @@ function deselectElement(evt) {
                     new XAttribute("id", "p" + i.ToString(CultureInfo.InvariantCulture)),
                     new XAttribute("stroke", (edgeColor ?? "gray").ToLowerInvariant()),
                     new XAttribute("fill", "none"),
-                    new XAttribute("stroke-width", "none"),
+                    new XAttribute("stroke-width", "1"),
                     new XAttribute("d", node.PathAttr)));
             }
 
@@ -141,9 +141,11 @@ function deselectElement(evt) {
                     new XAttribute("font-family", "Verdana"),
                     new XAttribute("id", "p" + i.ToString(CultureInfo.InvariantCulture)),
                     new XAttribute("stroke", "none"),
-                    new XAttribute("fill", "black"),
+                    new XAttribute("fill", fontColor),
                     new XAttribute("x", x.ToString(CultureInfo.InvariantCulture)),
                     new XAttribute("y", y.ToString(CultureInfo.InvariantCulture)),
+                    // The drag script reads and rewrites this matrix.
+                    new XAttribute("transform", "matrix(1 0 0 1 0 0)"),
                     new XAttribute("onmousedown", "selectElement(evt)"),
                     new XAttribute("cursor", "pointer"),
                     node.Name);
