@@ -138,7 +138,8 @@ namespace TextObserver.Core.TreeCloud
                 : BuildCooccurrenceMatrix(finalMap, finalTokens);
             var similarityMatrix = NormalizeMatrix(ApplySimilarityFormula(rawMatrix, request.Formula));
             var nodes = BuildNodes(finalLabels);
-            string valueDesignation = ComputeNodeFonts(nodes, finalMap, stopAwareFrequency, finalTokens, request.ColorMode, similarityMatrix, locateTarget);
+            // The returned designation names the ranking; it is no edge colour, and nothing reads it.
+            _ = ComputeNodeFonts(nodes, finalMap, stopAwareFrequency, finalTokens, request.ColorMode, similarityMatrix, locateTarget);
 
             var cleanRenderedTokens = finalLabels.ToList();
             var matrixLines = BuildMatrixLines(similarityMatrix);
@@ -147,7 +148,6 @@ namespace TextObserver.Core.TreeCloud
             // The result is discarded. The call runs only for its side effects on the freshly
             // built nodes.
             _ = new TreeCloudClusterIdentifier().CountMeaningfulClusteredKeywords(layoutGraph.BuildNodes(), numberOfTaxa);
-            // Edges take the renderer's grey; the designation names the ranking and is no colour.
             var svg = TreeCloudSvgRenderer.RenderSvg(layoutGraph.BuildNodes(), "gray");
 
             string baseName = GetOutputBaseName(request, inputPath);
